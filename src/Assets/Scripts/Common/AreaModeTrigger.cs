@@ -1,0 +1,13 @@
+using Core.Foundation;
+using UnityEngine;
+
+public class AreaModeTrigger : MonoBehaviour
+{
+    private void OnTriggerExit2D(Collider2D other)
+    {
+        if (!other.CompareTag("Player")) return;
+        var exitRight = other.transform.position.y > transform.position.y;
+        var area = exitRight ? AreaMode.Bottom : AreaMode.Up;
+        SingletonMono<GameModeController>.I.SetArea(area);
+    }
+}

@@ -1,0 +1,35 @@
+using UnityEngine;
+
+namespace Core.Foundation
+{
+    public abstract class SingletonMono<T> : MonoBehaviour where T : SingletonMono<T>
+    {
+        [SerializeField] private bool dontDestroyOnLoad;
+
+        public static T I { get; private set; }
+
+        protected virtual void Awake()
+        {
+            if (I != null && I != this)
+            {
+                Destroy(gameObject);
+                return;
+            }
+
+            I = (T)this;
+
+            if (dontDestroyOnLoad)
+            {
+                DontDestroyOnLoad(gameObject);
+            }
+        }
+
+        protected virtual void OnDestroy()
+        {
+			if (I == this)
+			{
+				I = null;
+			}
+        }
+    }
+}

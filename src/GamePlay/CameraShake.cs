@@ -1,0 +1,12 @@
+using Core.Infrastructure.Foundation;
+using PrimeTween;
+using UnityEngine;
+
+namespace GamePlay
+{
+    public enum CameraShakeType
+    {
+        TileDestroyed,
+        SecretRoom,
+    }
+}

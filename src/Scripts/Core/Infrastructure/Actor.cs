@@ -1,0 +1,10 @@
+public enum Actor
+{
+    Oakling,
+    Longbeard,
+    Horse,
+    Lumberjack,
+    Knight,
+    Peasant,
+    Horse1
+}

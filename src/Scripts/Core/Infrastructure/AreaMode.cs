@@ -1,0 +1,5 @@
+public enum AreaMode
+{
+    Mine,
+    Surface
+}

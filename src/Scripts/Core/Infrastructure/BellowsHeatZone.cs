@@ -1,0 +1,8 @@
+using GamePlay.Interaction;
+
+public enum BellowsHeatZone
+{
+    Cold,
+    Safe,
+    Hot
+}

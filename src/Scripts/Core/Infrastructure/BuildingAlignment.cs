@@ -1,0 +1,5 @@
+public enum BuildingAlignment
+{
+	Bottom,
+	Center,
+}

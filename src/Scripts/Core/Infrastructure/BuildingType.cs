@@ -1,0 +1,9 @@
+public enum BuildingType
+{
+	None,
+	Ladder,
+	Anvil,
+	Furnace,
+	Chest,
+	Workbench
+}

@@ -1,0 +1,7 @@
+public enum CraftQuality
+{
+	Rough,
+	Standard,
+	Fine,
+	Masterwork,
+}

@@ -1,0 +1,8 @@
+public enum CraftStation
+{
+    Unknown,
+    Oven,
+    Anvil,
+    Workbench,
+    Grindstone
+}

@@ -1,0 +1,7 @@
+public enum ForgeMinigameType
+{
+	Bellows,
+	Anvil,
+	Workbench,
+	Grindstone
+}

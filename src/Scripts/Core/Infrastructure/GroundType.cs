@@ -1,0 +1,6 @@
+public enum GroundType
+{
+    Dirt,
+    Stone,
+    DeepStone,
+}

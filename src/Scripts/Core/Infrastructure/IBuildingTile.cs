@@ -1,0 +1,6 @@
+using GamePlay.Interaction;
+
+public interface IBuildingTile
+{
+    BuildingType Type { get; }
+}

@@ -1,0 +1,7 @@
+public enum InputDeviceFamily
+{
+	KeyboardMouse,
+	Xbox,
+	PlayStation,
+	GenericGamepad
+}

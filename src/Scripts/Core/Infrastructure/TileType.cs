@@ -1,0 +1,8 @@
+public enum TileType
+{
+    None,
+    Dirt,
+    Stone,
+    DeepStone,
+    Grass,
+}

@@ -1,0 +1,6 @@
+using GamePlay.Interaction;
+
+public interface ITypedTile
+{
+    TileType Type { get; }
+}

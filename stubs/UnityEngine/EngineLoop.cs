@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine
 {
-    public static class EngineLoop
+    public static partial class EngineLoop
     {
         /// Devices take the host's input (first thing in a frame).
         public static event Action InputPhase;

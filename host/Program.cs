@@ -38,6 +38,7 @@ namespace Host
         public static void Start(string scene)
         {
             Scenes.Register();
+            Data.Clear();
             EngineLoop.Reset();
             SceneManager.LoadNow(Array.IndexOf(Scenes.Names, scene));
         }

@@ -5,7 +5,6 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    [Serializable]
     public struct Vector2
     {
         public float x, y;
@@ -37,7 +36,6 @@ namespace UnityEngine
         public override string ToString() => $"({Mathf.F(x)}, {Mathf.F(y)})";
     }
 
-    [Serializable]
     public struct Vector3
     {
         public float x, y, z;
@@ -70,7 +68,6 @@ namespace UnityEngine
         public override string ToString() => $"({Mathf.F(x)}, {Mathf.F(y)}, {Mathf.F(z)})";
     }
 
-    [Serializable]
     public struct Vector2Int
     {
         public int x, y;
@@ -80,7 +77,6 @@ namespace UnityEngine
         public override string ToString() => $"({x}, {y})";
     }
 
-    [Serializable]
     public struct Vector3Int : IEquatable<Vector3Int>
     {
         public int x, y, z;
@@ -99,7 +95,6 @@ namespace UnityEngine
         public override string ToString() => $"({x}, {y}, {z})";
     }
 
-    [Serializable]
     public struct Quaternion
     {
         public float x, y, z, w;
@@ -133,7 +128,6 @@ namespace UnityEngine
         }
     }
 
-    [Serializable]
     public struct Color
     {
         public float r, g, b, a;
@@ -149,7 +143,6 @@ namespace UnityEngine
         }
     }
 
-    [Serializable]
     public struct Bounds
     {
         public Vector3 center, extents;
@@ -174,7 +167,6 @@ namespace UnityEngine
             min.z <= other.max.z && max.z >= other.min.z;
     }
 
-    [Serializable]
     public struct BoundsInt
     {
         public Vector3Int position, size;
@@ -194,7 +186,6 @@ namespace UnityEngine
         public override string ToString() => $"Position: {position}, Size: {size}";
     }
 
-    [Serializable]
     public struct Rect
     {
         public float x, y, width, height;
@@ -203,7 +194,6 @@ namespace UnityEngine
         public Vector2 center => new(x + width * 0.5f, y + height * 0.5f);
     }
 
-    [Serializable]
     public struct LayerMask
     {
         public int value { get; set; }

@@ -3,7 +3,6 @@ using System;
 
 namespace UnityEngine
 {
-    [Serializable]
     public struct Keyframe
     {
         public float time, value, inTangent, outTangent;
@@ -38,7 +37,6 @@ namespace UnityEngine
         }
     }
 
-    [Serializable]
     public struct GradientColorKey
     {
         public Color color;
@@ -46,7 +44,6 @@ namespace UnityEngine
         public GradientColorKey(Color color, float time) { this.color = color; this.time = time; }
     }
 
-    [Serializable]
     public struct GradientAlphaKey
     {
         public float alpha, time;

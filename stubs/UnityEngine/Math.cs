@@ -73,6 +73,8 @@ namespace UnityEngine
         public int x, y;
         public Vector2Int(int x, int y) { this.x = x; this.y = y; }
 
+        public static Vector2Int one => new(1, 1);
+
         public static implicit operator Vector2(Vector2Int v) => new(v.x, v.y);
         public override string ToString() => $"({x}, {y})";
     }
@@ -83,6 +85,7 @@ namespace UnityEngine
         public Vector3Int(int x, int y, int z = 0) { this.x = x; this.y = y; this.z = z; }
 
         public static Vector3Int zero => new(0, 0, 0);
+        public static Vector3Int down => new(0, -1, 0);
 
         public static Vector3Int operator +(Vector3Int a, Vector3Int b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static bool operator ==(Vector3Int a, Vector3Int b) => a.x == b.x && a.y == b.y && a.z == b.z;

@@ -270,7 +270,7 @@ namespace UnityEngine
             foreach (Collider2D c in all)
             {
                 Rigidbody2D rb = owners[c];
-                if (rb == null || !rb.simulated)
+                if (rb == null || !rb.simulated || rb.bodyType == RigidbodyType2D.Static)
                     continue;
                 Bounds cb = c.bounds;
                 foreach (var (o, b) in Gather(cb.min, cb.max, ~0, true))

@@ -249,7 +249,7 @@ namespace Host
                 var main = Build.Make("Main Camera");
                 main.tag = "MainCamera";
                 main.transform.position = new Vector3(0f, 4f, -10f);
-                main.AddComponent<Camera>().orthographic = true;
+                main.AddComponent<Camera>();
                 brain = main.AddComponent<CinemachineBrain>();
                 forgeCamera = Build.Add<CinemachineCamera>("Forge Camera");
                 forgeCamera.transform.position = new Vector3(0f, 4f, -10f);
@@ -493,7 +493,6 @@ namespace Host
             {
                 var image = Img(name, parent);
                 var button = image.gameObject.AddComponent<Button>();
-                button.targetGraphic = image;
                 Text(name + " Label", image.transform, label);
                 return button;
             }

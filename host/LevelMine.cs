@@ -15,7 +15,7 @@ namespace Host
 {
     public static partial class Scenes
     {
-        internal static void BuildLevelMine() => LevelMine.Build();
+        internal static void BuildLevelMine() => LevelMine.Make();
 
         /// The player's side of the level. Cells are 1 unit; the forge's floor is row -1 (its top at y = 0), the loft
         /// is row 3 on the left, the shaft down to the mine is column 0, the mine's rows start at -8.
@@ -28,7 +28,7 @@ namespace Host
 
             private static Tilemap ground, buildings, platforms, resources, foreground, cracks;
 
-            public static void Build()
+            public static void Make()
             {
                 pickups.Clear();
                 prefabs = null;
@@ -45,9 +45,10 @@ namespace Host
                 rescuePoint.transform.position = new Vector3(2.5f, 0.4f, 0f);
                 hud.Get("mineRescue").Set("rescuePoint", rescuePoint.transform);
 
+                // The shaft's mouth: the player leaves it downwards into the mine, or sideways onto the forge's floor.
                 var entrance = Build.Make("Mine Entrance");
-                entrance.transform.position = new Vector3(ShaftX + 0.5f, -4.5f, 0f);
-                Box(entrance, new Vector2(0.9f, 1f), trigger: true);
+                entrance.transform.position = new Vector3(ShaftX + 0.5f, -0.25f, 0f);
+                Box(entrance, new Vector2(0.9f, 2.5f), trigger: true);
                 entrance.AddComponent<AreaModeTrigger>();
                 entrance.AddComponent<TriggerCameraSwitcher>()
                     .Set("brain", brain).Set("upCamera", forgeCamera).Set("bottomCamera", mineCamera);
@@ -91,7 +92,9 @@ namespace Host
                     ground.SetTile(new Vector3Int(-16, y, 0), floor);
                     ground.SetTile(new Vector3Int(15, y, 0), floor);
                 }
-                for (int x = -15; x < LoftLadderX; x++) platforms.SetTile(new Vector3Int(x, LoftY, 0), plank);
+                // A ladder's top cell holds a platform: the player stands on it and climbs through it.
+                for (int x = -15; x <= LoftLadderX; x++) platforms.SetTile(new Vector3Int(x, LoftY, 0), plank);
+                platforms.SetTile(new Vector3Int(ShaftX, -1, 0), plank);
                 for (int y = 0; y <= LoftY; y++) buildings.SetTile(new Vector3Int(LoftLadderX, y, 0), ladder);
                 for (int y = -1; y >= -10; y--) buildings.SetTile(new Vector3Int(ShaftX, y, 0), ladder);
 
@@ -392,7 +395,7 @@ namespace Host
                 BuildInventory(canvas.transform);
 
                 var fade = Img("UI Fade", canvas.transform);
-                fade.color = Color.black;
+                fade.color = new Color(0f, 0f, 0f, 1f);
                 fade.raycastTarget = false;
                 fade.gameObject.AddComponent<UIFade>().Set("image", fade);
                 return canvas;

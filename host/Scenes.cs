@@ -18,8 +18,6 @@ namespace Host
         /// The world-state line under the screen: player position, area, live camera, money, day and hour.
         public static string WorldLine() => "world: " + SceneManager.GetActiveScene().name;
 
-        private static void BuildBootstrap() { }
-        private static void BuildMainMenu() { }
         private static void BuildLevelGame() { }
     }
 }

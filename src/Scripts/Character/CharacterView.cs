@@ -474,7 +474,7 @@ public class CharacterView : MonoBehaviour
 
         if (Mathf.Abs(moveDirection) > 0.01f)
         {
-            string animationName = areaMode == AreaMode.Underground && isRunning
+            string animationName = areaMode == AreaMode.Mine && isRunning
                 ? "run"
                 : "walk";
 
@@ -495,7 +495,7 @@ public class CharacterView : MonoBehaviour
             return;
         }
 
-        if (areaMode == AreaMode.Underground && Mathf.Abs(climbDirection) > 0.01f)
+        if (areaMode == AreaMode.Mine && Mathf.Abs(climbDirection) > 0.01f)
         {
             string animationName =
                 climbDirection > 0f
@@ -636,10 +636,10 @@ public class CharacterView : MonoBehaviour
                 break;
             case PickaxeHitEvent:
                 PlaySound(miningHitIsInvulnerable
-                    ? SoundID.HitInvulnerable
+                    ? SoundID.Invulnerable
                     : miningWillHit
-                        ? SoundID.PickaxeHit
-                        : SoundID.PickaxeHitObstacle,
+                        ? SoundID.PickaxeHitDirt
+                        : SoundID.PickaxeHitStone,
                     miningWillHit ? 0.8f : 0.65f);
                 ApplyMiningImpact();
                 break;
@@ -899,7 +899,7 @@ public class CharacterView : MonoBehaviour
 
     private string GetAreaPrefix()
     {
-        return areaMode == AreaMode.Underground ? "Mine_" : "Forge_";
+        return areaMode == AreaMode.Mine ? "Mine_" : "Forge_";
     }
 
     private static AreaMode GetAreaMode()

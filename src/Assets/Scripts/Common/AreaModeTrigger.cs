@@ -7,7 +7,7 @@ public class AreaModeTrigger : MonoBehaviour
     {
         if (!other.CompareTag("Player")) return;
         var exitRight = other.transform.position.y > transform.position.y;
-        var area = exitRight ? AreaMode.Bottom : AreaMode.Up;
+        var area = exitRight ? AreaMode.Surface : AreaMode.Mine;
         SingletonMono<GameModeController>.I.SetArea(area);
     }
 }

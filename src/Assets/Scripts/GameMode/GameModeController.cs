@@ -246,11 +246,11 @@ public class GameModeController : SingletonMono<GameModeController>
 		if (sounds == null) return;
 
 		SoundID music = mode == AreaMode.Mine
-			? SoundID.Music_Mine
-			: SoundID.Music_Forge;
+			? SoundID.MusicMine
+			: SoundID.MusicForge;
 		SoundID ambience = mode == AreaMode.Mine
-			? SoundID.Ambience_Mine
-			: SoundID.Ambience_Forge;
+			? SoundID.AmbienceMine
+			: SoundID.AmbienceForge;
 
 		sounds.PlayMusic(music, this.audioFadeDuration, true);
 		sounds.PlayAmbience(ambience, this.audioFadeDuration, true);

@@ -510,7 +510,7 @@ public sealed class GrindstoneUI : Singleton<GrindstoneUI>, ICraftUIClient
         }
         PlayVictorySound();
         statusText.text = "ОСТРЫЙ МЕЧ ГОТОВ!"; statusText.color = GreenColor;
-        var minigameType = ForgeMinigameType.Sharpening;
+        var minigameType = ForgeMinigameType.Grindstone;
         var completedItem = resultItem;
         var completedQuality = qualityScore;
         List<MinigameResultStat> stats = new List<MinigameResultStat>

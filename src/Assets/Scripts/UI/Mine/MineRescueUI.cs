@@ -78,7 +78,7 @@ public sealed class MineRescueUI : MonoBehaviour
 
     public void TryOpenConfirmation()
     {
-        if (rescueInProgress || SingletonMono<GameModeController>.I.Area.State != MineState.Far)
+        if (rescueInProgress || SingletonMono<GameModeController>.I.Area.State != AreaMode.Mine)
         {
             return;
         }
@@ -169,7 +169,7 @@ public sealed class MineRescueUI : MonoBehaviour
 
             if (UIFade.I != null
                 && SingletonMono<GameModeController>.I != null
-                && SingletonMono<GameModeController>.I.Area.State == MineState.Far)
+                && SingletonMono<GameModeController>.I.Area.State == AreaMode.Mine)
             {
                 await UIFade.I.FadeFromBlack(fadeDuration);
                 sosButtonRoot.SetActive(true);

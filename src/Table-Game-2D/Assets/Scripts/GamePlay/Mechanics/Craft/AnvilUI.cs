@@ -409,7 +409,7 @@ public class AnvilUI : Singleton<AnvilUI>, ICraftUIClient
         forgeStatusText.text = "ИЗДЕЛИЕ ГОТОВО!";
         PlaySound(SoundID.AnvilWin);
         var resultData = new MinigameResultData(
-            ForgeMinigameType.Smithing,
+            ForgeMinigameType.Anvil,
             resultItem,
             averageQuality,
             new List<MinigameResultStat>

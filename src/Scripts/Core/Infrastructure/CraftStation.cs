@@ -1,8 +1,0 @@
-public enum CraftStation
-{
-    Unknown,
-    Oven,
-    Anvil,
-    Workbench,
-    Grindstone
-}

@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Core.Infrastructure.Foundation;
+using UnityEngine;
+using UnityEngine.Tilemaps;
+
+public class BuildingPlayer : Singleton<BuildingPlayer>
+{
+    [SerializeField] private Tilemap groundTilemap;
+    [SerializeField] private Tilemap buildingsTilemap;
+    [SerializeField] private Transform buildingsRoot;
+    [SerializeField] private List<Building> buildings = new();
+
+    private readonly Dictionary<Vector3Int, (Building Building, GameObject Instance)> placed = new();
+    private Building current;
+
+    public event Action Changed;
+
+    public IReadOnlyList<Building> Buildings => buildings;
+
+    public void AddBuilding(Building building, int amount = 1)
+    {
+        int index = buildings.LastIndexOf(building);
+        buildings.InsertRange(index < 0 ? buildings.Count : index + 1, Enumerable.Repeat(building, amount));
+        if (current == null)
+            current = building;
+        OnChanged();
+    }
+
+    public void NextPlayerBuilding()
+    {
+        current = buildings.Count > 0 ? buildings[(buildings.LastIndexOf(current) + 1) % buildings.Count] : null;
+        RefreshHUD();
+    }
+
+    public bool TryBuild()
+    {
+        Vector3Int cell = buildingsTilemap.WorldToCell(transform.position);
+        if (current == null || GameModeController.I.Area.State != AreaMode.Mine || !CanBuild(cell, current))
+            return false;
+
+        GameObject instance = null;
+        if (current.HasPrefab)
+            instance = Instantiate(current.Prefab, buildingsTilemap.GetCellCenterWorld(cell), Quaternion.identity, buildingsRoot);
+        else
+            buildingsTilemap.SetTile(cell, current.GetTile(0, 0));
+
+        placed[cell] = (current, instance);
+        int index = buildings.IndexOf(current);
+        buildings.RemoveAt(index);
+        if (!buildings.Contains(current))
+            current = buildings.Count > 0 ? buildings[index % buildings.Count] : null;
+
+        SoundManager.I.PlaySound(SoundID.BuildingPlace);
+        OnChanged();
+        return true;
+    }
+
+    public bool TryRemove()
+    {
+        Vector3Int cell = buildingsTilemap.WorldToCell(transform.position);
+        if (!placed.TryGetValue(cell, out var entry))
+            return false;
+
+        placed.Remove(cell);
+        if (entry.Instance != null)
+            Destroy(entry.Instance);
+        else
+            buildingsTilemap.SetTile(cell, null);
+
+        SoundManager.I.PlaySound(SoundID.BuildingRemove);
+        AddBuilding(entry.Building);
+        return true;
+    }
+
+    public void RefreshHUD()
+    {
+        if (current == null)
+            HUD.I.HidePlayerBuilding();
+        else
+            HUD.I.ShowPlayerBuilding(current.Icon, buildings.Count(building => building == current));
+    }
+
+    // The mine cell must be free of ground and buildings, with ground below when the building needs a floor.
+    private bool CanBuild(Vector3Int cell, Building building)
+    {
+        return !groundTilemap.HasTile(cell) && !buildingsTilemap.HasTile(cell) && !placed.ContainsKey(cell) &&
+               (!building.RequiresFloor || groundTilemap.HasTile(cell + Vector3Int.down));
+    }
+
+    private void OnChanged()
+    {
+        if (GameModeController.I.Area.State == AreaMode.Mine)
+            RefreshHUD();
+        Changed?.Invoke();
+    }
+}

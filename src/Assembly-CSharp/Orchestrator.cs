@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Core.Foundation;
-using Core.Infrastructure.AI;
 using Core.Infrastructure.Foundation;
 using GamePlay;
 using Cysharp.Threading.Tasks;

@@ -40,6 +40,12 @@ namespace UnityEngine
         public bool IsAlive(bool withChildren = true) => Time.time < _aliveUntil;
     }
 
+    /// Renders nothing; Camera.main is the first enabled camera.
+    public sealed class Camera : Behaviour
+    {
+        public static Camera main => FindFirstObjectByType<Camera>();
+    }
+
     public class RuntimeAnimatorController : Object
     {
     }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Core.Settings;
 using Febucci.UI.Actions;
 using GamePlay;
 using UnityEngine;

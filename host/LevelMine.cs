@@ -21,7 +21,7 @@ namespace Host
         /// is row 3 on the left, the shaft down to the mine is column 0, the mine's rows start at -8.
         internal static class LevelMine
         {
-            public const int UILayer = 5, GroundLayer = 6, BuildingsLayer = 7, PlatformLayer = 8, PlayerLayer = 9,
+            public const int GroundLayer = 6, BuildingsLayer = 7, PlatformLayer = 8, PlayerLayer = 9,
                 InteractableLayer = 10, EnemyLayer = 11;
             public const int ShaftX = 0, LoftLadderX = -9, LoftY = 3, MineTopY = -8, MineBottomY = -47;
             public static readonly Vector3 PlayerStart = new Vector3(-3.5f, 0.4f, 0f);
@@ -360,9 +360,7 @@ namespace Host
 
             private static GameObject BuildCanvas(out HUD hud)
             {
-                var canvas = UI("Canvas", null);
-                canvas.layer = UILayer;
-                canvas.AddComponent<Canvas>();
+                var canvas = Build.Canvas("Canvas").gameObject;
                 hud = UI("HUD", canvas.transform).AddComponent<HUD>();
                 var h = hud.transform;
 
@@ -382,7 +380,7 @@ namespace Host
                     .Set("playerBuildingImage", Img("Player Building Icon", playerBuilding.transform))
                     .Set("playerBuildingCount", Text("Player Building Count", playerBuilding.transform, "0"))
                     .Set("lantern", lantern)
-                    .Set("lanternFill", Img("Lantern Fill", lantern.transform, Image.Type.Filled))
+                    .Set("lanternFill", Filled(Img("Lantern Fill", lantern.transform)))
                     .Set("lanternTime", Text("Lantern Time", lantern.transform, ""))
                     .Set("depth", depth)
                     .Set("depthValue", Text("Depth Value", depth.transform, "0 м"))
@@ -470,34 +468,18 @@ namespace Host
 
             // ---------------------------------------------------------------- small helpers
 
-            private static GameObject UI(string name, Transform parent)
-            {
-                var go = Build.Make(name, parent, typeof(RectTransform));
-                go.layer = UILayer;
-                return go;
-            }
+            private static GameObject UI(string name, Transform parent) => Build.Panel(name, parent);
 
-            private static Image Img(string name, Transform parent, Image.Type type = Image.Type.Simple)
+            private static Image Img(string name, Transform parent) => Build.Image(name, parent, name);
+
+            private static TMP_Text Text(string name, Transform parent, string text) => Build.Text(name, parent, text);
+
+            private static Button Btn(string name, Transform parent, string label) => Build.Selectable<Button>(name, parent, label);
+
+            private static Image Filled(Image image)
             {
-                var image = UI(name, parent).AddComponent<Image>();
-                image.sprite = Blank(name);
-                image.type = type;
+                image.type = Image.Type.Filled;
                 return image;
-            }
-
-            private static TMP_Text Text(string name, Transform parent, string text)
-            {
-                var label = UI(name, parent).AddComponent<TextMeshProUGUI>();
-                label.text = text;
-                return label;
-            }
-
-            private static Button Btn(string name, Transform parent, string label)
-            {
-                var image = Img(name, parent);
-                var button = image.gameObject.AddComponent<Button>();
-                Text(name + " Label", image.transform, label);
-                return button;
             }
 
             private static void Node(Component c) => c.gameObject.AddComponent<UINode>();

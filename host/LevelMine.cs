@@ -111,7 +111,8 @@ namespace Host
 
                 Ore("Железо", new Vector3Int(-4, -10, 0), new Vector3Int(-6, -14, 0), new Vector3Int(10, -16, 0));
                 Ore("Уголь", new Vector3Int(4, -10, 0), new Vector3Int(2, -13, 0), new Vector3Int(10, -17, 0));
-                Ore("Дерево", new Vector3Int(-2, -12, 0), new Vector3Int(6, -11, 0));
+                Ore("Дерево", new Vector3Int(-2, -12, 0), new Vector3Int(6, -11, 0), new Vector3Int(-2, -16, 0));
+                Ore("Песчаник", new Vector3Int(-2, -17, 0), new Vector3Int(5, -22, 0));
                 foreground.SetTile(new Vector3Int(1, -11, 0), rock);
                 foreground.SetTile(new Vector3Int(2, -11, 0), rock);
                 return grid.gameObject;

@@ -118,10 +118,11 @@ namespace Host
                 return grid.gameObject;
             }
 
-            // Empty cells: the shaft, the chamber at its foot, the slime's cave and the barrel's hollow.
+            // Empty cells: the shaft, the chamber at its foot (with two steps up to its ceiling on the right), the
+            // slime's cave and the barrel's hollow.
             private static bool IsOpen(int x, int y) =>
                 x == ShaftX && y >= MineTopY ||
-                y >= -10 && y <= MineTopY && x >= -3 && x <= 3 ||
+                y >= -10 && y <= MineTopY && x >= -3 && x <= 3 && !(x == 2 && y == -10 || x == 3 && y <= -9) ||
                 y == -10 && x >= -11 && x <= -8 ||
                 y == -10 && x == 7;
 

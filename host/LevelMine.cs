@@ -109,8 +109,8 @@ namespace Host
                     }
                 }
 
-                Ore("Железо", new Vector3Int(-4, -10, 0), new Vector3Int(-6, -14, 0), new Vector3Int(10, -16, 0));
-                Ore("Уголь", new Vector3Int(4, -10, 0), new Vector3Int(2, -13, 0), new Vector3Int(10, -17, 0));
+                Ore("Железо", new Vector3Int(-4, -10, 0), new Vector3Int(-6, -14, 0), new Vector3Int(10, -11, 0));
+                Ore("Уголь", new Vector3Int(4, -10, 0), new Vector3Int(2, -13, 0), new Vector3Int(10, -12, 0));
                 Ore("Дерево", new Vector3Int(-2, -12, 0), new Vector3Int(6, -11, 0), new Vector3Int(-2, -16, 0));
                 Ore("Песчаник", new Vector3Int(-2, -17, 0), new Vector3Int(5, -22, 0));
                 foreground.SetTile(new Vector3Int(1, -11, 0), rock);
@@ -187,7 +187,7 @@ namespace Host
                 slime.AddComponent<Rigidbody2D>();
                 slime.AddComponent<Health>().Set("maxHealth", 3).Set("destroyOnDeath", true);
                 Box(slime, new Vector2(0.7f, 0.5f));
-                slime.AddComponent<SlimeEnemy>().Set("moveSpeed", 1f).Set("detectionRange", 4f);
+                slime.AddComponent<SlimeEnemy>().Set("moveSpeed", 1f);
 
                 var barrel = Build.Make("Barrel", root);
                 barrel.layer = InteractableLayer;
@@ -205,17 +205,17 @@ namespace Host
                 var entrance = new List<Vector3Int>();
                 for (int x = 8; x <= 12; x++)
                 {
-                    for (int y = -18; y <= -14; y++)
+                    for (int y = -13; y <= -9; y++)
                     {
-                        bool inside = x >= 9 && x <= 11 && y >= -17 && y <= -15;
-                        bool corner = (x == 8 || x == 12) && (y == -18 || y == -14);
+                        bool inside = x >= 9 && x <= 11 && y >= -12 && y <= -10;
+                        bool corner = (x == 8 || x == 12) && (y == -13 || y == -9);
                         if (inside) room.Add(new Vector3Int(x, y, 0));
                         else if (!corner) entrance.Add(new Vector3Int(x, y, 0));
                     }
                 }
                 var secret = Build.Make("Secret Room", root);
                 var content = Build.Make("Secret Room Light", secret.transform);
-                content.transform.position = new Vector3(10.5f, -15.5f, 0f);
+                content.transform.position = new Vector3(10.5f, -10.5f, 0f);
                 Light(content, 2f, 0.8f);
                 secret.AddComponent<SecretRoom>()
                     .Set("groundTilemap", ground).Set("resourceTilemap", resources).Set("roomContent", content)

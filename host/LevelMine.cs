@@ -32,11 +32,11 @@ namespace Host
             {
                 pickups.Clear();
                 prefabs = null;
-                var world = BuildWorld();
+                BuildWorld();
                 var mine = Build.Make("Mine Objects");
                 var forge = Build.Make("Forge Objects");
-                var cameras = BuildCameras(out var brain, out var forgeCamera, out var mineCamera);
-                var canvas = BuildCanvas(out var hud);
+                BuildCameras(out var brain, out var forgeCamera, out var mineCamera);
+                var hud = BuildCanvas();
                 var player = BuildPlayer(hud);
                 BuildMine(mine.transform);
                 MakeLamp("Forge Lamp", forge.transform, new Vector3(4.5f, 2.5f, 0f), 3f);
@@ -63,7 +63,7 @@ namespace Host
 
             // ---------------------------------------------------------------- tiles and tilemaps
 
-            private static GameObject BuildWorld()
+            private static void BuildWorld()
             {
                 var grid = Build.Add<Grid>("Grid");
                 ground = MakeTilemap("Ground", grid.transform, GroundLayer, true, true);
@@ -115,7 +115,6 @@ namespace Host
                 Ore("Песчаник", new Vector3Int(-2, -17, 0), new Vector3Int(5, -22, 0));
                 foreground.SetTile(new Vector3Int(1, -11, 0), rock);
                 foreground.SetTile(new Vector3Int(2, -11, 0), rock);
-                return grid.gameObject;
             }
 
             // Empty cells: the shaft, the chamber at its foot (with two steps up to its ceiling on the right), the
@@ -249,7 +248,7 @@ namespace Host
 
             // ---------------------------------------------------------------- cameras
 
-            private static GameObject BuildCameras(out CinemachineBrain brain, out CinemachineCamera forgeCamera, out CinemachineCamera mineCamera)
+            private static void BuildCameras(out CinemachineBrain brain, out CinemachineCamera forgeCamera, out CinemachineCamera mineCamera)
             {
                 var main = Build.Make("Main Camera");
                 main.tag = "MainCamera";
@@ -260,7 +259,6 @@ namespace Host
                 forgeCamera.transform.position = new Vector3(0f, 4f, -10f);
                 mineCamera = Build.Add<CinemachineCamera>("Mine Camera");
                 mineCamera.transform.position = new Vector3(0f, -14f, -10f);
-                return main;
             }
 
             // ---------------------------------------------------------------- the player
@@ -360,10 +358,10 @@ namespace Host
 
             // ---------------------------------------------------------------- HUD, inventory, fade
 
-            private static GameObject BuildCanvas(out HUD hud)
+            private static HUD BuildCanvas()
             {
                 var canvas = Build.Canvas("Canvas").gameObject;
-                hud = UI("HUD", canvas.transform).AddComponent<HUD>();
+                var hud = UI("HUD", canvas.transform).AddComponent<HUD>();
                 var h = hud.transform;
 
                 var stocksObject = UI("Stocks", h);
@@ -394,11 +392,12 @@ namespace Host
 
                 BuildInventory(canvas.transform);
 
-                var fade = Img("UI Fade", canvas.transform);
+                // The fade has a canvas of its own, drawn over the HUD canvas and the windows the forge puts on it.
+                var fade = Img("UI Fade", Build.Canvas("Fade Canvas").transform);
                 fade.color = new Color(0f, 0f, 0f, 1f);
                 fade.raycastTarget = false;
                 fade.gameObject.AddComponent<UIFade>().Set("image", fade);
-                return canvas;
+                return hud;
             }
 
             private static MineRunSummaryWindow MineRunSummary(Transform parent)

@@ -37,6 +37,7 @@ namespace Host
         /// Starts the game afresh at the named scene, as the editor's play button does.
         public static void Start(string scene)
         {
+            PlayerPrefs.Reload();
             Scenes.Register();
             Data.Clear();
             EngineLoop.Reset();

@@ -20,6 +20,7 @@ namespace UnityEngine
             Lifecycle.Reset();
             Coroutines.Reset();
             Time.Reset();
+            Application.QuitRequested = false;
             SceneManager.Reset();
             RaiseResetting();
             foreach (var method in AppDomain.CurrentDomain.GetAssemblies()

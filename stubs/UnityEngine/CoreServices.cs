@@ -45,7 +45,7 @@ namespace UnityEngine
             }
         }
 
-        internal static void Reload() => values = null;
+        public static void Reload() => values = null;
 
         public static bool HasKey(string key) => Values.ContainsKey(key);
         public static void DeleteKey(string key) => Values.Remove(key);

@@ -77,7 +77,13 @@ namespace Host
                 .Set("vibrationToggle", vibration).Set("masterValue", masterValue).Set("musicValue", musicValue)
                 .Set("ambienceValue", ambienceValue).Set("sfxValue", sfxValue).Set("backButton", back);
 
-            canvas.gameObject.AddComponent<MainMenuController>().Set("mainPanel", mainPanel).Set("playButton", play)
+            var controls = Build.Panel("Controls", canvas);
+            var help = Build.Text("Keys", controls.transform);
+            help.gameObject.AddComponent<InputPromptText>().Set("text", "{input:Move} {input:Jump} {input:Interact} {input:Mining} {input:Build} {input:BuildMenu}");
+            var controlsMenu = controls.AddComponent<ControlsMenu>().Set("backButton", Build.Selectable<Button>("BackButton", controls.transform, "Назад"));
+            controls.SetActive(false);
+
+            canvas.gameObject.AddComponent<MainMenuController>().Set("controlsMenu", controlsMenu).Set("mainPanel", mainPanel).Set("playButton", play)
                 .Set("settingsButton", settings).Set("quitButton", quit).Set("audioSettings", audioMenu).Set("gamePad", gamePad);
         }
     }

@@ -50,6 +50,16 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void Help_opens_the_controls_screen_and_cancel_goes_back()
+        {
+            Play.Start();
+            var screen = Play.Run("wait 10\npress h\nscreen");
+            Assert.Contains("[leftStick] [space] [e]", screen);
+            Assert.DoesNotContain("PlayButton", screen);
+            Assert.Contains("> button PlayButton", Play.Run("press escape\nwait 1\nscreen"));
+        }
+
+        [Fact]
         public void Input_prompts_show_the_current_device()
         {
             Play.Start();

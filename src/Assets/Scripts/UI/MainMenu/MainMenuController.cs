@@ -13,6 +13,7 @@ public sealed class MainMenuController : MonoBehaviour
     [SerializeField] private Button quitButton;
     [SerializeField] private AudioSettingsMenu audioSettings;
     [SerializeField] private GameObject gamePad;
+    [SerializeField] private ControlsMenu controlsMenu;
 
     private bool isStartingGame;
     private int gamePadShownFrame;
@@ -45,6 +46,11 @@ public sealed class MainMenuController : MonoBehaviour
     {
         if (!isStartingGame)
         {
+            if (mainPanel.activeSelf && InputS.ConsumeHelpPressed())
+            {
+                OpenControls();
+            }
+
             return;
         }
 
@@ -108,6 +114,19 @@ public sealed class MainMenuController : MonoBehaviour
     private void CloseSettings()
     {
         audioSettings.Hide();
+        mainPanel.SetActive(true);
+        OpenMainNavigation();
+    }
+
+    private void OpenControls()
+    {
+        mainPanel.SetActive(false);
+        controlsMenu.Show(CloseControls);
+    }
+
+    private void CloseControls()
+    {
+        controlsMenu.Hide();
         mainPanel.SetActive(true);
         OpenMainNavigation();
     }

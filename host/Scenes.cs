@@ -1,4 +1,8 @@
 // The host's scene list, as the build's scene list would hold it: Bootstrap (0), MainMenu (1), LevelGame (2).
+using System.Globalization;
+using GamePlay;
+using Unity.Cinemachine;
+using UnityEngine;
 using UnityEngine.SceneManagement;
 
 namespace Host
@@ -16,7 +20,21 @@ namespace Host
         }
 
         /// The world-state line under the screen: player position, area, live camera, money, day and hour.
-        public static string WorldLine() => "world: " + SceneManager.GetActiveScene().name;
+        public static string WorldLine()
+        {
+            var line = "world: " + SceneManager.GetActiveScene().name;
+            if (CharacterMain.I != null)
+            {
+                var p = CharacterMain.I.transform.position;
+                line += string.Format(CultureInfo.InvariantCulture, " player ({0:0.0}, {1:0.0})", p.x, p.y);
+            }
+            if (GameModeController.I != null) line += " area " + GameModeController.I.Area.State;
+            if (CinemachineCamera.Live != null) line += " camera " + CinemachineCamera.Live.name;
+            if (ForgeManager.I != null) line += " money " + ForgeManager.I.Money;
+            var clock = Object.FindFirstObjectByType<DayNightController>();
+            if (clock != null) line += string.Format(CultureInfo.InvariantCulture, " day {0} hour {1:0.0}", clock.CurrentDay, clock.Hour);
+            return line;
+        }
 
         private static void BuildLevelGame() { }
     }

@@ -18,15 +18,16 @@ namespace Host
         /// Starts the level with Orchestrator's Debug start (its items, money and buildings) instead of the story.
         public static bool DebugStart;
 
-        // The forge's places in world units, on the mine side's forge tilemap (floor top at ForgeFloor).
-        private const float ForgeFloor = 0f;
-        private const float LoftFloor = 4f;
-        private const float DoorX = -6f;
-        private const float CounterX = -4f;
-        private const float LadderX = 2.5f;
-        private const float LongbeardX = 4.5f;
-        private const float OvenX = -1f;
-        private const float AnvilX = 1f;
+        // The forge's places in world units, on the mine side's tilemaps: the floor's top at y = 0, the loft's at y = 4
+        // on the left with its ladder at column -9, the shaft at column 0, walls at columns -16 and 15.
+        private const float Floor = 0.5f;
+        private const float Loft = 4.5f;
+        private const float DoorX = 14.5f;
+        private const float CounterX = -14.5f;
+        private const float LadderX = -8.5f;
+        private const float LongbeardX = -13f;
+        private const float OvenX = 6.5f;
+        private const float AnvilX = 9.5f;
 
         internal static void BuildLevelForge()
         {
@@ -78,10 +79,11 @@ namespace Host
                 .Set("surfaceIntensity", new AnimationCurve(new Keyframe(0f, 0.2f), new Keyframe(0.5f, 1f), new Keyframe(1f, 0.2f)))
                 .Set("nightLightsIntensity", new AnimationCurve(new Keyframe(0f, 1f), new Keyframe(0.3f, 0f), new Keyframe(0.8f, 0f), new Keyframe(1f, 1f)))
                 .Set("nightLights", new[] { nightLamp });
+            Object.FindFirstObjectByType<DayNightDial>(FindObjectsInactive.Include).Set("timeSource", dayNight);
 
             // Longbeard on his loft.
             var brodach = Build.Make("Longbeard", root);
-            brodach.transform.position = new Vector3(LongbeardX, LoftFloor + 0.5f, 0f);
+            brodach.transform.position = new Vector3(LongbeardX, Loft, 0f);
             brodach.AddComponent<Brodach>().Set("skeletonAnimation", Skeleton(brodach.transform, "Longbeard",
                 ("Br_idle_awak", 2f), ("Br_idle_sleep_01", 3f), ("Br_idle_sleep_02", 3f), ("Br_idle_talk", 1f), ("Br_into_sleep", 1f), ("Br_outo_sleep", 1f)));
 
@@ -95,24 +97,24 @@ namespace Host
 
             // The order counter, its sign and the customers.
             var counter = Build.Make("OrderCounter", root);
-            counter.transform.position = new Vector3(CounterX, ForgeFloor + 0.5f, 0f);
+            counter.transform.position = new Vector3(CounterX, Floor, 0f);
             var counterCollider = Trigger(counter, new Vector2(1f, 1f));
-            var customerPoint = Point("CustomerPoint", root, CounterX - 1.5f);
+            var customerPoint = Point("CustomerPoint", root, CounterX - 2.5f);
             var orderCounter = counter.AddComponent<OrderCounter>()
                 .Set("signAnimation", Skeleton(counter.transform, "Sign", ("Close_state", 1f), ("Close_to_open", 0.5f), ("Open_state", 1f), ("Open_to_close", 0.5f)))
                 .Set("customerPoint", customerPoint);
             var customers = Build.Make("Customers", root).transform;
-            var horse = Customer<CharacterHorse>("Horse", customers, -14f);
-            var lumberjack = Customer<AbstractCharacter>("Lumberjack", customers, -15f);
-            var knight = Customer<AbstractCharacter>("Knight", customers, -16f);
+            var horse = Customer<CharacterHorse>("Horse", customers, -22f);
+            var lumberjack = Customer<AbstractCharacter>("Lumberjack", customers, -23f);
+            var knight = Customer<AbstractCharacter>("Knight", customers, -24f);
             var lumberjackCutscene = lumberjack.gameObject.AddComponent<LumberjackOrder>()
                 .Set("lumberjackOrder", lumberjackOrder).Set("AxeHeadRecipe", axeHeadRecipe).Set("buildingWorkbench", workbench)
-                .Set("returnForgeCollider", Trigger(Build.Make("ForgeEntrance", root), new Vector2(1f, 2f)));
+                .Set("returnForgeCollider", Object.FindFirstObjectByType<AreaModeTrigger>(FindObjectsInactive.Include).GetComponent<Collider2D>());
             lumberjack.Set("currentCutscene", lumberjackCutscene);
 
             // Regular customers come by the schedule from the left.
             Build.Add<RegularOrderManager>("RegularOrderManager", root)
-                .Set("orderCounter", orderCounter).Set("spawnPoint", Point("RegularSpawn", root, -14f)).Set("customersRoot", customers)
+                .Set("orderCounter", orderCounter).Set("spawnPoint", Point("RegularSpawn", root, -22f)).Set("customersRoot", customers)
                 .Set("catalog", new List<RegularOrderDefinition>
                 {
                     Regular(horseshoeOrder, Customer<AbstractCharacter>("Horse1", templates.transform, 0f), Actor.Horse1, "Иго-го. Мне бы пару новых подков."),
@@ -121,8 +123,9 @@ namespace Host
                 });
 
             // The forge's door and the way back from the mine.
-            var door = Trigger(Build.Make("ForgeDoor", root), new Vector2(0.5f, 2f));
-            door.transform.position = new Vector3(DoorX, ForgeFloor + 1f, 0f);
+            var door = Build.Make("ForgeDoor", root).AddComponent<BoxCollider2D>();
+            door.size = new Vector2(0.5f, 2f);
+            door.transform.position = new Vector3(DoorX, 1f, 0f);
 
             BuildStationWindows(ui);
             BuildBuildingMenu(ui, buildingsRoot, ladder, lamp, iron, coal);
@@ -132,12 +135,12 @@ namespace Host
             var task01 = Build.Add<Task01>("Task01", story)
                 .Set("dayNightController", dayNight).Set("customerHorse", horse)
                 .Set("doorBoxCollider", door).Set("counterBoxCollider", counterCollider).Set("Lamp", lamp).Set("Ladder", ladder);
-            task01.pointStart = Point("PointStart", story, DoorX - 2f);
-            task01.pointFirstInForge = Point("PointFirstInForge", story, DoorX + 2f);
+            task01.pointStart = Point("PointStart", story, DoorX);
+            task01.pointFirstInForge = Point("PointFirstInForge", story, DoorX - 3f);
             task01.pointLadderBottom = Point("PointLadderBottom", story, LadderX);
-            task01.pointLadderUp = Point("PointLadderUp", story, LadderX, LoftFloor + 0.5f);
-            task01.pointNearLongbeard = Point("PointNearLongbeard", story, LongbeardX - 1f, LoftFloor + 0.5f);
-            task01.pointOrderCounter = Point("PointOrderCounter", story, CounterX);
+            task01.pointLadderUp = Point("PointLadderUp", story, LadderX, Loft);
+            task01.pointNearLongbeard = Point("PointNearLongbeard", story, LongbeardX + 1.5f, Loft);
+            task01.pointOrderCounter = Point("PointOrderCounter", story, CounterX + 1f);
             var task02 = Build.Add<Task02>("Task02", story).Set("customerLumberjack", lumberjack);
             var task03 = Build.Add<Task03>("Task03", story)
                 .Set("grindstoneBuilding", grindstone).Set("horseshoeOrder", horseshoeOrder).Set("axeOrder", lumberjackOrder).Set("customerKnight", knight);
@@ -149,6 +152,17 @@ namespace Host
             orchestrator.buildings = new List<Building> { workbench, grindstone };
             orchestrator.money = 100;
             orchestrator.Debug = DebugStart;
+        }
+
+        /// Bootstrap's SoundManager clip table: a blank clip named after each sound the scripts ask for.
+        internal static void FillSounds(SoundManager sm)
+        {
+            var sounds = new List<SoundManager.Sound>();
+            foreach (SoundID id in System.Enum.GetValues(typeof(SoundID)))
+            {
+                sounds.Add(new SoundManager.Sound { id = id, clip = AudioClip.Create(id.ToString(), id >= SoundID.MusicForge && id < SoundID.Buy || id >= SoundID.AmbienceForge ? 60f : 0.3f) });
+            }
+            sm.Set("sounds", sounds);
         }
 
         private static void BuildDialogue(Transform ui)
@@ -302,7 +316,7 @@ namespace Host
         private static T Customer<T>(string name, Transform parent, float x) where T : AbstractCharacter
         {
             var go = Build.Make(name, parent);
-            go.transform.position = new Vector3(x, ForgeFloor + 0.5f, 0f);
+            go.transform.position = new Vector3(x, Floor, 0f);
             var view = Build.Add<SpriteRenderer>("View", go.transform);
             view.sprite = Sprite.Placeholder(name);
             var marker = Build.Make("QuestMarker", go.transform);
@@ -316,7 +330,7 @@ namespace Host
         private static T Station<T>(string name, Transform parent, float x, float width) where T : Component
         {
             var go = Build.Make(name, parent);
-            go.transform.position = new Vector3(x, ForgeFloor + 0.5f, 0f);
+            go.transform.position = new Vector3(x, Floor, 0f);
             go.AddComponent<SpriteRenderer>().sprite = Sprite.Placeholder(name, width, 1f);
             Trigger(go, new Vector2(width, 1f));
             return go.AddComponent<T>();
@@ -324,13 +338,14 @@ namespace Host
 
         private static BoxCollider2D Trigger(GameObject go, Vector2 size)
         {
+            go.layer = LevelMine.InteractableLayer;
             var box = go.AddComponent<BoxCollider2D>();
             box.size = size;
             box.isTrigger = true;
             return box;
         }
 
-        private static Transform Point(string name, Transform parent, float x, float y = ForgeFloor + 0.5f)
+        private static Transform Point(string name, Transform parent, float x, float y = Floor)
         {
             var point = Build.Make(name, parent).transform;
             point.position = new Vector3(x, y, 0f);

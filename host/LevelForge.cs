@@ -38,27 +38,24 @@ namespace Host
             var ui = canvas != null ? canvas.transform : Build.Make("ForgeCanvas", null, typeof(RectTransform), typeof(Canvas)).transform;
 
             // Data: items, recipes, orders and buildings, named as the dialogue names them.
-            Item iron = Data.Item("Железо"), coal = Data.Item("Уголь"), wood = Data.Item("Дерево"), sandstone = Data.Item("Песчаник");
-            Item molten = Data.Item("Расплавленное железо"), axeHead = Data.Item("Головка топора"), axe = Data.Item("Железный топор");
-            Item horseshoe = Data.Item("Подкова"), nails = Data.Item("Гвозди"), sharpAxe = Data.Item("Заточенный топор");
+            Item iron = Item("Железо"), coal = Item("Уголь"), wood = Item("Дерево"), sandstone = Item("Песчаник");
+            Item molten = Item("Расплавленное железо"), axeHead = Item("Головка топора"), axe = Item("Железный топор");
+            Item horseshoe = Item("Подкова"), nails = Item("Гвозди"), sharpAxe = Item("Заточенный топор");
             CraftRecipe smelting = Recipe("Расплавленное железо", CraftStation.Oven, molten, (iron, 1), (coal, 1));
             CraftRecipe axeHeadRecipe = Recipe("Головка топора", CraftStation.Anvil, axeHead, (molten, 1));
             CraftRecipe axeRecipe = Recipe("Железный топор", CraftStation.Workbench, axe, (axeHead, 1), (wood, 1));
             CraftRecipe horseshoeRecipe = Recipe("Подкова", CraftStation.Anvil, horseshoe, (molten, 1));
             CraftRecipe nailsRecipe = Recipe("Гвозди", CraftStation.Anvil, nails, (molten, 1));
             CraftRecipe sharpeningRecipe = Recipe("Заточенный топор", CraftStation.Grindstone, sharpAxe, (axe, 1));
-            CraftOrder horseOrder = Order("Подковы для коня", horseshoe, 1, 30, smelting, horseshoeRecipe);
             CraftOrder lumberjackOrder = Order("Железный топор", axe, 1, 40, smelting, axeHeadRecipe, axeRecipe);
             CraftOrder horseshoeOrder = Order("Подковы", horseshoe, 2, 25, smelting, horseshoeRecipe);
             CraftOrder nailsOrder = Order("Гвозди", nails, 2, 20, smelting, nailsRecipe);
-            CraftOrder knightOrder = Order("Заточенный топор", sharpAxe, 1, 60, smelting, axeHeadRecipe, axeRecipe, sharpeningRecipe);
 
             var buildingsRoot = Build.Make("Buildings", root).transform;
-            Building workbench = Data.Get<Building>("Верстак", b => b.Set("buildingName", "Верстак").Set("icon", Sprite.Placeholder("WorkbenchIcon"))
-                .Set("moneyCost", 20).Set("prefab", Station<Workbench>("Workbench", templates.transform, 0f, 2f).Set("recipes", new List<CraftRecipe> { axeRecipe }).gameObject));
-            Building grindstone = Data.Get<Building>("Точильный круг", b => b.Set("buildingName", "Точильный круг").Set("icon", Sprite.Placeholder("GrindstoneIcon"))
-                .Set("moneyCost", 50).Set("itemCosts", new List<Storage.Stack> { new Storage.Stack { item = sandstone, amount = 1 } })
-                .Set("prefab", Station<Grindstone>("Grindstone", templates.transform, 0f, 1f).Set("recipes", new List<CraftRecipe> { sharpeningRecipe }).gameObject));
+            Building workbench = Building("Верстак", 20, Station<Workbench>("Workbench", templates.transform, 0f, 2f)
+                .Set("recipes", new List<CraftRecipe> { axeRecipe }).gameObject);
+            Building grindstone = Building("Точильный круг", 50, Station<Grindstone>("Grindstone", templates.transform, 0f, 1f)
+                .Set("recipes", new List<CraftRecipe> { sharpeningRecipe }).gameObject, new Storage.Stack { item = sandstone, amount = 1 });
             Building ladder = Data.Get<Building>("Лестница"), lamp = Data.Get<Building>("Фонарь");
 
             // Services: storage, money, orders, dialogue.
@@ -185,17 +182,21 @@ namespace Host
         {
             // The craft window lists a station's recipes.
             var craft = Ui("CraftWindow", ui);
-            var recipes = Ui("Recipes", craft.transform).transform;
-            var ingredients = Ui("Ingredients", craft.transform).transform;
-            var start = Btn("StartButton", craft.transform, "НАЧАТЬ");
+            var c = craft.transform;
+            TMP_Text title = Label("Title", c), subtitle = Label("Subtitle", c);
+            var recipes = Ui("Recipes", c).transform;
+            var resultTitle = Label("ResultTitle", c);
+            var resultIcon = Ui("ResultIcon", c).AddComponent<Image>();
+            var ingredients = Ui("Ingredients", c).transform;
+            var status = Label("Status", c);
+            var start = Btn("StartButton", c, "НАЧАТЬ");
             Build.Add<CraftUI>("CraftUI", ui)
-                .Set("window", craft).Set("closeButton", Btn("CloseButton", craft.transform, "Закрыть"))
-                .Set("windowTitle", Label("Title", craft.transform)).Set("windowSubtitle", Label("Subtitle", craft.transform))
+                .Set("window", craft).Set("windowTitle", title).Set("windowSubtitle", subtitle)
                 .Set("recipesRoot", recipes).Set("recipeTemplate", Scope("RecipeTemplate", recipes, "Button", "Icon", "Name"))
-                .Set("resultTitle", Label("ResultTitle", craft.transform)).Set("resultIcon", Ui("ResultIcon", craft.transform).AddComponent<Image>())
+                .Set("resultTitle", resultTitle).Set("resultIcon", resultIcon)
                 .Set("ingredientsRoot", ingredients).Set("ingredientTemplate", Scope("IngredientTemplate", ingredients, "Icon", "Name", "Count"))
-                .Set("recipeStatusText", Label("Status", craft.transform)).Set("startButton", start)
-                .Set("startButtonText", start.GetComponentInChildren<TMP_Text>(true));
+                .Set("recipeStatusText", status).Set("startButton", start).Set("startButtonText", start.GetComponentInChildren<TMP_Text>(true))
+                .Set("closeButton", Btn("CloseButton", c, "Закрыть"));
 
             var smelting = Ui("SmeltingWindow", ui);
             var smeltingPanel = Ui("Panel", smelting.transform).GetComponent<RectTransform>();
@@ -263,11 +264,21 @@ namespace Host
                 .Set("buildingsRoot", buildingsRoot);
 
             var window = Ui("BuildingMenuWindow", ui);
-            var items = Ui("Items", window.transform).transform;
-            var prices = Ui("Prices", window.transform).transform;
-            var storageItems = Ui("StorageItems", window.transform).transform;
-            var portableItems = Ui("PortableItems", window.transform).transform;
-            var previewButton = Btn("PreviewButton", window.transform, "КУПИТЬ");
+            var w = window.transform;
+            Button surfaceTab = Btn("SurfaceTab", w, "Кузня"), mineTab = Btn("MineTab", w, "Шахта"), upgradesTab = Btn("UpgradesTab", w, "Улучшения");
+            var items = Ui("Items", w).transform;
+            var previewTitle = Label("PreviewTitle", w);
+            var previewIcon = Ui("PreviewIcon", w).AddComponent<Image>();
+            var details = Label("UpgradeDetails", w);
+            var prices = Ui("Prices", w).transform;
+            var previewButton = Btn("PreviewButton", w, "КУПИТЬ");
+            var money = Label("Money", w);
+            var storageItems = Ui("StorageItems", w).transform;
+            var storageEmpty = Label("StorageEmpty", storageItems);
+            storageEmpty.text = "Склад пуст";
+            var portableItems = Ui("PortableItems", w).transform;
+            var portableEmpty = Label("PortableEmpty", portableItems);
+            portableEmpty.text = "Нет построек";
             var player = Object.FindFirstObjectByType<CharacterMain>(FindObjectsInactive.Include);
             Build.Add<BuildingMenu>("BuildingMenu", ui)
                 .Set("window", window).Set("buildingsCollection", new List<Building>()).Set("playerBuildingsCollection", new List<Building> { ladder, lamp })
@@ -275,18 +286,29 @@ namespace Host
                 .Set("playerLantern", player.GetComponent<PlayerLantern>())
                 .Set("pickaxeUpgradeIcon", Sprite.Placeholder("PickaxeUpgrade")).Set("lanternUpgradeIcon", Sprite.Placeholder("LanternUpgrade"))
                 .Set("inventoryUpgradeIcon", Sprite.Placeholder("InventoryUpgrade")).Set("ironItem", iron).Set("coalItem", coal)
-                .Set("closeButton", Btn("CloseButton", window.transform, "Закрыть"))
-                .Set("surfaceTabButton", Btn("SurfaceTab", window.transform, "Кузня")).Set("mineTabButton", Btn("MineTab", window.transform, "Шахта"))
-                .Set("upgradesTabButton", Btn("UpgradesTab", window.transform, "Улучшения"))
+                .Set("surfaceTabButton", surfaceTab).Set("mineTabButton", mineTab).Set("upgradesTabButton", upgradesTab)
                 .Set("parentBuildingItems", items).Set("_uiScopeBuildingItem", Scope("BuildingItemTemplate", items, "Button", "Icon", "Name"))
-                .Set("_previewTitle", Label("PreviewTitle", window.transform)).Set("_previewIcon", Ui("PreviewIcon", window.transform).AddComponent<Image>())
-                .Set("_previewButton", previewButton).Set("_previewButtonText", previewButton.GetComponentInChildren<TMP_Text>(true))
-                .Set("upgradeDetails", Label("UpgradeDetails", window.transform))
+                .Set("_previewTitle", previewTitle).Set("_previewIcon", previewIcon).Set("upgradeDetails", details)
                 .Set("_uiScopePricePreview", Scope("PriceTemplate", prices, "Icon", "Count")).Set("parentPricesPreview", prices)
-                .Set("moneyText", Label("Money", window.transform)).Set("summaryItemTemplate", Scope("SummaryTemplate", storageItems, "Icon", "Name", "Count"))
+                .Set("_previewButton", previewButton).Set("_previewButtonText", previewButton.GetComponentInChildren<TMP_Text>(true))
+                .Set("moneyText", money).Set("summaryItemTemplate", Scope("SummaryTemplate", storageItems, "Icon", "Name", "Count"))
                 .Set("storageItemsRoot", storageItems).Set("portableItemsRoot", portableItems)
-                .Set("storageEmptyState", Label("StorageEmpty", storageItems).gameObject).Set("portableEmptyState", Label("PortableEmpty", portableItems).gameObject);
+                .Set("storageEmptyState", storageEmpty.gameObject).Set("portableEmptyState", portableEmpty.gameObject)
+                .Set("closeButton", Btn("CloseButton", w, "Закрыть"));
             window.SetActive(false);
+        }
+
+        private static Item Item(string title)
+        {
+            var item = Data.Item(title);
+            return item.Icon != null ? item : item.Set("icon", Sprite.Placeholder(title));
+        }
+
+        // A surface building; its prefab is this scene's template, set anew each time the scene is built.
+        private static Building Building(string name, int money, GameObject prefab, params Storage.Stack[] costs)
+        {
+            return Data.Get<Building>(name, b => b.Set("buildingName", name).Set("icon", Sprite.Placeholder(name))
+                .Set("moneyCost", money).Set("itemCosts", new List<Storage.Stack>(costs))).Set("prefab", prefab);
         }
 
         private static CraftRecipe Recipe(string name, CraftStation station, Item result, params (Item item, int amount)[] ingredients)

@@ -145,7 +145,7 @@ namespace Host
                 .Set("task01", task01).Set("task02", task02).Set("task03", task03).Set("NailsRecipe", nailsRecipe);
             orchestrator.horse1Order = horseshoeOrder;
             orchestrator.PeasantOrder = nailsOrder;
-            orchestrator.items = new List<Item> { iron, coal, wood, sandstone, molten, axeHead };
+            orchestrator.items = new List<Item> { iron, coal, wood, sandstone, molten, axeHead, axe };
             orchestrator.buildings = new List<Building> { workbench, grindstone };
             orchestrator.money = 100;
             orchestrator.Debug = DebugStart;
@@ -223,7 +223,7 @@ namespace Host
                 .Set("balanceWindow", balance).Set("balancePanel", balancePanel)
                 .Set("balanceTitle", Label("Title", balancePanel)).Set("balanceStatusText", Label("Status", balancePanel))
                 .Set("balanceProgressText", Label("Progress", balancePanel)).Set("successZone", Rect("SuccessZone", balancePanel))
-                .Set("marker", Rect("Marker", balancePanel)).Set("progressFill", Fill("ProgressFill", balancePanel));
+                .Set("marker", Rect("Marker", balancePanel)).Set("progressFill", Fill("ProgressFill", balancePanel, true));
 
             var sharpen = Ui("SharpenWindow", ui);
             var sharpenPanel = Ui("Panel", sharpen.transform).GetComponent<RectTransform>();
@@ -389,10 +389,11 @@ namespace Host
 
         private static TMP_Text Label(string name, Transform parent) => Ui(name, parent).AddComponent<TextMeshProUGUI>();
 
-        private static Image Fill(string name, Transform parent)
+        // A bar: filled by its fill amount, or (unfilled) stretched by its anchors.
+        private static Image Fill(string name, Transform parent, bool filled = false)
         {
             var image = Ui(name, parent).AddComponent<Image>();
-            image.type = Image.Type.Filled;
+            image.type = filled ? Image.Type.Filled : Image.Type.Simple;
             return image;
         }
 

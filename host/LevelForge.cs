@@ -4,6 +4,7 @@
 using System.Collections.Generic;
 using Febucci.TextAnimatorForUnity;
 using GamePlay;
+using GamePlay.Interaction;
 using Spine.Unity;
 using TMPro;
 using UnityEngine;
@@ -29,8 +30,13 @@ namespace Host
         private const float OvenX = 6.5f;
         private const float AnvilX = 9.5f;
 
+        private static int interactableLayer;
+
         internal static void BuildLevelForge()
         {
+            // Stations and the counter sit on the layer the player's interactor looks at.
+            int mask = (LayerMask)Object.FindFirstObjectByType<PlayerInteractor>(FindObjectsInactive.Include).Get("interactMask");
+            interactableLayer = System.Numerics.BitOperations.TrailingZeroCount(mask);
             var root = Build.Make("Forge").transform;
             var templates = Build.Make("Prefabs", root);
             templates.SetActive(false);
@@ -360,7 +366,7 @@ namespace Host
 
         private static BoxCollider2D Trigger(GameObject go, Vector2 size)
         {
-            go.layer = LevelMine.InteractableLayer;
+            go.layer = interactableLayer;
             var box = go.AddComponent<BoxCollider2D>();
             box.size = size;
             box.isTrigger = true;

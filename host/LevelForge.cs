@@ -157,17 +157,6 @@ namespace Host
             orchestrator.Debug = DebugStart;
         }
 
-        /// Bootstrap's SoundManager clip table: a blank clip named after each sound the scripts ask for.
-        internal static void FillSounds(SoundManager sm)
-        {
-            var sounds = new List<SoundManager.Sound>();
-            foreach (SoundID id in System.Enum.GetValues(typeof(SoundID)))
-            {
-                sounds.Add(new SoundManager.Sound { id = id, clip = AudioClip.Create(id.ToString(), id >= SoundID.MusicForge && id < SoundID.Buy || id >= SoundID.AmbienceForge ? 60f : 0.3f) });
-            }
-            sm.Set("sounds", sounds);
-        }
-
         private static void BuildDialogue(Transform ui)
         {
             var panel = Ui("DialoguePanel", ui);

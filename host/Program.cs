@@ -34,14 +34,17 @@ namespace Host
             return 0;
         }
 
-        /// Starts the game afresh at the named scene, as the editor's play button does.
+        /// Starts the game afresh: the persistent services of Bootstrap, then the named scene, as the editor's play button
+        /// does with the services already loaded.
         public static void Start(string scene)
         {
             PlayerPrefs.Reload();
             Scenes.Register();
             Data.Clear();
             EngineLoop.Reset();
-            SceneManager.LoadNow(Array.IndexOf(Scenes.Names, scene));
+            SceneManager.LoadNow(0);
+            int index = Array.IndexOf(Scenes.Names, scene);
+            if (index > 0) SceneManager.LoadNow(index);
         }
 
         public static void Frames(int count)

@@ -19,6 +19,7 @@ namespace Host
             {
                 if (args[i] == "--scene") scene = args[++i];
                 else if (args[i] == "--prefs") PlayerPrefs.FilePath = args[++i];
+                else if (args[i] == "--debug") Scenes.DebugStart = true;
                 else script = args[i];
             }
             Start(scene);

@@ -36,6 +36,10 @@ namespace Host
             return line;
         }
 
-        private static void BuildLevelGame() { }
+        private static void BuildLevelGame()
+        {
+            BuildLevelMine();
+            BuildLevelForge();
+        }
     }
 }

@@ -50,16 +50,18 @@ namespace Host
                 // Data: items, recipes, orders and buildings, named as the dialogue names them.
                 Item iron = Item("Железо"), coal = Item("Уголь"), wood = Item("Дерево"), sandstone = Item("Песчаник");
                 Item molten = Item("Расплавленное железо"), axeHead = Item("Головка топора"), axe = Item("Железный топор");
-                Item horseshoe = Item("Подкова"), nails = Item("Гвозди"), sharpAxe = Item("Заточенный топор");
+                Item horseshoe = Item("Подкова"), nails = Item("Гвозди"), sword = Item("Меч"), sharpSword = Item("Острый меч");
                 CraftRecipe smelting = Recipe("Расплавленное железо", CraftStation.Oven, molten, (iron, 1), (coal, 1));
                 CraftRecipe axeHeadRecipe = Recipe("Головка топора", CraftStation.Anvil, axeHead, (molten, 1));
                 CraftRecipe axeRecipe = Recipe("Железный топор", CraftStation.Workbench, axe, (axeHead, 1), (wood, 1));
                 CraftRecipe horseshoeRecipe = Recipe("Подкова", CraftStation.Anvil, horseshoe, (molten, 1));
                 CraftRecipe nailsRecipe = Recipe("Гвозди", CraftStation.Anvil, nails, (molten, 1));
-                CraftRecipe sharpeningRecipe = Recipe("Заточенный топор", CraftStation.Grindstone, sharpAxe, (axe, 1));
+                CraftRecipe swordRecipe = Recipe("Меч", CraftStation.Anvil, sword, (molten, 1));
+                CraftRecipe sharpeningRecipe = Recipe("Острый меч", CraftStation.Grindstone, sharpSword, (sword, 1));
                 CraftOrder lumberjackOrder = Order("Железный топор", axe, 1, 40, smelting, axeHeadRecipe, axeRecipe);
                 CraftOrder horseshoeOrder = Order("Подковы", horseshoe, 2, 25, smelting, horseshoeRecipe);
                 CraftOrder nailsOrder = Order("Гвозди", nails, 2, 20, smelting, nailsRecipe);
+                CraftOrder knightOrder = Order("Острый меч", sharpSword, 1, 60, smelting, swordRecipe, sharpeningRecipe);
 
                 var buildingsRoot = Build.Make("Buildings", root).transform;
                 Building workbench = Building("Верстак", 20, Station<Workbench>("Workbench", templates.transform, 0f, 2f)
@@ -100,7 +102,7 @@ namespace Host
                 glow.sprite = Sprite.Placeholder("MoltenGlow");
                 oven.Set("moltenGlow", glow);
                 Station<Bellows>("Bellows", buildingsRoot, OvenX - 1.5f, 1f);
-                Station<Anvil>("Anvil", buildingsRoot, AnvilX, 1f).Set("recipes", new List<CraftRecipe> { horseshoeRecipe });
+                Station<Anvil>("Anvil", buildingsRoot, AnvilX, 1f).Set("recipes", new List<CraftRecipe> { horseshoeRecipe, swordRecipe });
 
                 // The order counter, its sign and the customers.
                 var counter = Build.Make("OrderCounter", root);
@@ -118,6 +120,9 @@ namespace Host
                     .Set("lumberjackOrder", lumberjackOrder).Set("AxeHeadRecipe", axeHeadRecipe).Set("buildingWorkbench", workbench)
                     .Set("returnForgeCollider", Object.FindFirstObjectByType<AreaModeTrigger>(FindObjectsInactive.Include).GetComponent<Collider2D>());
                 lumberjack.Set("currentCutscene", lumberjackCutscene);
+                // The horse wants the horseshoes that later become its regular order; the knight, his sword sharpened.
+                horse.Set("currentCutscene", horse.gameObject.AddComponent<StoryOrder>().Set("order", horseshoeOrder));
+                knight.Set("currentCutscene", knight.gameObject.AddComponent<StoryOrder>().Set("order", knightOrder));
 
                 // Regular customers come by the schedule from the left.
                 Build.Add<RegularOrderManager>("RegularOrderManager", root)
@@ -155,7 +160,7 @@ namespace Host
                     .Set("task01", task01).Set("task02", task02).Set("task03", task03).Set("NailsRecipe", nailsRecipe);
                 orchestrator.horse1Order = horseshoeOrder;
                 orchestrator.PeasantOrder = nailsOrder;
-                orchestrator.items = new List<Item> { iron, coal, wood, sandstone, molten, axeHead, axe };
+                orchestrator.items = new List<Item> { iron, coal, wood, sandstone, molten, axeHead, axe, sword };
                 orchestrator.buildings = new List<Building> { workbench, grindstone };
                 orchestrator.money = 100;
                 orchestrator.Debug = DebugStart;

@@ -69,6 +69,9 @@ namespace Host
                 ground = MakeTilemap("Ground", grid.transform, GroundLayer, true, true);
                 platforms = MakeTilemap("Platforms", grid.transform, PlatformLayer, true, false);
                 buildings = MakeTilemap("Buildings", grid.transform, BuildingsLayer, true, false);
+                // Platforms and ladders are one-way: stood on from above, passed from below and the sides.
+                platforms.gameObject.AddComponent<PlatformEffector2D>();
+                buildings.gameObject.AddComponent<PlatformEffector2D>();
                 resources = MakeTilemap("Resources", grid.transform, 0, false, false);
                 foreground = MakeTilemap("Foreground Rock", grid.transform, 0, false, false);
                 cracks = MakeTilemap("Cracks", grid.transform, 0, false, false);
@@ -273,7 +276,7 @@ namespace Host
                 var body = go.AddComponent<Rigidbody2D>();
                 body.gravityScale = 3f;
                 var collider = Box(go, new Vector2(0.6f, 0.8f));
-                collider.excludeLayers = Mask(BuildingsLayer, InteractableLayer);
+                collider.excludeLayers = Mask(InteractableLayer);
 
                 var feet = Build.Make("Feet", go.transform);
                 feet.transform.localPosition = new Vector3(0f, -0.4f, 0f);

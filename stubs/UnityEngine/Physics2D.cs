@@ -241,6 +241,9 @@ namespace UnityEngine
                 {
                     if (owners.TryGetValue(o, out var ob) && ob == rb || !Collides(c, o))
                         continue;
+                    var effector = o.GetComponent<PlatformEffector2D>();
+                    if (effector != null && effector.enabled && (axis == 0 || d > 0f))
+                        continue;
                     float lo = axis == 0 ? now.min.x : now.min.y, hi = axis == 0 ? now.max.x : now.max.y;
                     float blo = axis == 0 ? b.min.x : b.min.y, bhi = axis == 0 ? b.max.x : b.max.y;
                     bool across = axis == 0

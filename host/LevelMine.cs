@@ -458,7 +458,7 @@ namespace Host
                 var inventory = UI("Inventory", canvas);
                 var window = UI("Inventory Window", inventory.transform);
                 var slots = UI("Slots", window.transform);
-                var slot = UI("Slot", slots.transform);
+                var slot = Img("Slot", slots.transform).gameObject;
                 slot.AddComponent<UIScope>();
                 Node(Img("Icon", slot.transform));
                 Node(Text("Amount", slot.transform, ""));

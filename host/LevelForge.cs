@@ -108,6 +108,7 @@ namespace Host
                 var counter = Build.Make("OrderCounter", root);
                 counter.transform.position = new Vector3(CounterX, Floor, 0f);
                 var counterCollider = Trigger(counter, new Vector2(1f, 1f));
+                Build.Add<SpriteRenderer>("View", counter.transform).sprite = Sprite.Placeholder("OrderCounter");
                 var customerPoint = Point("CustomerPoint", root, CounterX - 2.5f);
                 var orderCounter = counter.AddComponent<OrderCounter>()
                     .Set("signAnimation", Skeleton(counter.transform, "Sign", ("Close_state", 1f), ("Close_to_open", 0.5f), ("Open_state", 1f), ("Open_to_close", 0.5f)))

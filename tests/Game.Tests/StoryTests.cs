@@ -182,5 +182,179 @@ namespace Game.Tests
             Assert.Equal(75, ForgeManager.I.Money);
             Assert.True(Find<Task03>().IsFinished);
         }
+
+        private static void DebugStart()
+        {
+            Scenes.DebugStart = true;
+            try
+            {
+                Play.Start("LevelGame");
+            }
+            finally
+            {
+                Scenes.DebugStart = false;
+            }
+        }
+
+        [Fact]
+        public void Dialogue_types_with_its_sound_skips_then_advances_and_shows_the_current_devices_keys()
+        {
+            DebugStart();
+            // Down the shaft to the building hint.
+            Play.Run("wait 120\nhold d\nwait 96\nrelease d\nhold s");
+            Until(() => Talking);
+            var screen = Play.Run("release s\nwait 10\nscreen");
+            Assert.Contains("[sound] DialogueType\n", screen);
+            Assert.Contains("text \"Ага...\"", screen);
+            // Confirm finishes the typing; a press right after it is taken as the key still held, the next advances.
+            screen = Play.Run("press enter\nscreen\npress enter\nscreen\nwait 1\npress enter\nwait 6\nscreen");
+            Assert.Equal(2, screen.Split("Ага... Бородач же говорил: в шахте можно ставить лестницы и фонари.").Length - 1);
+            Assert.Contains("text \"Та\"", screen);
+            screen = Play.Run("press enter\nscreen\npad buttonNorth\nscreen\npress a\nscreen");
+            Assert.Contains("\"Так... [tab] выбрать постройку, [q] поставить, [x] убрать.\"", screen);
+            Assert.Contains("\"Так... [buttonNorth] выбрать постройку, [rightShoulder] поставить, [leftShoulder] убрать.\"", screen);
+            Assert.EndsWith("[x] убрать.\"", screen.Substring(0, screen.LastIndexOf("\nworld")).Split('\n')[^1]);
+            // Cancel dismisses the line at once; the hint plays only once.
+            Play.Run("press escape");
+            Assert.False(Talking);
+            Play.Run("hold w\nwait 60\nrelease w\nhold s\nwait 90\nrelease s");
+            Assert.False(Talking);
+        }
+
+        [Fact]
+        public void Hours_pass_faster_with_the_key_the_light_and_dial_follow_and_the_counter_closes_at_night()
+        {
+            DebugStart();
+            var clock = Find<DayNightController>();
+            var sun = (UnityEngine.Rendering.Universal.Light2D)clock.Get("surfaceLight");
+            float hour = clock.Hour;
+            Play.Run("wait 60");
+            Assert.InRange(clock.Hour - hour, 0.075f, 0.085f);
+            hour = clock.Hour;
+            Play.Run("hold leftShift\nwait 60\nrelease leftShift");
+            Assert.InRange(clock.Hour - hour, 0.75f, 0.85f);
+            Assert.Contains("text \"12:5", Play.Run("screen"));
+            Assert.True(sun.intensity > 0.9f);
+
+            Play.Run("hold a\nwait 250\nrelease a\npress space\nwait 2\nhold leftShift");
+            Assert.True(OrderCounter.I.IsOpen);
+            Until(() => clock.Hour >= 19.9f);
+            Assert.True(OrderCounter.I.IsOpen);
+            Play.Run("wait 10");
+            Assert.False(OrderCounter.I.IsOpen);
+            Assert.True(sun.intensity < 0.6f);
+            Assert.Contains("image Moon Moon", Play.Run("screen"));
+            Until(() => clock.CurrentDay == 2);
+            Assert.Contains("text \"День 2\"", Play.Run("wait 1\nscreen"));
+            Until(() => clock.Hour >= 6.9f);
+            Assert.Contains("[sound] Rooster", Play.Run("wait 10"));
+        }
+
+        [Fact]
+        public void Fade_reaches_black_and_back_and_a_cutscene_waits_its_seconds()
+        {
+            DebugStart();
+            var image = (UnityEngine.UI.Image)UIFade.I.Get("image");
+            Play.Run("wait 130");
+            var fade = UIFade.I.FadeToBlack(0.5f);
+            Play.Run("wait 15");
+            Assert.InRange(image.color.a, 0.4f, 0.6f);
+            Assert.True(image.raycastTarget);
+            Play.Run("wait 16");
+            Assert.True(fade.GetAwaiter().IsCompleted);
+            Assert.Equal(1f, image.color.a);
+            fade = UIFade.I.FadeFromBlack(0.25f);
+            Play.Run("wait 16");
+            Assert.True(fade.GetAwaiter().IsCompleted);
+            Assert.Equal(0f, image.color.a);
+            Assert.False(image.raycastTarget);
+
+            var wait = Cutscene.Wait(0.5f);
+            Play.Run("wait 29");
+            Assert.False(wait.GetAwaiter().IsCompleted);
+            Play.Run("wait 2");
+            Assert.True(wait.GetAwaiter().IsCompleted);
+        }
+
+        [Fact]
+        public void A_dismissed_line_ends_at_once_and_silences_the_lines_said_right_after_it()
+        {
+            DebugStart();
+            Play.Run("wait 90");
+            var first = DialogueService.I.Say(Actor.Longbeard, "Раз");
+            Play.Run("wait 1");
+            DialogueService.I.DismissCurrent();
+            Play.Run("wait 1");
+            Assert.True(first.GetAwaiter().IsCompleted);
+            Assert.False(Talking);
+            Assert.True(DialogueService.I.Say(Actor.Longbeard, "Два").GetAwaiter().IsCompleted);
+            Assert.False(Talking || PlayerInputController.I.IsInputBlocked);
+            Play.Run("wait 10");
+            var third = DialogueService.I.Say(Actor.Knight, "Три");
+            var screen = Play.Run("wait 5\nscreen");
+            Assert.Contains("text \"Рыцарь\"", screen);
+            Assert.Contains("image Avatar knightAvatar", screen);
+            Assert.True(PlayerInputController.I.IsInputBlocked);
+            // A held Confirm skips the typing but does not run on through the line.
+            Play.Run("hold enter\nwait 30");
+            Assert.False(third.GetAwaiter().IsCompleted);
+            Play.Run("release enter\nwait 1\npress enter\nwait 1");
+            Assert.True(third.GetAwaiter().IsCompleted);
+            Assert.False(PlayerInputController.I.IsInputBlocked);
+        }
+
+        [Fact]
+        public void Longbeard_sleeps_wakes_when_the_player_comes_talks_and_falls_asleep_again()
+        {
+            DebugStart();
+            var brodach = Find<Brodach>();
+            string State() => brodach.Get("currentState").ToString();
+            Play.Run("wait 90");
+            Assert.Equal("Sleeping", State());
+            CharacterMain.I.transform.position = brodach.transform.position + new Vector3(1f, 0f, 0f);
+            Play.Run("wait 2");
+            Until(() => State() == "LeavingSleep", 400);
+            Until(() => State() == "Awake", 200);
+            DialogueService.I.Say(Actor.Longbeard, "Не отвлекай начальство.").Forget();
+            Play.Run("wait 2");
+            Assert.Equal("Talking", State());
+            Until(() => !Talking);
+            Assert.Equal("Awake", State());
+            CharacterMain.I.transform.position = new Vector3(5f, 0.4f, 0f);
+            Play.Run("wait 290");
+            Assert.Equal("Awake", State());
+            Until(() => State() == "EnteringSleep", 30);
+            Until(() => State() == "Sleeping", 120);
+        }
+
+        [Fact]
+        public void The_highlight_stays_while_any_request_holds_and_gives_the_colours_back()
+        {
+            DebugStart();
+            var view = OrderCounter.I.GetComponentInChildren<SpriteRenderer>();
+            var outer = TutorialObjectHighlight.Show(OrderCounter.I);
+            var inner = TutorialObjectHighlight.Show(OrderCounter.I.gameObject);
+            Play.Run("wait 2");
+            inner.Dispose();
+            inner.Dispose();
+            Play.Run("wait 2");
+            Assert.NotEqual(Color.white, view.color);
+            outer.Dispose();
+            Assert.Equal(Color.white, view.color);
+            TutorialObjectHighlight.Show((Component)null).Dispose();
+        }
+
+        [Fact]
+        public void A_grindstone_already_standing_skips_the_preparation_and_the_knight_comes_at_once()
+        {
+            Play.Start("LevelGame");
+            foreach (var task in new[] { Find<Task01>(), (AbstractCutscene)Find<Task02>() })
+            {
+                typeof(AbstractCutscene).GetField("<IsFinished>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(task, true);
+            }
+            Assert.True(BuildingSystem.I.TryBuild(new Vector3(3.5f, 0.5f, 0f), Data.Get<Building>("Точильный круг")));
+            Until(() => Says("Круг стоит!"), 200);
+            Assert.Null(OrderSystem.I.CurrentOrder);
+        }
     }
 }

@@ -122,6 +122,7 @@ namespace Host
                 // Regular customers come by the schedule from the left.
                 Build.Add<RegularOrderManager>("RegularOrderManager", root)
                     .Set("orderCounter", orderCounter).Set("spawnPoint", Point("RegularSpawn", root, -22f)).Set("customersRoot", customers)
+                    .Set("minSpawnInterval", 30f).Set("maxSpawnInterval", 60f)
                     .Set("catalog", new List<RegularOrderDefinition>
                     {
                         Regular(horseshoeOrder, Customer<AbstractCharacter>("Horse1", templates.transform, 0f), Actor.Horse1, "Иго-го. Мне бы пару новых подков."),

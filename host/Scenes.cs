@@ -31,6 +31,14 @@ namespace Host
             if (GameModeController.I != null) line += " area " + GameModeController.I.Area.State;
             if (CinemachineCamera.Live != null) line += " camera " + CinemachineCamera.Live.name;
             if (ForgeManager.I != null) line += " money " + ForgeManager.I.Money;
+            if (OrderCounter.I != null) line += " counter " + (OrderCounter.I.IsOpen ? "open" : "closed");
+            var order = OrderSystem.I != null ? OrderSystem.I.CurrentOrder : null;
+            if (order != null) line += $" order {order.Order.Title} {order.Progress}/{order.Order.Amount}";
+            foreach (var customer in Object.FindObjectsByType<CustomerMover>(FindObjectsSortMode.None))
+            {
+                var t = customer.transform;
+                if (t.childCount > 0 && t.GetChild(0).gameObject.activeSelf) line += string.Format(CultureInfo.InvariantCulture, " {0} ({1:0.0})", t.name, t.position.x);
+            }
             var clock = Object.FindFirstObjectByType<DayNightController>();
             if (clock != null) line += string.Format(CultureInfo.InvariantCulture, " day {0} hour {1:0.0}", clock.CurrentDay, clock.Hour);
             return line;

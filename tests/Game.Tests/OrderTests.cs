@@ -66,18 +66,18 @@ namespace Game.Tests
             OrderCounter.I.IsOpen = true;
             var horse = Customer("Horse");
             OrderCounter.I.ReceiveStoryCustomer(horse);
-            Assert.Contains("Horse (-17.0)", Play.Run("wait 300\nscreen"));
+            Assert.Contains("Horse (-17.0)", Play.Run("wait 150\nscreen"));
             Assert.True(Marked(horse));
             Clock().StartNextDay();
             Assert.False(OrderCounter.I.IsOpen);
-            Assert.DoesNotContain("Horse (", Play.Run("wait 200\nscreen"));
+            Assert.DoesNotContain("Horse (", Play.Run("wait 130\nscreen"));
             Assert.Equal(-22f, horse.transform.position.x);
 
             // Opened again, the customer at the counter comes back; at the closing hour it goes home again.
             OrderCounter.I.IsOpen = true;
-            Assert.Contains("Horse (-17.0)", Play.Run("wait 200\nscreen"));
+            Assert.Contains("Horse (-17.0)", Play.Run("wait 130\nscreen"));
             Clock().SetHour(20f);
-            Assert.Contains("counter closed", Play.Run("wait 200\nscreen"));
+            Assert.Contains("counter closed", Play.Run("wait 130\nscreen"));
             Assert.Equal(-22f, horse.transform.position.x);
         }
 
@@ -156,6 +156,147 @@ namespace Game.Tests
             Assert.Null(OrderSystem.I.CurrentOrder);
             Assert.Contains("RegularCustomer_Подковы (-17.0)", screen);
             Assert.DoesNotContain("Гвозди (", screen);
+        }
+
+        [Fact]
+        public void A_story_customer_goes_before_a_regular_one_who_has_not_accepted_yet()
+        {
+            StartAtCounter();
+            Assert.True(RegularOrderManager.I.TrySpawnOrderNow(Order("Подковы")));
+            Assert.Contains("RegularCustomer_Подковы (-17.0)", Play.Run("wait 150\nscreen"));
+            var lumberjack = Customer("Lumberjack");
+            OrderCounter.I.ReceiveStoryCustomer(lumberjack);
+            Assert.False(OrderCounter.I.ReceiveStoryCustomer(lumberjack).GetAwaiter().GetResult());
+            var screen = Play.Run("wait 250\nscreen");
+            Assert.Contains("Lumberjack (-17.0)", screen);
+            Assert.Contains("RegularCustomer_Подковы (-17.8)", screen);
+            Assert.Contains("[e] Принять заказ", screen);
+            Assert.Same(lumberjack, OrderCounter.I.CurrentCustomerRequest.Customer);
+            Assert.Equal(OrderType.Regular, OrderCounter.I.WaitingRequests[0].Type);
+        }
+
+        [Fact]
+        public void An_accepted_order_made_and_handed_over_pays_and_the_next_customer_steps_up()
+        {
+            StartAtCounter();
+            RegularOrderManager.I.TrySpawnOrderNow(Order("Гвозди"));
+            Play.Run("wait 150");
+            Talk(() => RegularOrderOfferUI.I.IsVisible);
+            Assert.Contains("order Гвозди 0/2", Play.Run("press enter\nwait 5\nscreen"));
+            Assert.True(OrderCounter.I.CurrentCustomerRequest.IsAccepted);
+
+            // A story customer now queues behind the accepted order.
+            var knight = Customer("Knight");
+            OrderCounter.I.ReceiveStoryCustomer(knight);
+            var screen = Play.Run("wait 250\nscreen");
+            Assert.Contains("Knight (-17.8)", screen);
+            Assert.Contains("RegularCustomer_Гвозди (-17.0)", screen);
+            Assert.DoesNotContain("[e]", screen);
+            Assert.DoesNotContain("[sound] Sell", Play.Run("press e\nwait 5\nscreen"));
+
+            // The nails made (one counted before the other): the order is ready only with both.
+            var nails = Item("Гвозди");
+            Storage.I.TryAdd(nails, 2, ItemQualityData.FromScore(1f));
+            OrderSystem.I.OnItemCrafted(nails, null, 1f);
+            Assert.Contains("order Гвозди 1/2", Play.Run("wait 5\nscreen"));
+            OrderSystem.I.OnItemCrafted(nails, null, 1f);
+            screen = Play.Run("wait 5\nscreen");
+            Assert.Contains("order Гвозди 2/2", screen);
+            Assert.Contains("[e] Отдать заказ", screen);
+
+            screen = Play.Run("press e\nwait 5\nscreen");
+            Assert.Contains("[sound] Sell", screen);
+            Assert.Contains("money 120", screen);
+            Assert.DoesNotContain("order ", screen);
+            Assert.Equal(0, Storage.I.GetAmount(nails));
+            Assert.Equal(CraftQuality.Masterwork, OrderSystem.I.LastCompletedQuality);
+            Assert.True(((Transform)HUD.I.Get("stocks").Get("money")).localScale.x > 1f);
+
+            screen = Play.Run("wait 200\nscreen");
+            Assert.DoesNotContain("Гвозди (", screen);
+            Assert.Contains("Knight (-17.0)", screen);
+            Assert.Equal(0, RegularOrderManager.I.ActiveCustomerCount);
+        }
+
+        [Fact]
+        public void An_order_completes_only_when_ready_and_with_its_goods_in_storage_paying_money_and_reward_with_their_quality()
+        {
+            Play.Start("LevelGame");
+            Item ring = Item("Кольцо"), gem = Item("Самоцвет");
+            var order = ScriptableObject.CreateInstance<CraftOrder>().Set("result", ring).Set("amount", 2)
+                .Set("reward", gem).Set("rewardAmount", 3).Set("moneyReward", 30);
+            var system = OrderSystem.I;
+            var completed = new List<(CraftOrder, OrderType)>();
+            system.CompletedDetailed += (o, t) => completed.Add((o, t));
+            int money = ForgeManager.I.Money;
+
+            Assert.False(system.TryStartOrder(null, OrderType.Regular));
+            Assert.True(system.TryStartOrder(order, OrderType.Regular));
+            Assert.False(system.TryStartOrder(Order("Гвозди"), OrderType.Story));
+            var done = system.WaitForComplete();
+
+            // Other items don't count; not ready, nothing is paid.
+            system.OnItemCrafted(gem, null, 1f);
+            system.OnItemCrafted(ring, null, 0.6f);
+            Storage.I.TryAdd(ring, 1, ItemQualityData.FromScore(0.6f));
+            Assert.Equal(1, system.CurrentOrder.Progress);
+            Assert.False(system.CompleteOrder());
+
+            // Ready, but the goods are not all in storage.
+            system.OnItemCrafted(ring, null, 1f);
+            Assert.True(system.CurrentOrder.IsReady);
+            Assert.False(system.CompleteOrder());
+            Assert.Equal(money, ForgeManager.I.Money);
+            Assert.Equal(1, Storage.I.GetAmount(ring));
+
+            Storage.I.TryAdd(ring, 1, ItemQualityData.FromScore(1f));
+            Assert.True(system.CompleteOrder());
+            Assert.Null(system.CurrentOrder);
+            Assert.Equal(money + 30, ForgeManager.I.Money);
+            Assert.Equal(30, system.LastCompletedMoneyReward);
+            Assert.Equal(CraftQuality.Fine, system.LastCompletedQuality);
+            Assert.Equal(0, Storage.I.GetAmount(ring));
+            Assert.Equal(3, Storage.I.GetAmount(gem));
+            Assert.Equal(0.8f, Storage.I.Stacks.First(st => st.item == gem).Quality.Score, 3);
+            Assert.Equal(new[] { (order, OrderType.Regular) }, completed);
+            Assert.False(system.CompleteOrder());
+            Play.Run("wait 1");
+            Assert.True(done.GetAwaiter().IsCompleted);
+        }
+
+        [Fact]
+        public void Quality_tiers_follow_the_score_and_a_blueprint_gives_the_step_of_a_station()
+        {
+            var scores = new[] { 0f, 0.49f, 0.5f, 0.74f, 0.75f, 0.89f, 0.9f, 1f };
+            Assert.Equal(new[] { "Грубое", "Грубое", "Обычное", "Обычное", "Хорошее", "Хорошее", "Мастерское", "Мастерское" },
+                scores.Select(score => CraftQualityUtility.GetDisplayName(CraftQualityUtility.FromScore(score))));
+            Assert.Equal(4, Enum.GetValues<CraftQuality>().Select(CraftQualityUtility.GetColor).Distinct().Count());
+
+            var oven = ScriptableObject.CreateInstance<CraftRecipe>().Set("station", CraftStation.Oven);
+            var anvil = ScriptableObject.CreateInstance<CraftRecipe>().Set("station", CraftStation.Anvil);
+            var blueprint = ScriptableObject.CreateInstance<ProductionBlueprint>().Set("steps", new List<CraftRecipe> { null, oven, anvil });
+            Assert.Same(anvil, blueprint.GetStep(CraftStation.Anvil));
+            Assert.Same(oven, blueprint.GetStep(CraftStation.Oven));
+            Assert.Null(blueprint.GetStep(CraftStation.Workbench));
+        }
+
+        [Fact]
+        public void The_schedule_counts_only_while_open_under_the_customer_limit_and_only_after_an_unlock()
+        {
+            var randoms = new Queue<float>(new[] { 0.5f, 0.9f, 0f });
+            var scheduler = new RegularOrderScheduler(10f, 30f, 2, () => randoms.Dequeue());
+            CraftOrder first = Order("Подковы"), second = Order("Гвозди");
+            Assert.False(scheduler.Tick(100f, true, 0, out _));
+            Assert.True(scheduler.Unlock(first));
+            Assert.False(scheduler.Unlock(first));
+            Assert.True(scheduler.Unlock(second));
+            Assert.Equal(20f, scheduler.RemainingSeconds);
+            Assert.False(scheduler.Tick(100f, false, 0, out _));
+            Assert.False(scheduler.Tick(100f, true, 2, out _));
+            Assert.False(scheduler.Tick(19f, true, 1, out _));
+            Assert.True(scheduler.Tick(1f, true, 1, out var order));
+            Assert.Same(second, order);
+            Assert.Equal(10f, scheduler.RemainingSeconds);
         }
     }
 }

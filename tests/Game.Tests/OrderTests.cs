@@ -85,6 +85,7 @@ namespace Game.Tests
         public void A_story_customer_walks_to_the_counter_and_talking_plays_the_lumberjack_order_with_its_guidance()
         {
             StartAtCounter();
+            foreach (var made in new[] { "Расплавленное железо", "Головка топора", "Железный топор" }) Storage.I.TryRemove(Item(made), 1);
             var lumberjack = Customer("Lumberjack");
             OrderCounter.I.ReceiveStoryCustomer(lumberjack);
             var screen = Play.Run("wait 200\nscreen");
@@ -100,12 +101,23 @@ namespace Game.Tests
             Assert.Equal(Order("Железный топор"), OrderSystem.I.CurrentOrder.Order);
             Assert.True(RegularOrderManager.I.IsUnlocked(Order("Железный топор")));
 
-            // Guidance: the workbench put up, then the axe head and wood in storage lead to the workbench.
+            // Guidance through the stations: the workbench put up, iron and coal to the oven, the molten iron to the
+            // anvil, the axe head and wood to the workbench.
             Talk(() => !Dialogue());
             UnityEngine.Object.Instantiate(Data.Get<Building>("Верстак").Prefab);
             WaitFor(() => ScreenHas("Другое дело!"));
-            Talk(() => Dialogue() && ScreenHas("Головка и дерево готовы"));
             Talk(() => !Dialogue());
+            Assert.DoesNotContain("печь", Play.Run("wait 30\nscreen"));
+            CharacterMain.I.transform.position = new Vector3(0.5f, 0.4f, 0f);
+            WaitFor(() => ScreenHas("Железо и уголь есть. Загрузи их в печь"));
+            Talk(() => !Dialogue());
+            Storage.I.TryAdd(Item("Расплавленное железо"), 1);
+            WaitFor(() => ScreenHas("Неси его к наковальне"));
+            Talk(() => !Dialogue());
+            Storage.I.TryAdd(Item("Головка топора"), 1);
+            WaitFor(() => ScreenHas("Головка и дерево готовы"));
+            Talk(() => !Dialogue());
+            CharacterMain.I.transform.position = new Vector3(CounterX + 1f, 0.4f, 0f);
             Assert.DoesNotContain("Отдать заказ", Play.Run("wait 10\nscreen"));
 
             // The axe made: Longbeard sends the player to the counter; the order is handed over there.
@@ -164,6 +176,7 @@ namespace Game.Tests
             StartAtCounter();
             Assert.True(RegularOrderManager.I.TrySpawnOrderNow(Order("Подковы")));
             Assert.Contains("RegularCustomer_Подковы (-17.0)", Play.Run("wait 150\nscreen"));
+            Talk(() => RegularOrderOfferUI.I.IsVisible);
             var lumberjack = Customer("Lumberjack");
             OrderCounter.I.ReceiveStoryCustomer(lumberjack);
             Assert.False(OrderCounter.I.ReceiveStoryCustomer(lumberjack).GetAwaiter().GetResult());
@@ -173,6 +186,13 @@ namespace Game.Tests
             Assert.Contains("[e] Принять заказ", screen);
             Assert.Same(lumberjack, OrderCounter.I.CurrentCustomerRequest.Customer);
             Assert.Equal(OrderType.Regular, OrderCounter.I.WaitingRequests[0].Type);
+            Assert.False(RegularOrderOfferUI.I.IsVisible);
+            Assert.False(PlayerInputController.I.IsInputBlocked);
+
+            // Once the story customer leaves, the regular one steps up again.
+            OrderCounter.I.ReleaseCustomer(lumberjack);
+            Assert.Contains("RegularCustomer_Подковы (-17.0)", Play.Run("wait 60\nscreen"));
+            Assert.Contains("[e] Обсудить заказ", Play.Run("wait 60\nscreen"));
         }
 
         [Fact]

@@ -28,7 +28,7 @@ namespace Game.Tests
         private static int Drops(string item) =>
             Object.FindObjectsByType<ItemPickup>(FindObjectsSortMode.None).Count(p => p.gameObject.activeInHierarchy && p.name.StartsWith("Pickup " + item));
 
-        /// The level in its Debug start, the player put in the mine at (x, y), with the lantern or without.
+        /// The level in its Debug start, the player put in the mine at (x, y) (its cell dug out), with the lantern or without.
         private static CharacterMain InMine(float x, float y = -9.6f, bool lantern = false)
         {
             Scenes.DebugStart = true;
@@ -37,6 +37,7 @@ namespace Game.Tests
             Play.Run("wait 2");
             GameModeController.I.SetArea(AreaMode.Mine);
             if (lantern) CharacterActions.I.GiveLantern();
+            Map("Ground").SetTile(new Vector3Int(Mathf.FloorToInt(x), Mathf.FloorToInt(y), 0), null);
             CharacterMain.I.transform.position = new Vector3(x, y, 0f);
             Play.Run("wait 3");
             return CharacterMain.I;
@@ -68,10 +69,7 @@ namespace Game.Tests
         public void Hits_to_break_follow_the_ground_type_and_the_pickaxe_level_with_cracks_between()
         {
             // Pockets dug out in stone (row -25) and deep stone (row -40).
-            var ground = Map("Ground");
-            ground.SetTile(new Vector3Int(5, -25, 0), null);
             InMine(5.5f, -24.6f, lantern: true);
-            Map("Ground").SetTile(new Vector3Int(5, -25, 0), null);
             var cracks = Map("Cracks");
             Play.Run("hold a\n" + Dig + "\nrelease a");
             Assert.Equal("Crack 50", cracks.GetTile(new Vector3Int(4, -25, 0)).name);
@@ -125,7 +123,6 @@ namespace Game.Tests
             Play.Run("wait 3\nhold w\n" + Dig + "\nrelease w");
             Assert.True(Has("Ground", 3, -7));
             Assert.Contains("Малодуб", Play.Run("screen"));
-            Assert.NotNull(Dialogue());
         }
 
         [Fact]

@@ -10,7 +10,7 @@ namespace Game.Tests
 {
     public class OrderTests
     {
-        private const float CounterX = -14.5f, CustomerPointX = -17f;
+        private const float CounterX = -14.5f;
 
         // The level's Debug start (items, money, buildings), the player standing beside the counter.
         private static void StartAtCounter(bool open = true, float spawnInterval = 30f)
@@ -40,12 +40,10 @@ namespace Game.Tests
         private static DayNightController Clock() => UnityEngine.Object.FindFirstObjectByType<DayNightController>();
 
         // Presses the interact key (which also turns the dialogue's pages) until the condition holds.
-        private static string Talk(Func<bool> until, int limit = 100)
+        private static void Talk(Func<bool> until, int limit = 100)
         {
-            var s = "";
-            for (int i = 0; i < limit && !until(); i++) s += Play.Run("press e\nwait 3");
+            for (int i = 0; i < limit && !until(); i++) Play.Run("press e\nwait 3");
             Assert.True(until());
-            return s;
         }
 
         private static void WaitFor(Func<bool> until, int limit = 600)

@@ -97,7 +97,7 @@ namespace Host
             if (go.TryGetComponent(out TMP_Text tmp) && tmp.enabled && tmp.color.a > 0f && !labels.Contains(tmp))
             {
                 string shown = Shown(tmp);
-                return shown.Length > 0 ? $"text \"{shown}\"" : null;
+                return shown.Length > 0 ? $"text \"{shown}\"" + (tmp.color.Equals(Color.red) ? " (red)" : string.Empty) : null;
             }
 
             if (go.TryGetComponent(out Image image) && image.enabled && image.color.a > 0f

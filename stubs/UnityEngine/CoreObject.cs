@@ -177,9 +177,10 @@ namespace UnityEngine
             return result.ToArray();
         }
 
+        // From the object down: a template kept under an inactive holder searches as the prefab asset it stands for.
         private static void Collect<T>(Transform t, bool includeInactive, List<T> result)
         {
-            if (!includeInactive && !t.gameObject.activeInHierarchy) return;
+            if (!includeInactive && !t.gameObject.activeSelf) return;
             result.AddRange(t.gameObject.components.Where(c => c).OfType<T>());
             foreach (var child in t.children) Collect(child, includeInactive, result);
         }

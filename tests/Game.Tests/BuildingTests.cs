@@ -1,7 +1,9 @@
+using System.Collections.Generic;
 using Core.Infrastructure.Foundation;
 using GamePlay;
 using Host;
 using UnityEngine;
+using UnityEngine.Tilemaps;
 using Xunit;
 
 namespace Game.Tests
@@ -111,6 +113,30 @@ namespace Game.Tests
             Assert.False(BuildingSystem.I.IsPlacementMode);
             Assert.Equal(-5.5f, BuildingSystem.I.GetPlacedBuildingInstance(Get("Точильный круг")).transform.position.x);
             Assert.Equal(30, ForgeManager.I.Money);
+        }
+
+        [Fact]
+        public void Tile_buildings_fill_their_cells_by_rows_need_floor_under_the_bottom_row_and_are_removed_whole()
+        {
+            Play.Start("LevelGame");
+            Play.Run("wait 2");
+            Tile a = ScriptableObject.CreateInstance<Tile>(), b = ScriptableObject.CreateInstance<Tile>();
+            var shelf = ScriptableObject.CreateInstance<Building>().Set("size", new Vector2Int(2, 2))
+                .Set("tiles", new List<TileBase> { a, b, null, a });
+            var map = GameObject.Find("Grid").transform.Find("Buildings").GetComponent<Tilemap>();
+            var system = BuildingSystem.I;
+
+            Assert.False(system.TryBuild(new Vector3(1.5f, 0.5f), shelf));
+            Assert.True(system.TryBuild(new Vector3(-3.5f, 0.5f), shelf));
+            Assert.Equal(new TileBase[] { a, b, null, a },
+                new[] { map.GetTile(new Vector3Int(-5, 0, 0)), map.GetTile(new Vector3Int(-4, 0, 0)), map.GetTile(new Vector3Int(-5, 1, 0)), map.GetTile(new Vector3Int(-4, 1, 0)) });
+            Assert.False(system.TryBuild(new Vector3(-2.5f, 0.5f), shelf));
+            Assert.True(system.TryBuild(new Vector3(-1.5f, 0.5f), shelf));
+
+            Assert.True(system.TryRemove(new Vector3(-3.5f, 1.5f)));
+            Assert.Null(map.GetTile(new Vector3Int(-5, 0, 0)));
+            Assert.False(system.TryRemove(new Vector3(-4.5f, 0.5f)));
+            Assert.True(system.TryBuild(new Vector3(-3.5f, 0.5f), shelf));
         }
 
         [Fact]

@@ -84,6 +84,8 @@ namespace Game.Tests
             Assert.Contains("[e] Использовать точильный круг", screen);
             Assert.Contains("money 50", screen);
             Assert.Equal(0, Amount("Песчаник"));
+            Assert.Contains("  text \"50\"\n  image Icon Песчаник\n  text \"1\" (red)\n  button PreviewButton \"СОЗДАТЬ\" (disabled)\n",
+                Play.Run("press tab\npress downArrow\nscreen\npress tab"));
 
             screen = Play.Run("press e\nwait 2\nscreen");
             Assert.Contains("text \"ТОЧИЛЬНЫЙ КРУГ\"", screen);

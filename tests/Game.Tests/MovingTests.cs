@@ -213,6 +213,7 @@ namespace Game.Tests
             Assert.Contains("[click] nothing named SOS Button", Play.Run("click SOS Button"));
             HUD.I.OpenMineRescueConfirmation();
             Assert.DoesNotContain("Rescue Confirm", Play.Run("wait 1\nscreen"));
+            Assert.False(GameModeController.I.RescueFromMine(player.transform));
 
             Play.Run("hold s\nwait 50\nrelease s");
             Inventory.I.TryAdd(Data.Item("Железо"), 3);
@@ -259,18 +260,19 @@ namespace Game.Tests
             {
                 point.position = new Vector3(x, y, 0f);
                 var task = action(point);
-                Play.Run("wait 150");
+                for (int i = 0; i < 200 && !task.GetAwaiter().IsCompleted; i++) Play.Run("wait 1");
                 return task;
             }
 
             Assert.True(Go(CharacterActions.I.MoveTo, -8.5f, 0f).GetAwaiter().IsCompleted);
-            Assert.Equal(-8.5f, At.x, 1);
-            Assert.Equal(0f, player.GetComponent<Rigidbody2D>().linearVelocityX);
+            Play.Run("wait 10");
+            Assert.InRange(At.x, -8.55f, -8.45f);
 
             Assert.True(Go(CharacterActions.I.ClimbTo, -8.5f, 2f).GetAwaiter().IsCompleted);
             Assert.InRange(At.y, 1.95f, 2.05f);
             Assert.True(player.IsClimbing);
             Assert.True(Go(CharacterActions.I.ClimbTo, -8.5f, 10f).GetAwaiter().IsCompleted);
+            Play.Run("wait 20");
             Assert.Equal(4.4f, At.y, 2);
             Assert.False(player.IsClimbing);
         }

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using Cysharp.Threading.Tasks;
 using GamePlay;
@@ -14,7 +13,7 @@ namespace Game.Tests
     /// Moving about the level, the two areas, the mine run and its rescue.
     public class MovingTests
     {
-        // The level with the Orchestrator's Debug start (no story; jump height at its top level).
+        // The level with the Orchestrator's Debug start: no story takes the player away.
         private static CharacterMain Level(float x, float y)
         {
             Scenes.DebugStart = true;
@@ -143,7 +142,7 @@ namespace Game.Tests
         [Fact]
         public void Going_down_the_shaft_switches_to_the_mine_and_back_up_to_the_forge()
         {
-            var player = Level(ShaftX, FloorY);
+            Level(ShaftX, FloorY);
             var mine = GameModeController.I.mineObjects[0];
             var inventory = GameObject.Find("Inventory").GetComponent<Inventory>();
             var window = (GameObject)inventory.Get("inventoryWindow");
@@ -175,8 +174,7 @@ namespace Game.Tests
         [Fact]
         public void The_mine_run_summary_counts_what_was_collected_and_keeps_the_deepest_record()
         {
-            var player = Level(ShaftX, -2f);
-            var summary = Object.FindFirstObjectByType<MineRunSummaryWindow>();
+            Level(ShaftX, -2f);
             var iron = Data.Item("Железо");
             var coal = Data.Item("Уголь");
             Inventory.I.TryAdd(iron, 2);
@@ -236,7 +234,7 @@ namespace Game.Tests
         [Fact]
         public void Animations_follow_the_moves()
         {
-            var player = Level(-3.5f, FloorY);
+            Level(-3.5f, FloorY);
             Play.Run("hold d\nwait 5");
             Assert.Equal("Forge_walk", Animation());
             Put(-1.5f, ChamberY);

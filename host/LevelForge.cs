@@ -50,24 +50,26 @@ namespace Host
                 // Data: items, recipes, orders and buildings, named as the dialogue names them.
                 Item iron = Item("Железо"), coal = Item("Уголь"), wood = Item("Дерево"), sandstone = Item("Песчаник");
                 Item molten = Item("Расплавленное железо"), axeHead = Item("Головка топора"), axe = Item("Железный топор");
-                Item horseshoe = Item("Подкова"), nails = Item("Гвозди"), sword = Item("Меч"), sharpSword = Item("Острый меч");
+                Item horseshoe = Item("Подкова"), nails = Item("Гвозди"), sharpAxe = Item("Заточенный топор");
+                Item sword = Item("Меч"), sharpSword = Item("Острый меч");
                 CraftRecipe smelting = Recipe("Расплавленное железо", CraftStation.Oven, molten, (iron, 1), (coal, 1));
                 CraftRecipe axeHeadRecipe = Recipe("Головка топора", CraftStation.Anvil, axeHead, (molten, 1));
                 CraftRecipe axeRecipe = Recipe("Железный топор", CraftStation.Workbench, axe, (axeHead, 1), (wood, 1));
                 CraftRecipe horseshoeRecipe = Recipe("Подкова", CraftStation.Anvil, horseshoe, (molten, 1));
                 CraftRecipe nailsRecipe = Recipe("Гвозди", CraftStation.Anvil, nails, (molten, 1));
+                CraftRecipe sharpeningRecipe = Recipe("Заточенный топор", CraftStation.Grindstone, sharpAxe, (axe, 1));
                 CraftRecipe swordRecipe = Recipe("Меч", CraftStation.Anvil, sword, (molten, 1));
-                CraftRecipe sharpeningRecipe = Recipe("Острый меч", CraftStation.Grindstone, sharpSword, (sword, 1));
+                CraftRecipe swordSharpening = Recipe("Острый меч", CraftStation.Grindstone, sharpSword, (sword, 1));
                 CraftOrder lumberjackOrder = Order("Железный топор", axe, 1, 40, smelting, axeHeadRecipe, axeRecipe);
                 CraftOrder horseshoeOrder = Order("Подковы", horseshoe, 2, 25, smelting, horseshoeRecipe);
                 CraftOrder nailsOrder = Order("Гвозди", nails, 2, 20, smelting, nailsRecipe);
-                CraftOrder knightOrder = Order("Острый меч", sharpSword, 1, 60, smelting, swordRecipe, sharpeningRecipe);
+                CraftOrder knightOrder = Order("Острый меч", sharpSword, 1, 60, smelting, swordRecipe, swordSharpening);
 
                 var buildingsRoot = Build.Make("Buildings", root).transform;
                 Building workbench = Building("Верстак", 20, Station<Workbench>("Workbench", templates.transform, 0f, 2f)
                     .Set("recipes", new List<CraftRecipe> { axeRecipe }).gameObject);
                 Building grindstone = Building("Точильный круг", 50, Station<Grindstone>("Grindstone", templates.transform, 0f, 1f)
-                    .Set("recipes", new List<CraftRecipe> { sharpeningRecipe }).gameObject, new Storage.Stack { item = sandstone, amount = 1 });
+                    .Set("recipes", new List<CraftRecipe> { sharpeningRecipe, swordSharpening }).gameObject, new Storage.Stack { item = sandstone, amount = 1 });
                 Building ladder = Data.Get<Building>("Лестница"), lamp = Data.Get<Building>("Фонарь");
 
                 // Services: storage, money, orders, dialogue.

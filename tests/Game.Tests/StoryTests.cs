@@ -37,7 +37,7 @@ namespace Game.Tests
         }
 
         // Starts the level with the named cutscenes already played, as a save past them would.
-        private static void StartAfter(params Type[] played)
+        private static void StartPast(params Type[] played)
         {
             Play.Start("LevelGame");
             foreach (var type in played)
@@ -45,7 +45,12 @@ namespace Game.Tests
                 typeof(AbstractCutscene).GetField("<IsFinished>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic)
                     .SetValue(UnityEngine.Object.FindObjectsByType<AbstractCutscene>(FindObjectsSortMode.None).First(c => c.GetType() == type), true);
             }
-            // After the next task's first lines, walks to the counter and opens it by jumping at its sign.
+        }
+
+        // After the next task's first lines, walks to the counter and opens it by jumping at its sign.
+        private static void StartAfter(params Type[] played)
+        {
+            StartPast(played);
             Play.Run("wait 70");
             Until(() => Free);
             Play.Run("hold a\nwait 250\nrelease a\npress space\nwait 40");
@@ -345,16 +350,21 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void A_grindstone_already_standing_skips_the_preparation_and_the_knight_comes_at_once()
+        public void A_grindstone_standing_before_or_built_during_the_regular_orders_brings_the_knight_at_once()
         {
-            Play.Start("LevelGame");
-            foreach (var task in new[] { Find<Task01>(), (AbstractCutscene)Find<Task02>() })
-            {
-                typeof(AbstractCutscene).GetField("<IsFinished>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(task, true);
-            }
-            Assert.True(BuildingSystem.I.TryBuild(new Vector3(3.5f, 0.5f, 0f), Data.Get<Building>("Точильный круг")));
+            var grindstone = new Vector3(3.5f, 0.5f, 0f);
+            StartPast(typeof(Task01), typeof(Task02));
+            Assert.True(BuildingSystem.I.TryBuild(grindstone, Data.Get<Building>("Точильный круг")));
             Until(() => Says("Круг стоит!"), 200);
             Assert.Null(OrderSystem.I.CurrentOrder);
+
+            StartPast(typeof(Task01), typeof(Task02));
+            Until(() => Says("точильный круг"));
+            Until(() => Free);
+            Assert.True(BuildingSystem.I.TryBuild(grindstone, Data.Get<Building>("Точильный круг")));
+            bool sold = false;
+            Until(() => (sold |= Says("Подковы проданы")) || Says("Круг стоит!"), 100);
+            Assert.False(sold);
         }
     }
 }

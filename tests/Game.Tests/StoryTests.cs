@@ -71,6 +71,22 @@ namespace Game.Tests
             Play.Run("press e\nwait 2");
         }
 
+        private static string Heard(Action act)
+        {
+            var heard = new System.IO.StringWriter();
+            var console = Console.Out;
+            Console.SetOut(heard);
+            try
+            {
+                act();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return heard.ToString();
+        }
+
         private static int Count(string building) => BuildingPlayer.I.Buildings.Count(b => b.name == building);
 
         [Fact]
@@ -365,6 +381,36 @@ namespace Game.Tests
             bool sold = false;
             Until(() => (sold |= Says("Подковы проданы")) || Says("Круг стоит!"), 100);
             Assert.False(sold);
+        }
+
+        [Fact]
+        public void The_clock_turns_days_both_ways_crows_once_a_day_on_the_surface_and_a_new_day_closes_the_counter()
+        {
+            DebugStart();
+            var clock = Find<DayNightController>();
+            int turned = 0;
+            clock.DayChanged += day => turned = day;
+            clock.SetTimeRunning(false);
+            Play.Run("wait 30");
+            Assert.Equal(12f, clock.Hour);
+
+            clock.SetTime(2, 1f);
+            clock.AdvanceHours(-2f);
+            Assert.Equal((1, 23f, 1), (clock.CurrentDay, clock.Hour, turned));
+            clock.SetHour(1f);
+            clock.AdvanceHours(-2f);
+            Assert.Equal((1, 23f), (clock.CurrentDay, clock.Hour));
+
+            // Crossing seven o'clock in the mine is silent and uses up the day's crow.
+            GameModeController.I.SetArea(AreaMode.Mine);
+            Assert.DoesNotContain("Rooster", Heard(() => clock.StartNextDay(6f)) + Heard(() => clock.AdvanceHours(2f)));
+            GameModeController.I.SetArea(AreaMode.Surface);
+            Assert.DoesNotContain("Rooster", Heard(() => clock.SetHour(6f)) + Heard(() => clock.SetHour(8f)));
+            Assert.Contains("[sound] Rooster", Heard(() => clock.StartNextDay(8f)));
+
+            OrderCounter.I.OpenForTutorial();
+            clock.StartNextDay(9f);
+            Assert.False(OrderCounter.I.IsOpen);
         }
     }
 }

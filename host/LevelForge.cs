@@ -226,22 +226,24 @@ namespace Host
 
                 var sharpen = Ui("SharpenWindow", ui);
                 var sharpenPanel = Ui("Panel", sharpen.transform).GetComponent<RectTransform>();
-                var hold = Btn("HoldButton", sharpenPanel, "ДЕРЖАТЬ");
-                Build.Add<GrindstoneUI>("GrindstoneUI", ui)
+                var grindstone = Build.Add<GrindstoneUI>("GrindstoneUI", ui)
                     .Set("sharpenWindow", sharpen).Set("feedbackPanel", sharpenPanel).Set("circularScaleRoot", Rect("Scale", sharpenPanel))
                     .Set("sharpenTitle", Label("Title", sharpenPanel)).Set("statusText", Label("Status", sharpenPanel))
                     .Set("progressText", Label("Progress", sharpenPanel)).Set("mistakeText", Label("Mistakes", sharpenPanel))
-                    .Set("progressFill", Fill("ProgressFill", sharpenPanel))
-                    .Set("holdButton", hold.gameObject.AddComponent<GrindstoneHoldButton>()).Set("holdButtonSelectable", hold);
+                    .Set("progressFill", Fill("ProgressFill", sharpenPanel));
+                var hold = Btn("HoldButton", sharpenPanel, "ДЕРЖАТЬ");
+                grindstone.Set("holdButton", hold.gameObject.AddComponent<GrindstoneHoldButton>()).Set("holdButtonSelectable", hold)
+                    .Set("holdLoopSource", grindstone.gameObject.AddComponent<AudioSource>());
 
                 var result = Ui("ResultWindow", ui);
-                var stats = Ui("Stats", result.transform).transform;
-                var badge = Label("NewRecord", result.transform);
-                badge.text = "НОВЫЙ РЕКОРД";
-                Build.Add<MinigameResultWindow>("MinigameResultWindow", ui)
+                var resultWindow = Build.Add<MinigameResultWindow>("MinigameResultWindow", ui)
                     .Set("window", result).Set("resultIcon", Build.Image("Icon", result.transform))
                     .Set("resultTitle", Label("Title", result.transform)).Set("qualityText", Label("Quality", result.transform))
-                    .Set("recordText", Label("Record", result.transform)).Set("newRecordBadge", badge.gameObject)
+                    .Set("recordText", Label("Record", result.transform));
+                var badge = Label("NewRecord", result.transform);
+                badge.text = "НОВЫЙ РЕКОРД";
+                var stats = Ui("Stats", result.transform).transform;
+                resultWindow.Set("newRecordBadge", badge.gameObject)
                     .Set("statsRoot", stats).Set("statTemplate", Scope("StatTemplate", stats, "Name", "Value"))
                     .Set("continueButton", Btn("ContinueButton", result.transform, "ДАЛЕЕ"));
 

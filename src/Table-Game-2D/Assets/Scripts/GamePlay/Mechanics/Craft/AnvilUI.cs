@@ -261,6 +261,7 @@ public class AnvilUI : Singleton<AnvilUI>, ICraftUIClient
         lastPrimaryActionFrame = Time.frameCount;
         hitButton.interactable = true;
         forgeTitle.text = $"КОВКА: {recipe.Result.Title}";
+        forgeStatusText.gameObject.SetActive(true);
         forgeStatusText.text = "Нажмите E или Space, чтобы начать ковку";
         MinigameStartOverlay.SetVisible(startOverlay, true);
 

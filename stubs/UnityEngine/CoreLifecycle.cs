@@ -263,8 +263,9 @@ namespace UnityEngine
                 Activate(go);
                 return;
             }
-            var list = new List<Component>();
-            Collect(go.transform, list);
+            // The object itself is no longer active; its components and its active children's are disabled.
+            var list = new List<Component>(go.components);
+            foreach (var child in go.transform.children) Collect(child, list);
             foreach (var c in list)
             {
                 if (c is MonoBehaviour mb) Coroutines.StopAll(mb);

@@ -55,13 +55,15 @@ namespace Game.Tests
                 screen.Substring(0, screen.LastIndexOf("world:")));
             Assert.False(Anvil.I.IsBusy);
 
+            // Closed and opened again; the list follows the storage.
+            Play.Run("press escape\nwait 2\npress e\nwait 2");
             Storage.I.TryAdd(molten, 1);
             screen = Play.Run("press downArrow\nscreen");
             Assert.Contains("text \"1/1\"", screen);
             Assert.Contains("image ResultIcon Подкова", screen);
             Assert.Contains("button StartButton \"НАЧАТЬ КОВКУ\"", screen);
             screen = Play.Run("press enter\nwait 2\nscreen");
-            Assert.Contains("text \"КОВКА: Подкова\"", screen);
+            Assert.Contains("text \"КОВКА: Подкова\"\n  text \"Нажмите E или Space, чтобы начать ковку\"", screen);
             Assert.DoesNotContain("НАКОВАЛЬНЯ", screen);
             Assert.True(Anvil.I.IsBusy);
             Assert.Equal(0, Stored("Расплавленное железо"));
@@ -125,6 +127,7 @@ namespace Game.Tests
             Level();
             var screen = Play.Run("press tab\nwait 2\n" + BuildSelected + "press e\nwait 2\npress enter\nwait 2\npress e\nwait 2\nscreen");
             Assert.Contains("text \"Удерживайте стрелку в золотой зоне [a] / [d]\"", screen);
+            Assert.Contains("СБОРКА: Железный топор", Play.Run("press escape\nscreen"));
             string held = null;
             var sounds = new StringWriter();
             for (int i = 0; i < 600 && WorkbenchUI.I.IsBalancing; i++)

@@ -239,7 +239,7 @@ public class WorkbenchUI : Singleton<WorkbenchUI>, ICraftUIClient
         RefreshSuccessZone();
         RefreshMarker();
         RefreshProgress();
-        UIKeyboardNavigation.Open(this, balanceWindow, Close);
+        UIKeyboardNavigation.Open(this, balanceWindow, Close, null, false);
     }
 
     private void BeginBalancing()

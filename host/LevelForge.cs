@@ -104,7 +104,7 @@ namespace Host
                 glow.sprite = Sprite.Placeholder("MoltenGlow");
                 oven.Set("moltenGlow", glow);
                 Station<Bellows>("Bellows", buildingsRoot, OvenX - 1.5f, 1f);
-                Station<Anvil>("Anvil", buildingsRoot, AnvilX, 1f).Set("recipes", new List<CraftRecipe> { horseshoeRecipe, swordRecipe });
+                Station<Anvil>("Anvil", buildingsRoot, AnvilX, 1f).Set("recipes", new List<CraftRecipe> { swordRecipe, horseshoeRecipe });
 
                 // The order counter, its sign and the customers.
                 var counter = Build.Make("OrderCounter", root);

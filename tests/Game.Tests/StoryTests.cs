@@ -255,7 +255,8 @@ namespace Game.Tests
             Play.Run("hold leftShift\nwait 60\nrelease leftShift");
             Assert.InRange(clock.Hour - hour, 0.75f, 0.85f);
             Assert.Contains("text \"12:5", Play.Run("screen"));
-            Assert.True(sun.intensity > 0.9f);
+            var lamp = (UnityEngine.Rendering.Universal.Light2D)Find<DayNightLight>().Get("targetLight");
+            Assert.True(sun.intensity > 0.9f && lamp.intensity == 0f);
 
             Play.Run("hold a\nwait 250\nrelease a\npress space\nwait 2\nhold leftShift");
             Assert.True(OrderCounter.I.IsOpen);
@@ -263,7 +264,7 @@ namespace Game.Tests
             Assert.True(OrderCounter.I.IsOpen);
             Play.Run("wait 10");
             Assert.False(OrderCounter.I.IsOpen);
-            Assert.True(sun.intensity < 0.6f);
+            Assert.True(sun.intensity < 0.6f && lamp.intensity > 0.05f);
             Assert.Contains("image Moon Moon", Play.Run("screen"));
             Until(() => clock.CurrentDay == 2);
             Assert.Contains("text \"День 2\"", Play.Run("wait 1\nscreen"));

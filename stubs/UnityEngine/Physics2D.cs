@@ -128,7 +128,7 @@ namespace UnityEngine
                     }
                     exit = Mathf.Min(exit, t2);
                 }
-                if (miss || enter > exit || exit <= 0f || enter > distance)
+                if (miss || enter > exit || exit <= Eps || enter > distance)
                     continue;
                 float dist = Mathf.Max(enter, 0f);
                 Vector2 at = center + dir * dist;

@@ -108,8 +108,17 @@ namespace Host
                        + (image.type == Image.Type.Filled ? $" fill {Format(image.fillAmount)}" : string.Empty);
             }
 
+            // A bar, zone or marker that a minigame places by its anchors: its horizontal span.
+            if (go.TryGetComponent(out RectTransform rect) && (!rect.anchorMin.Equals(Centre) || !rect.anchorMax.Equals(Centre)))
+            {
+                string to = rect.anchorMax.x != rect.anchorMin.x ? "-" + Format(rect.anchorMax.x) : string.Empty;
+                return $"bar {go.name} {Format(rect.anchorMin.x)}{to}";
+            }
+
             return null;
         }
+
+        private static readonly Vector2 Centre = new Vector2(0.5f, 0.5f);
 
         private static string Format(float value) => value.ToString("0.##", CultureInfo.InvariantCulture);
     }

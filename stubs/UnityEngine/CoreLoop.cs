@@ -188,11 +188,6 @@ namespace UnityEngine
             running.Remove(co);
         }
 
-        public static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (var co in running.Where(c => c.owner == owner && c.stack.Contains(routine)).ToList()) Stop(co);
-        }
-
         public static void StopAll(MonoBehaviour owner)
         {
             foreach (var co in running.Where(c => c.owner == owner).ToList()) Stop(co);

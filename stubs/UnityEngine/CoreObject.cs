@@ -10,8 +10,8 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum HideFlags { None = 0, HideInHierarchy = 1, HideAndDontSave = 61 }
+    public enum FindObjectsSortMode { None }
     public enum FindObjectsInactive { Exclude, Include }
     public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
@@ -24,7 +24,6 @@ namespace UnityEngine
 
         public virtual string name { get => objectName; set => objectName = value; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => id;
         public override string ToString() => $"{name} ({GetType().Name})";
 
         private static bool IsNull(Object o) => ReferenceEquals(o, null) || o.destroyed;
@@ -35,7 +34,6 @@ namespace UnityEngine
         public override int GetHashCode() => id;
 
         public static void Destroy(Object obj, float t = 0f) => Objects.Destroy(obj, t);
-        public static void DestroyImmediate(Object obj) => Objects.DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target)
         {
             var go = target as GameObject ?? (target as Component)?.gameObject;
@@ -44,7 +42,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => (T)Objects.Clone(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Objects.Clone(original, parent, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Objects.Clone(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Objects.Clone(original, null, false, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Objects.Clone(original, parent, false, position, rotation);
 
@@ -52,11 +49,6 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object => Objects.Find<T>(inactive == FindObjectsInactive.Include).ToArray();
         public static T FindFirstObjectByType<T>() where T : Object => Objects.Find<T>(false).FirstOrDefault();
         public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object => Objects.Find<T>(inactive == FindObjectsInactive.Include).FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindFirstObjectByType<T>(inactive);
-        public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => Objects.Find<T>(includeInactive).FirstOrDefault();
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
     }
 
     public sealed class GameObject : Object
@@ -67,7 +59,6 @@ namespace UnityEngine
         [NonSerialized] internal int order;
         private bool active = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -89,12 +80,10 @@ namespace UnityEngine
         }
 
         public Transform transform => transformComponent;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (transformComponent.parent == null || transformComponent.parent.gameObject.activeInHierarchy);
-        public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value)
         {
@@ -134,8 +123,6 @@ namespace UnityEngine
         public bool TryGetComponent<T>(out T component) => transform.TryGetComponent(out component);
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => transform.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponents<T>() => transform.GetComponents<T>();
 
         public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
         {
@@ -157,7 +144,6 @@ namespace UnityEngine
         public GameObject gameObject => gameObjectRef;
         public Transform transform => gameObjectRef?.transform;
         public override string name { get => gameObjectRef?.name; set => gameObjectRef.name = value; }
-        public string tag { get => gameObjectRef.tag; set => gameObjectRef.tag = value; }
         public bool CompareTag(string t) => gameObjectRef.tag == t;
 
         public T GetComponent<T>() => gameObjectRef.components.OfType<T>().FirstOrDefault(c => (c as Object) != null);
@@ -195,9 +181,6 @@ namespace UnityEngine
             }
             return default;
         }
-
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-            => gameObjectRef.SendMessage(methodName, value, options);
     }
 
     public class Behaviour : Component
@@ -234,21 +217,9 @@ namespace UnityEngine
 
         internal void CancelDestroyToken() => destroyCts?.Cancel();
 
-        public bool useGUILayout { get; set; }
-
         public Coroutine StartCoroutine(IEnumerator routine) => Coroutines.Start(this, routine);
         public void StopCoroutine(Coroutine routine) => Coroutines.Stop(routine);
-        public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, routine);
         public void StopAllCoroutines() => Coroutines.StopAll(this);
-
-        public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time));
-        private IEnumerator InvokeLater(string methodName, float time)
-        {
-            yield return new WaitForSeconds(time);
-            Messages.Call(this, methodName, null);
-        }
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object

@@ -78,20 +78,15 @@ namespace UnityEngine
         public static float deltaTime => inFixedStep ? fixedDeltaTime : scaledDelta;
         public static float unscaledDeltaTime { get; private set; }
         public static float fixedDeltaTime { get; set; } = FrameTime;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float time { get; private set; }
-        public static float fixedTime => time;
         public static float unscaledTime { get; private set; }
-        public static float realtimeSinceStartup => unscaledTime;
-        public static float timeSinceLevelLoad => time - levelLoadTime;
         public static int frameCount { get; private set; }
-        internal static float levelLoadTime;
 
         internal static void Reset()
         {
             timeScale = 1f;
             fixedDeltaTime = FrameTime;
-            time = unscaledTime = scaledDelta = unscaledDeltaTime = fixedAccumulator = levelLoadTime = 0f;
+            time = unscaledTime = scaledDelta = unscaledDeltaTime = fixedAccumulator = 0f;
             frameCount = 0;
         }
 
@@ -128,20 +123,6 @@ namespace UnityEngine
         private readonly float until;
         public WaitForSecondsRealtime(float time) => until = Time.unscaledTime + time;
         public override bool keepWaiting => Time.unscaledTime < until - 1e-5f;
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) => this.predicate = predicate;
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) => this.predicate = predicate;
-        public override bool keepWaiting => predicate();
     }
 
     public sealed class Coroutine : YieldInstruction

@@ -47,9 +47,6 @@ namespace UnityEngine.InputSystem.Controls
         public ButtonControl down { get; }
         public ButtonControl left { get; }
         public ButtonControl right { get; }
-
-        public Vector2 ReadValue() =>
-            new Vector2((right.now ? 1f : 0f) - (left.now ? 1f : 0f), (up.now ? 1f : 0f) - (down.now ? 1f : 0f)).normalized;
     }
 
     public class StickControl : DpadControl
@@ -117,7 +114,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl anyKey { get; }
         public ButtonControl enterKey => Control("enter");
         public ButtonControl spaceKey => Control("space");
-        public ButtonControl escapeKey => Control("escape");
         public ButtonControl upArrowKey => Control("upArrow");
         public ButtonControl downArrowKey => Control("downArrow");
         public ButtonControl leftArrowKey => Control("leftArrow");
@@ -152,11 +148,6 @@ namespace UnityEngine.InputSystem
         public static IReadOnlyList<Gamepad> all => InputHost.pad == null ? Array.Empty<Gamepad>() : new[] { InputHost.pad };
 
         public ButtonControl buttonSouth => Control("buttonSouth");
-        public ButtonControl buttonEast => Control("buttonEast");
-        public ButtonControl buttonWest => Control("buttonWest");
-        public ButtonControl buttonNorth => Control("buttonNorth");
-        public ButtonControl startButton => Control("start");
-        public ButtonControl selectButton => Control("select");
         public DpadControl dpad { get; }
         public StickControl leftStick { get; }
 

@@ -36,14 +36,6 @@ namespace UnityEngine
 
         public static int GetLayerCollisionMask(int layer) => layerMasks[layer];
 
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            SetBit(ref layerMasks[layer1], layer2, !ignore);
-            SetBit(ref layerMasks[layer2], layer1, !ignore);
-        }
-
-        private static void SetBit(ref int mask, int bit, bool on) => mask = on ? mask | (1 << bit) : mask & ~(1 << bit);
-
         public static void IgnoreCollision(Collider2D collider1, Collider2D collider2, bool ignore = true)
         {
             if (ignore)

@@ -26,7 +26,7 @@ namespace UnityEngine
             new() { name = name, bounds = new Bounds(Vector3.zero, new Vector3(width, height, 0f)) };
     }
 
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear }
 
     public class ParticleSystem : Component
     {

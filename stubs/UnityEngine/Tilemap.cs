@@ -23,7 +23,7 @@ namespace UnityEngine
 namespace UnityEngine.Tilemaps
 {
     [Flags]
-    public enum TileFlags { None = 0, LockColor = 1, LockTransform = 2, InstantiateGameObjectRuntimeOnly = 4 }
+    public enum TileFlags { None = 0, LockColor = 1 }
 
     public class Tilemap : Behaviour
     {

@@ -11,7 +11,7 @@ namespace UnityEngine.Tilemaps
 
     public class Tile : TileBase
     {
-        public enum ColliderType { None, Sprite, Grid }
+        public enum ColliderType { None, Sprite }
 
         public Color color { get; set; } = Color.white;
         public TileFlags flags { get; set; } = TileFlags.LockColor;

@@ -23,33 +23,17 @@ namespace PrimeTween
     {
         private static readonly List<Shake> Running = new();
 
-        private readonly Shake shake;
-
         static Tween()
         {
             EngineLoop.AfterUpdatePhase += Step;
             EngineLoop.Resetting += Running.Clear;
         }
 
-        private Tween(Shake shake)
-        {
-            this.shake = shake;
-        }
-
         public static Tween ShakeLocalPosition(Transform target, ShakeSettings settings)
         {
             var shake = new Shake { Target = target, Start = target.localPosition, Settings = settings };
             Running.Add(shake);
-            return new Tween(shake);
-        }
-
-        /// Ends the shake early and puts the transform back at its start.
-        public void Stop()
-        {
-            if (shake != null && Running.Remove(shake) && shake.Target != null)
-            {
-                shake.Target.localPosition = shake.Start;
-            }
+            return default;
         }
 
         private static void Step()

@@ -6,9 +6,9 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight }
+    public enum TextAlignmentOptions { TopLeft, Center }
 
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, UpperCase = 8 }
+    public enum FontStyles { Normal = 0, Bold = 1 }
 
     public class TMP_FontAsset : Object
     {
@@ -34,8 +34,6 @@ namespace TMPro
         public float fontSizeMin;
         public float fontSizeMax;
         public int maxVisibleCharacters = 99999;
-
-        public void SetText(string sourceText) => text = sourceText;
 
         /// Fills {0}, {1} with the values (a format after the colon, e.g. {0:00}, as in .NET).
         public void SetText(string sourceText, float arg0, float arg1 = 0f, float arg2 = 0f)

@@ -1,6 +1,5 @@
 // Stand-in for Unity's audio: AudioSource (prints "[sound] <clip>" when it starts), AudioClip, AudioMixer, AudioMixerGroup.
 using System;
-using System.Collections.Generic;
 using UnityEngine.Audio;
 
 namespace UnityEngine
@@ -47,15 +46,7 @@ namespace UnityEngine.Audio
 {
     public sealed class AudioMixer : Object
     {
-        [NonSerialized] private readonly Dictionary<string, float> parameters = new Dictionary<string, float>();
-
-        public bool SetFloat(string name, float value)
-        {
-            parameters[name] = value;
-            return true;
-        }
-
-        public bool GetFloat(string name, out float value) => parameters.TryGetValue(name, out value);
+        public bool SetFloat(string name, float value) => true;
     }
 
     public sealed class AudioMixerGroup : Object

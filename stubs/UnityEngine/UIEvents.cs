@@ -13,8 +13,6 @@ namespace UnityEngine.Events
         [NonSerialized] private List<Delegate> listeners = new List<Delegate>();
 
         protected List<Delegate> Listeners => listeners ??= new List<Delegate>();
-
-        public void RemoveAllListeners() => Listeners.Clear();
     }
 
     [Serializable]

@@ -8,7 +8,7 @@ namespace UnityEngine.UI
     [Serializable]
     public struct Navigation
     {
-        public enum Mode { None, Horizontal, Vertical, Automatic, Explicit }
+        public enum Mode { None, Explicit }
 
         public Mode mode;
         public Selectable selectOnUp;

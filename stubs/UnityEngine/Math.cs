@@ -1,4 +1,4 @@
-// Stand-in for Unity's math value types: vectors, quaternion, colour, bounds, rect, Mathf, Random.
+// Stand-in for Unity's math value types: vectors, quaternion, colour, bounds, rect, layer mask, Mathf, Random.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,4 +1,4 @@
-// Stand-in for Unity's renderers, sprites, particles, animator, URP's Light2D and profiler markers: plain holders, nothing is drawn.
+// Stand-in for Unity's renderers, sprites, particles, camera, animator, sorting groups, URP's Light2D and profiler markers: plain holders, nothing is drawn.
 using System;
 
 namespace UnityEngine

@@ -1,4 +1,4 @@
-// Stand-in for Unity UI's graphics: Graphic, MaskableGraphic, VertexHelper and Image (nothing is drawn).
+// Stand-in for Unity UI's graphics: Graphic, MaskableGraphic, VertexHelper, Image and Material (nothing is drawn).
 using System.Collections.Generic;
 
 namespace UnityEngine.UI

@@ -51,21 +51,25 @@ namespace Host
                 Item iron = Item("Железо"), coal = Item("Уголь"), wood = Item("Дерево"), sandstone = Item("Песчаник");
                 Item molten = Item("Расплавленное железо"), axeHead = Item("Головка топора"), axe = Item("Железный топор");
                 Item horseshoe = Item("Подкова"), nails = Item("Гвозди"), sharpAxe = Item("Заточенный топор");
+                Item sword = Item("Меч"), sharpSword = Item("Острый меч");
                 CraftRecipe smelting = Recipe("Расплавленное железо", CraftStation.Oven, molten, (iron, 1), (coal, 1));
                 CraftRecipe axeHeadRecipe = Recipe("Головка топора", CraftStation.Anvil, axeHead, (molten, 1));
                 CraftRecipe axeRecipe = Recipe("Железный топор", CraftStation.Workbench, axe, (axeHead, 1), (wood, 1));
                 CraftRecipe horseshoeRecipe = Recipe("Подкова", CraftStation.Anvil, horseshoe, (molten, 1));
                 CraftRecipe nailsRecipe = Recipe("Гвозди", CraftStation.Anvil, nails, (molten, 1));
                 CraftRecipe sharpeningRecipe = Recipe("Заточенный топор", CraftStation.Grindstone, sharpAxe, (axe, 1));
+                CraftRecipe swordRecipe = Recipe("Меч", CraftStation.Anvil, sword, (molten, 1));
+                CraftRecipe swordSharpening = Recipe("Острый меч", CraftStation.Grindstone, sharpSword, (sword, 1));
                 CraftOrder lumberjackOrder = Order("Железный топор", axe, 1, 40, smelting, axeHeadRecipe, axeRecipe);
                 CraftOrder horseshoeOrder = Order("Подковы", horseshoe, 2, 25, smelting, horseshoeRecipe);
                 CraftOrder nailsOrder = Order("Гвозди", nails, 2, 20, smelting, nailsRecipe);
+                CraftOrder knightOrder = Order("Острый меч", sharpSword, 1, 60, smelting, swordRecipe, swordSharpening);
 
                 var buildingsRoot = Build.Make("Buildings", root).transform;
                 Building workbench = Building("Верстак", 20, Station<Workbench>("Workbench", templates.transform, 0f, 2f)
                     .Set("recipes", new List<CraftRecipe> { axeRecipe }).gameObject);
                 Building grindstone = Building("Точильный круг", 50, Station<Grindstone>("Grindstone", templates.transform, 0f, 1f)
-                    .Set("recipes", new List<CraftRecipe> { sharpeningRecipe }).gameObject, new Storage.Stack { item = sandstone, amount = 1 });
+                    .Set("recipes", new List<CraftRecipe> { sharpeningRecipe, swordSharpening }).gameObject, new Storage.Stack { item = sandstone, amount = 1 });
                 Building ladder = Data.Get<Building>("Лестница"), lamp = Data.Get<Building>("Фонарь");
 
                 // Services: storage, money, orders, dialogue.
@@ -100,12 +104,13 @@ namespace Host
                 glow.sprite = Sprite.Placeholder("MoltenGlow");
                 oven.Set("moltenGlow", glow);
                 Station<Bellows>("Bellows", buildingsRoot, OvenX - 1.5f, 1f);
-                Station<Anvil>("Anvil", buildingsRoot, AnvilX, 1f).Set("recipes", new List<CraftRecipe> { horseshoeRecipe });
+                Station<Anvil>("Anvil", buildingsRoot, AnvilX, 1f).Set("recipes", new List<CraftRecipe> { swordRecipe, horseshoeRecipe });
 
                 // The order counter, its sign and the customers.
                 var counter = Build.Make("OrderCounter", root);
                 counter.transform.position = new Vector3(CounterX, Floor, 0f);
                 var counterCollider = Trigger(counter, new Vector2(1f, 1f));
+                Build.Add<SpriteRenderer>("View", counter.transform).sprite = Sprite.Placeholder("OrderCounter");
                 var customerPoint = Point("CustomerPoint", root, CounterX - 2.5f);
                 var orderCounter = counter.AddComponent<OrderCounter>()
                     .Set("signAnimation", Skeleton(counter.transform, "Sign", ("Close_state", 1f), ("Close_to_open", 0.5f), ("Open_state", 1f), ("Open_to_close", 0.5f)))
@@ -118,6 +123,9 @@ namespace Host
                     .Set("lumberjackOrder", lumberjackOrder).Set("AxeHeadRecipe", axeHeadRecipe).Set("buildingWorkbench", workbench)
                     .Set("returnForgeCollider", Object.FindFirstObjectByType<AreaModeTrigger>(FindObjectsInactive.Include).GetComponent<Collider2D>());
                 lumberjack.Set("currentCutscene", lumberjackCutscene);
+                // The horse wants the horseshoes that later become its regular order; the knight, his sword sharpened.
+                horse.Set("currentCutscene", horse.gameObject.AddComponent<StoryOrder>().Set("order", horseshoeOrder));
+                knight.Set("currentCutscene", knight.gameObject.AddComponent<StoryOrder>().Set("order", knightOrder));
 
                 // Regular customers come by the schedule from the left.
                 Build.Add<RegularOrderManager>("RegularOrderManager", root)
@@ -156,7 +164,7 @@ namespace Host
                     .Set("task01", task01).Set("task02", task02).Set("task03", task03).Set("NailsRecipe", nailsRecipe);
                 orchestrator.horse1Order = horseshoeOrder;
                 orchestrator.PeasantOrder = nailsOrder;
-                orchestrator.items = new List<Item> { iron, coal, wood, sandstone, molten, axeHead, axe };
+                orchestrator.items = new List<Item> { iron, coal, wood, sandstone, molten, axeHead, axe, sword };
                 orchestrator.buildings = new List<Building> { workbench, grindstone };
                 orchestrator.money = 100;
                 orchestrator.Debug = DebugStart;
@@ -227,22 +235,24 @@ namespace Host
 
                 var sharpen = Ui("SharpenWindow", ui);
                 var sharpenPanel = Ui("Panel", sharpen.transform).GetComponent<RectTransform>();
-                var hold = Btn("HoldButton", sharpenPanel, "ДЕРЖАТЬ");
-                Build.Add<GrindstoneUI>("GrindstoneUI", ui)
+                var grindstone = Build.Add<GrindstoneUI>("GrindstoneUI", ui)
                     .Set("sharpenWindow", sharpen).Set("feedbackPanel", sharpenPanel).Set("circularScaleRoot", Rect("Scale", sharpenPanel))
                     .Set("sharpenTitle", Label("Title", sharpenPanel)).Set("statusText", Label("Status", sharpenPanel))
                     .Set("progressText", Label("Progress", sharpenPanel)).Set("mistakeText", Label("Mistakes", sharpenPanel))
-                    .Set("progressFill", Fill("ProgressFill", sharpenPanel))
-                    .Set("holdButton", hold.gameObject.AddComponent<GrindstoneHoldButton>()).Set("holdButtonSelectable", hold);
+                    .Set("progressFill", Fill("ProgressFill", sharpenPanel));
+                var hold = Btn("HoldButton", sharpenPanel, "ДЕРЖАТЬ");
+                grindstone.Set("holdButton", hold.gameObject.AddComponent<GrindstoneHoldButton>()).Set("holdButtonSelectable", hold)
+                    .Set("holdLoopSource", grindstone.gameObject.AddComponent<AudioSource>());
 
                 var result = Ui("ResultWindow", ui);
-                var stats = Ui("Stats", result.transform).transform;
-                var badge = Label("NewRecord", result.transform);
-                badge.text = "НОВЫЙ РЕКОРД";
-                Build.Add<MinigameResultWindow>("MinigameResultWindow", ui)
+                var resultWindow = Build.Add<MinigameResultWindow>("MinigameResultWindow", ui)
                     .Set("window", result).Set("resultIcon", Build.Image("Icon", result.transform))
                     .Set("resultTitle", Label("Title", result.transform)).Set("qualityText", Label("Quality", result.transform))
-                    .Set("recordText", Label("Record", result.transform)).Set("newRecordBadge", badge.gameObject)
+                    .Set("recordText", Label("Record", result.transform));
+                var badge = Label("NewRecord", result.transform);
+                badge.text = "НОВЫЙ РЕКОРД";
+                var stats = Ui("Stats", result.transform).transform;
+                resultWindow.Set("newRecordBadge", badge.gameObject)
                     .Set("statsRoot", stats).Set("statTemplate", Scope("StatTemplate", stats, "Name", "Value"))
                     .Set("continueButton", Btn("ContinueButton", result.transform, "ДАЛЕЕ"));
 

@@ -1,4 +1,4 @@
-// Stand-in for Unity's renderers, sprites, particles, animator, URP's Light2D and profiler markers: plain holders, nothing is drawn.
+// Stand-in for Unity's renderers, sprites, particles, camera, animator, sorting groups, URP's Light2D and profiler markers: plain holders, nothing is drawn.
 using System;
 
 namespace UnityEngine
@@ -26,7 +26,7 @@ namespace UnityEngine
             new() { name = name, bounds = new Bounds(Vector3.zero, new Vector3(width, height, 0f)) };
     }
 
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear }
 
     public class ParticleSystem : Component
     {

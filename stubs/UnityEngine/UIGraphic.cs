@@ -1,4 +1,4 @@
-// Stand-in for Unity UI's graphics: Graphic, MaskableGraphic, VertexHelper and Image (nothing is drawn).
+// Stand-in for Unity UI's graphics: Graphic, MaskableGraphic, VertexHelper, Image and Material (nothing is drawn).
 using System.Collections.Generic;
 
 namespace UnityEngine.UI
@@ -42,7 +42,7 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple, Filled }
 
         public Sprite sprite;
         public Type type;

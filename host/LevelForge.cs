@@ -261,6 +261,7 @@ namespace Host
                     .Set("window", offer).Set("title", Label("Title", offer.transform)).Set("icon", Build.Image("Icon", offer.transform))
                     .Set("amount", Label("Amount", offer.transform)).Set("reward", Label("Reward", offer.transform))
                     .Set("acceptButton", Btn("AcceptButton", offer.transform, "Принять")).Set("rejectButton", Btn("RejectButton", offer.transform, "Отказать"));
+                Build.Row(offer.transform.Find("AcceptButton").GetComponent<Button>(), offer.transform.Find("RejectButton").GetComponent<Button>());
             }
 
             private static void BuildBuildingMenu(Transform ui, Transform buildingsRoot, Building ladder, Building lamp, Item iron, Item coal)

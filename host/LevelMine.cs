@@ -422,6 +422,7 @@ namespace Host
                 var empty = Text("Empty", w, "Ничего не добыто").gameObject;
                 var close = Btn("Close", w, "ЗАКРЫТЬ");
                 var secondary = Btn("Secondary Close", w, "ОК");
+                Build.Row(close, secondary);
                 return summary.AddComponent<MineRunSummaryWindow>().Set("window", window)
                     .Set("runDepthValue", runDepth).Set("maxDepthValue", maxDepth).Set("newRecordBadge", record)
                     .Set("resourcesRoot", list.transform).Set("resourceTemplate", row).Set("emptyState", empty)
@@ -436,10 +437,11 @@ namespace Host
                 var sosButton = Btn("SOS Button", sos.transform, "SOS");
                 var confirmation = UI("Rescue Confirmation", rescue.transform);
                 Text("Rescue Question", confirmation.transform, "Позвать Бродача? Всё из инвентаря пропадёт.");
+                var yes = Btn("Rescue Confirm", confirmation.transform, "Да");
+                var no = Btn("Rescue Cancel", confirmation.transform, "Нет");
+                Build.Row(yes, no);
                 return rescue.AddComponent<MineRescueUI>().Set("sosButtonRoot", sos).Set("sosButton", sosButton)
-                    .Set("confirmationWindow", confirmation)
-                    .Set("confirmButton", Btn("Rescue Confirm", confirmation.transform, "Да"))
-                    .Set("cancelButton", Btn("Rescue Cancel", confirmation.transform, "Нет"));
+                    .Set("confirmationWindow", confirmation).Set("confirmButton", yes).Set("cancelButton", no);
             }
 
             // The dial's clock (timeSource) is the forge's DayNightController, set by the forge's builder.

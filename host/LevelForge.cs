@@ -407,6 +407,7 @@ namespace Host
             {
                 var image = Build.Image(name, parent);
                 image.type = filled ? Image.Type.Filled : Image.Type.Simple;
+                if (!filled) image.rectTransform.anchorMin = Vector2.zero;
                 return image;
             }
 

@@ -113,9 +113,11 @@ namespace Host
                 }
 
                 Ore("Железо", new Vector3Int(-4, -10, 0), new Vector3Int(-6, -14, 0), new Vector3Int(10, -11, 0),
-                    new Vector3Int(-7, -15, 0), new Vector3Int(7, -16, 0), new Vector3Int(-10, -20, 0), new Vector3Int(12, -19, 0));
+                    new Vector3Int(-7, -15, 0), new Vector3Int(7, -16, 0), new Vector3Int(-10, -20, 0), new Vector3Int(12, -19, 0),
+                    new Vector3Int(-12, -28, 0), new Vector3Int(6, -31, 0), new Vector3Int(-5, -34, 0), new Vector3Int(13, -37, 0), new Vector3Int(-9, -44, 0));
                 Ore("Уголь", new Vector3Int(4, -10, 0), new Vector3Int(2, -13, 0), new Vector3Int(10, -12, 0),
-                    new Vector3Int(-9, -16, 0), new Vector3Int(9, -15, 0), new Vector3Int(-3, -21, 0), new Vector3Int(11, -21, 0));
+                    new Vector3Int(-9, -16, 0), new Vector3Int(9, -15, 0), new Vector3Int(-3, -21, 0), new Vector3Int(11, -21, 0),
+                    new Vector3Int(-1, -28, 0), new Vector3Int(-13, -31, 0), new Vector3Int(9, -34, 0), new Vector3Int(-6, -37, 0), new Vector3Int(3, -44, 0));
                 Ore("Дерево", new Vector3Int(-2, -12, 0), new Vector3Int(6, -11, 0), new Vector3Int(-2, -16, 0));
                 Ore("Песчаник", new Vector3Int(-2, -17, 0), new Vector3Int(5, -22, 0));
                 foreground.SetTile(new Vector3Int(1, -11, 0), rock);

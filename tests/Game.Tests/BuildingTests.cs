@@ -13,9 +13,7 @@ namespace Game.Tests
         // The Debug start: its items (one each), 100 money, the workbench and grindstone, every tab unlocked.
         private static void StartDebug()
         {
-            Scenes.DebugStart = true;
-            try { Play.Start("LevelGame"); }
-            finally { Scenes.DebugStart = false; }
+            Play.Debug();
             Play.Run("wait 125");
         }
 

@@ -31,9 +31,7 @@ namespace Game.Tests
         /// The level in its Debug start, the player put in the mine at (x, y) (its cell dug out), with the lantern or without.
         private static CharacterMain InMine(float x, float y = -9.6f, bool lantern = false)
         {
-            Scenes.DebugStart = true;
-            Play.Start("LevelGame");
-            Scenes.DebugStart = false;
+            Play.Debug();
             Play.Run("wait 2");
             GameModeController.I.SetArea(AreaMode.Mine);
             if (lantern) CharacterActions.I.GiveLantern();

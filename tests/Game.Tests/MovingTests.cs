@@ -16,9 +16,7 @@ namespace Game.Tests
         // The level with the Orchestrator's Debug start: no story takes the player away.
         private static CharacterMain Level(float x, float y)
         {
-            Scenes.DebugStart = true;
-            Play.Start("LevelGame");
-            Scenes.DebugStart = false;
+            Play.Debug();
             Play.Run("wait 2");
             Put(x, y);
             return CharacterMain.I;

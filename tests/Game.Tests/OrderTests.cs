@@ -15,9 +15,7 @@ namespace Game.Tests
         // The level's Debug start (items, money, buildings), the player standing beside the counter.
         private static void StartAtCounter(bool open = true, float spawnInterval = 30f)
         {
-            Scenes.DebugStart = true;
-            Play.Start("LevelGame");
-            Scenes.DebugStart = false;
+            Play.Debug();
             RegularOrderManager.I.Set("minSpawnInterval", spawnInterval).Set("maxSpawnInterval", spawnInterval);
             Play.Run("wait 130");
             CharacterMain.I.transform.position = new Vector3(CounterX + 1f, 0.4f, 0f);

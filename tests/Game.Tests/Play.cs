@@ -17,6 +17,20 @@ namespace Game.Tests
             Program.Start(scene);
         }
 
+        /// Starts the level with the Orchestrator's Debug start (its items, money and buildings) instead of the story.
+        public static void Debug(string prefs = null)
+        {
+            Scenes.DebugStart = true;
+            try
+            {
+                Start("LevelGame", prefs);
+            }
+            finally
+            {
+                Scenes.DebugStart = false;
+            }
+        }
+
         /// Runs the commands, one a line, and returns what the screen commands printed.
         public static string Run(string commands)
         {

@@ -12,9 +12,7 @@ namespace Game.Tests
         [Fact]
         public void The_player_walks_away_from_a_wall_he_was_pushed_against()
         {
-            Scenes.DebugStart = true;
-            Play.Start("LevelGame");
-            Scenes.DebugStart = false;
+            Play.Debug();
             Play.Run("wait 2");
             GameModeController.I.SetArea(AreaMode.Mine);
             var ground = GameObject.Find("Ground").GetComponent<Tilemap>();

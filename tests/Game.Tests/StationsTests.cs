@@ -18,15 +18,7 @@ namespace Game.Tests
         // The level with the Debug start's items, money and buildings, once they have been handed out.
         private static void Level(string prefs = null)
         {
-            Scenes.DebugStart = true;
-            try
-            {
-                Play.Start("LevelGame", prefs);
-            }
-            finally
-            {
-                Scenes.DebugStart = false;
-            }
+            Play.Debug(prefs);
             Play.Run("wait 130");
         }
 
@@ -247,9 +239,7 @@ namespace Game.Tests
         [Fact]
         public void Oven_refuses_without_ingredients_and_keeps_them_when_its_bellows_window_closes()
         {
-            Scenes.DebugStart = true;
-            Play.Start("LevelGame");
-            Scenes.DebugStart = false;
+            Play.Debug();
             var oven = UnityEngine.Object.FindFirstObjectByType<Oven>();
             var smelting = Data.Get<CraftRecipe>("Расплавленное железо");
             Assert.False(oven.CanStart(smelting));

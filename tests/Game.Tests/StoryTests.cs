@@ -128,16 +128,8 @@ namespace Game.Tests
         [Fact]
         public void Debug_start_gives_the_items_money_and_buildings_and_no_story()
         {
-            Scenes.DebugStart = true;
-            try
-            {
-                Play.Start("LevelGame");
-                Play.Run("wait 150");
-            }
-            finally
-            {
-                Scenes.DebugStart = false;
-            }
+            Play.Debug();
+            Play.Run("wait 150");
             Assert.Equal(100, ForgeManager.I.Money);
             Assert.Equal(1, Storage.I.GetAmount(Data.Item("Железо")));
             Assert.True(BuildingMenu.I.IsForgeConstructionUnlocked && BuildingMenu.I.IsUpgradesUnlocked);
@@ -204,23 +196,10 @@ namespace Game.Tests
             Assert.True(Find<Task03>().IsFinished);
         }
 
-        private static void DebugStart()
-        {
-            Scenes.DebugStart = true;
-            try
-            {
-                Play.Start("LevelGame");
-            }
-            finally
-            {
-                Scenes.DebugStart = false;
-            }
-        }
-
         [Fact]
         public void Dialogue_types_with_its_sound_skips_then_advances_and_shows_the_current_devices_keys()
         {
-            DebugStart();
+            Play.Debug();
             // Down the shaft to the building hint.
             Play.Run("wait 120\nhold d\nwait 96\nrelease d\nhold s");
             Until(() => Talking);
@@ -245,7 +224,7 @@ namespace Game.Tests
         [Fact]
         public void Hours_pass_faster_with_the_key_the_light_and_dial_follow_and_the_counter_closes_at_night()
         {
-            DebugStart();
+            Play.Debug();
             var clock = Find<DayNightController>();
             var sun = (UnityEngine.Rendering.Universal.Light2D)clock.Get("surfaceLight");
             float hour = clock.Hour;
@@ -275,7 +254,7 @@ namespace Game.Tests
         [Fact]
         public void Fade_reaches_black_and_back_and_a_cutscene_waits_its_seconds()
         {
-            DebugStart();
+            Play.Debug();
             var image = (UnityEngine.UI.Image)UIFade.I.Get("image");
             Play.Run("wait 130");
             var fade = UIFade.I.FadeToBlack(0.5f);
@@ -301,7 +280,7 @@ namespace Game.Tests
         [Fact]
         public void A_dismissed_line_ends_at_once_and_silences_the_lines_said_right_after_it()
         {
-            DebugStart();
+            Play.Debug();
             Play.Run("wait 90");
             var first = DialogueService.I.Say(Actor.Longbeard, "Раз");
             Play.Run("wait 1");
@@ -328,7 +307,7 @@ namespace Game.Tests
         [Fact]
         public void Longbeard_sleeps_wakes_when_the_player_comes_talks_and_falls_asleep_again()
         {
-            DebugStart();
+            Play.Debug();
             var brodach = Find<Brodach>();
             string State() => brodach.Get("currentState").ToString();
             Play.Run("wait 90");
@@ -352,7 +331,7 @@ namespace Game.Tests
         [Fact]
         public void The_highlight_stays_while_any_request_holds_and_gives_the_colours_back()
         {
-            DebugStart();
+            Play.Debug();
             var view = OrderCounter.I.GetComponentInChildren<SpriteRenderer>();
             var outer = TutorialObjectHighlight.Show(OrderCounter.I);
             var inner = TutorialObjectHighlight.Show(OrderCounter.I.gameObject);
@@ -387,7 +366,7 @@ namespace Game.Tests
         [Fact]
         public void The_clock_turns_days_both_ways_crows_once_a_day_on_the_surface_and_a_new_day_closes_the_counter()
         {
-            DebugStart();
+            Play.Debug();
             var clock = Find<DayNightController>();
             int turned = 0;
             clock.DayChanged += day => turned = day;

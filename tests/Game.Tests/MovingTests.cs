@@ -186,19 +186,21 @@ namespace Game.Tests
                 Play.Run("wait 1");
                 Put(2.5f, FloorY);
                 GameModeController.I.SetArea(AreaMode.Surface);
-                return Play.Run("wait 1\nscreen\nclick ЗАКРЫТЬ");
+                return Play.Run("wait 1\nscreen\nclick Close");
             }
 
             var first = Run(12.5f, iron, coal);
             Assert.Contains("text \"12 м\"\n  text \"12 м\"\n  text \"Новый рекорд!\"", first);
             Assert.Contains("text \"Железо\"\n  text \"x1\"", first);
             Assert.Contains("text \"Уголь\"", first);
+            Assert.Contains("> button Close \"ПЕРЕМЕСТИТЬ НА СКЛАД\"", first);
             Assert.Equal(12, PlayerPrefs.GetInt("HeartOfTheForge.Mine.MaxDepth"));
 
             var second = Run(5f);
             Assert.Contains("text \"5 м\"\n  text \"12 м\"", second);
             Assert.DoesNotContain("Новый рекорд", second);
             Assert.Contains("Ничего не добыто", second);
+            Assert.Contains("> button Close \"ЗАКРЫТЬ\"", second);
             Assert.Equal(12, PlayerPrefs.GetInt("HeartOfTheForge.Mine.MaxDepth"));
         }
 
@@ -227,6 +229,21 @@ namespace Game.Tests
             Assert.DoesNotContain("image UI Fade", screen);
             Assert.Contains("text \"Бродач\"", screen);
             Assert.DoesNotContain("ИТОГИ ВЫЛАЗКИ", screen);
+        }
+
+        [Fact]
+        public void A_player_killed_by_the_slime_is_rescued_alive_and_walks_on_the_surface()
+        {
+            var player = Level(-8.5f, ChamberY);
+            GameModeController.I.SetArea(AreaMode.Mine);
+            Play.Run("wait 330");
+            Assert.False(player.IsAlive);
+
+            // Longbeard's five lines, each typed out at once and then closed.
+            Play.Run("click SOS Button\nclick Да\nwait 110\n" + string.Concat(Enumerable.Repeat("press e\nwait 3\npress e\nwait 3\n", 5)));
+            Play.Run("hold d\nwait 30\nrelease d");
+            Assert.True(player.IsAlive);
+            Assert.True(At.x > 3f, At.ToString());
         }
 
         [Fact]

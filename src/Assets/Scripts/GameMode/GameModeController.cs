@@ -84,6 +84,10 @@ public class GameModeController : SingletonMono<GameModeController>
 		{
 			player.Stop();
 			player.transform.position = destination.position;
+			if (player.Health != null)
+			{
+				player.Health.RestoreFull();
+			}
 		}
 		this.SetArea(AreaMode.Surface);
 		return true;

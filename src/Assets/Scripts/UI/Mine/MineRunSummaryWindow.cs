@@ -20,6 +20,7 @@ public class MineRunSummaryWindow : MonoBehaviour
     [SerializeField] private TMP_Text textCloseButton;
 
 
+    private string closeButtonLabel;
     private bool inputWasBlocked;
     private bool inputBlockCaptured;
 
@@ -28,6 +29,7 @@ public class MineRunSummaryWindow : MonoBehaviour
     private void Awake()
     {
         resourceTemplate.gameObject.SetActive(false);
+        closeButtonLabel = textCloseButton.text;
 
         closeButton.onClick.AddListener(Hide);
         secondaryCloseButton.onClick.AddListener(Hide);
@@ -55,6 +57,8 @@ public class MineRunSummaryWindow : MonoBehaviour
         newRecordBadge.SetActive(isNewRecord);
         if(collectedResources.Count > 0)
             textCloseButton.text = "ПЕРЕМЕСТИТЬ НА СКЛАД";
+        else
+            textCloseButton.text = closeButtonLabel;
         RebuildResources(collectedResources);
 
         if (!window.activeSelf)

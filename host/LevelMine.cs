@@ -322,11 +322,6 @@ namespace Host
                     .Set("_buildingPlayer", building);
                 go.AddComponent<CharacterActions>();
 
-                // The old ladder component stays on the player, switched off: CharacterMain climbs now.
-                var ladder = go.AddComponent<CharacterLadder>().Set("body", body).Set("tilemap", buildings)
-                    .Set("ladderTile", LadderTile());
-                ladder.enabled = false;
-
                 // The portable buildings, named as the dialogue names them.
                 Data.Get<Building>("Лестница", b => b.Set("buildingName", "Лестница").Set("icon", Blank("Лестница"))
                     .Set("moneyCost", 5).Set("requiresFloor", false).Set("tiles", new List<TileBase> { LadderTile() }));

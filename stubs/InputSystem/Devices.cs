@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem.Controls
@@ -106,24 +105,12 @@ namespace UnityEngine.InputSystem
     {
         public static Keyboard current => InputHost.keyboard;
 
-        public Keyboard()
-        {
-            anyKey = Control("anyKey");
-        }
-
-        public ButtonControl anyKey { get; }
         public ButtonControl enterKey => Control("enter");
         public ButtonControl spaceKey => Control("space");
         public ButtonControl upArrowKey => Control("upArrow");
         public ButtonControl downArrowKey => Control("downArrow");
         public ButtonControl leftArrowKey => Control("leftArrow");
         public ButtonControl rightArrowKey => Control("rightArrow");
-
-        internal override bool Advance()
-        {
-            anyKey.next = AllControls.Any(c => c != anyKey && c.next);
-            return base.Advance();
-        }
     }
 
     public class Mouse : InputDevice

@@ -40,17 +40,6 @@ namespace UnityEngine.InputSystem
         /// A control named as in `<Gamepad>/NAME` bindings: "buttonSouth", "start", "dpad/up", "leftStick/left", ...
         public static void SetPad(string button, bool down) => (pad ??= new Gamepad()).Control(button).next = down;
 
-        /// Plugs in a gamepad of a kind: "dualshock", "xinput", anything else a plain gamepad. Replaces the current one.
-        public static void UsePad(string kind)
-        {
-            Gamepad old = pad;
-            pad = kind == "dualshock" ? new DualShockGamepad() : kind == "xinput" ? new XInputController() : new Gamepad();
-            if (lastUsed == old)
-            {
-                lastUsed = pad;
-            }
-        }
-
         /// The controls a binding path like "<Keyboard>/space" or "<Gamepad>/leftStick" names (a stick or d-pad gives its four directions).
         internal static IEnumerable<ButtonControl> Resolve(string path)
         {

@@ -7,7 +7,6 @@ namespace Spine.Unity
     public class SkeletonAnimation : MonoBehaviour
     {
         public SkeletonDataAsset skeletonDataAsset;
-        public float timeScale = 1f;
 
         [NonSerialized] public bool valid;
 
@@ -30,7 +29,7 @@ namespace Spine.Unity
 
         private void Update()
         {
-            if (valid) AnimationState.Update(Time.deltaTime * timeScale);
+            if (valid) AnimationState.Update(Time.deltaTime);
         }
     }
 

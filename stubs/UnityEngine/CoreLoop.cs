@@ -74,7 +74,6 @@ namespace UnityEngine
         internal static bool inFixedStep;
         private static float scaledDelta;
 
-        public static float timeScale { get; set; } = 1f;
         public static float deltaTime => inFixedStep ? fixedDeltaTime : scaledDelta;
         public static float unscaledDeltaTime { get; private set; }
         public static float fixedDeltaTime { get; set; } = FrameTime;
@@ -84,7 +83,6 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            timeScale = 1f;
             fixedDeltaTime = FrameTime;
             time = unscaledTime = scaledDelta = unscaledDeltaTime = fixedAccumulator = 0f;
             frameCount = 0;
@@ -94,7 +92,7 @@ namespace UnityEngine
         {
             frameCount++;
             unscaledDeltaTime = FrameTime;
-            scaledDelta = FrameTime * timeScale;
+            scaledDelta = FrameTime;
             unscaledTime += unscaledDeltaTime;
             time += scaledDelta;
         }

@@ -60,13 +60,11 @@ namespace UnityEngine
     public static class Application
     {
         public static bool QuitRequested { get; internal set; }
-        public static event Action quitting;
 
         /// Ends the host's loop after this frame; the values in PlayerPrefs are saved, as Unity does on quit.
         public static void Quit()
         {
             QuitRequested = true;
-            quitting?.Invoke();
             PlayerPrefs.Save();
         }
     }
@@ -126,16 +124,12 @@ namespace UnityEngine.SceneManagement
         public override int GetHashCode() => handle;
     }
 
-    public enum LoadSceneMode { Single }
-
     public static class SceneManager
     {
         private static readonly List<(string name, Action build)> builders = new List<(string, Action)>();
         private static Scene active;
         private static int? pending;
         private static int handles;
-
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
 
         /// The host registers each scene of the build's list, in order, with the builder that makes its objects.
         public static void Register(string name, Action build) => builders.Add((name, build));
@@ -172,7 +166,6 @@ namespace UnityEngine.SceneManagement
             }
             var made = Objects.All.Skip(before).ToList();
             Lifecycle.Wake(made.SelectMany(g => g.components));
-            sceneLoaded?.Invoke(active, LoadSceneMode.Single);
         }
 
         internal static void ProcessLoad()

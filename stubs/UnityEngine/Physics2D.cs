@@ -189,15 +189,11 @@ namespace UnityEngine
 
             foreach (var (rb, own) in bodies)
             {
-                if (rb.bodyType == RigidbodyType2D.Static)
-                    continue;
-                if (rb.bodyType == RigidbodyType2D.Dynamic)
-                    rb.linearVelocity += gravity * (rb.gravityScale * dt);
+                rb.linearVelocity += gravity * (rb.gravityScale * dt);
                 Vector2 move = rb.linearVelocity * dt;
-                bool solid = rb.bodyType == RigidbodyType2D.Dynamic;
-                if (MoveAxis(rb, own, owners, 0, move.x, solid))
+                if (MoveAxis(rb, own, owners, 0, move.x))
                     rb.linearVelocityX = 0f;
-                if (MoveAxis(rb, own, owners, 1, move.y, solid))
+                if (MoveAxis(rb, own, owners, 1, move.y))
                     rb.linearVelocityY = 0f;
             }
 
@@ -206,14 +202,12 @@ namespace UnityEngine
 
         /// Moves the body by `d` along one axis and pushes it back out of the solid boxes it ran into.
         private static bool MoveAxis(Rigidbody2D rb, List<Collider2D> own, Dictionary<Collider2D, Rigidbody2D> owners,
-            int axis, float d, bool solid)
+            int axis, float d)
         {
             if (d == 0f)
                 return false;
             Vector3 p = rb.transform.position;
             rb.transform.position = axis == 0 ? new Vector3(p.x + d, p.y, p.z) : new Vector3(p.x, p.y + d, p.z);
-            if (!solid)
-                return false;
             float back = 0f;
             foreach (Collider2D c in own)
             {
@@ -265,7 +259,7 @@ namespace UnityEngine
             foreach (Collider2D c in all)
             {
                 Rigidbody2D rb = owners[c];
-                if (rb == null || !rb.simulated || rb.bodyType == RigidbodyType2D.Static)
+                if (rb == null || !rb.simulated)
                     continue;
                 Bounds cb = c.bounds;
                 foreach (var (o, b) in Gather(cb.min, cb.max, ~0, true))

@@ -11,13 +11,8 @@ namespace UnityEngine.Tilemaps
 
     public class Tile : TileBase
     {
-        public enum ColliderType { None, Sprite }
-
         public Color color { get; set; } = Color.white;
         public TileFlags flags { get; set; } = TileFlags.LockColor;
-        public ColliderType colliderType { get; set; } = ColliderType.Sprite;
-
-        internal override bool HasCollider => colliderType != ColliderType.None;
     }
 
     public class RuleTile : TileBase

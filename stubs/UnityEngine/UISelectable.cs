@@ -61,9 +61,6 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
-        public float minValue;
-        public float maxValue = 1f;
-        public bool wholeNumbers;
         public UnityEvent<float> onValueChanged = new UnityEvent<float>();
         [SerializeField] private float m_Value;
 
@@ -78,14 +75,13 @@ namespace UnityEngine.UI
         /// Left and right move the value by a tenth of the range; up and down navigate.
         internal override void Navigate(int x, int y)
         {
-            if (x != 0 && IsInteractable()) value += x * (maxValue - minValue) / 10f;
+            if (x != 0 && IsInteractable()) value += x / 10f;
             else base.Navigate(x, y);
         }
 
         private void Set(float input, bool notify)
         {
-            float newValue = Mathf.Clamp(input, minValue, maxValue);
-            if (wholeNumbers) newValue = Mathf.RoundToInt(newValue);
+            float newValue = Mathf.Clamp01(input);
             if (newValue == m_Value) return;
             m_Value = newValue;
             if (notify) onValueChanged.Invoke(newValue);

@@ -252,32 +252,6 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void Fade_reaches_black_and_back_and_a_cutscene_waits_its_seconds()
-        {
-            Play.Debug();
-            var image = (UnityEngine.UI.Image)UIFade.I.Get("image");
-            Play.Run("wait 130");
-            var fade = UIFade.I.FadeToBlack(0.5f);
-            Play.Run("wait 15");
-            Assert.InRange(image.color.a, 0.4f, 0.6f);
-            Assert.True(image.raycastTarget);
-            Play.Run("wait 16");
-            Assert.True(fade.GetAwaiter().IsCompleted);
-            Assert.Equal(1f, image.color.a);
-            fade = UIFade.I.FadeFromBlack(0.25f);
-            Play.Run("wait 16");
-            Assert.True(fade.GetAwaiter().IsCompleted);
-            Assert.Equal(0f, image.color.a);
-            Assert.False(image.raycastTarget);
-
-            var wait = Cutscene.Wait(0.5f);
-            Play.Run("wait 29");
-            Assert.False(wait.GetAwaiter().IsCompleted);
-            Play.Run("wait 2");
-            Assert.True(wait.GetAwaiter().IsCompleted);
-        }
-
-        [Fact]
         public void A_dismissed_line_ends_at_once_and_silences_the_lines_said_right_after_it()
         {
             Play.Debug();

@@ -72,9 +72,8 @@ namespace UnityEngine
         public const float FrameTime = 1f / 60f;
         internal static float fixedAccumulator;
         internal static bool inFixedStep;
-        private static float scaledDelta;
 
-        public static float deltaTime => inFixedStep ? fixedDeltaTime : scaledDelta;
+        public static float deltaTime => inFixedStep ? fixedDeltaTime : unscaledDeltaTime;
         public static float unscaledDeltaTime { get; private set; }
         public static float fixedDeltaTime { get; set; } = FrameTime;
         public static float time { get; private set; }
@@ -84,7 +83,7 @@ namespace UnityEngine
         internal static void Reset()
         {
             fixedDeltaTime = FrameTime;
-            time = unscaledTime = scaledDelta = unscaledDeltaTime = fixedAccumulator = 0f;
+            time = unscaledTime = unscaledDeltaTime = fixedAccumulator = 0f;
             frameCount = 0;
         }
 
@@ -92,9 +91,8 @@ namespace UnityEngine
         {
             frameCount++;
             unscaledDeltaTime = FrameTime;
-            scaledDelta = FrameTime;
             unscaledTime += unscaledDeltaTime;
-            time += scaledDelta;
+            time += unscaledDeltaTime;
         }
     }
 

@@ -14,7 +14,6 @@ namespace Game.Tests
     {
         // One swing of the pickaxe: its hit lands 15 frames in, the swing ends at 30.
         private const string Dig = "hold f\nwait 2\nrelease f\nwait 30";
-        private const string Dismiss = "press e\nwait 3\npress e\nwait 3";
 
         private static Tilemap Map(string name) => GameObject.Find(name).GetComponent<Tilemap>();
 
@@ -55,7 +54,7 @@ namespace Game.Tests
             Assert.Equal(1, Drops("Железо"));
             Assert.Contains("худшую кирку", Dialogue());
 
-            output = Play.Run(Dismiss + "\nhold a\nwait 15\nrelease a\nhold w\n" + Dig + "\nrelease w\nhold s\n" + Dig + "\nrelease s\nwait 20\nhold d\n" + Dig + "\nrelease d");
+            output = Play.Run(Play.Dismiss + "\nhold a\nwait 15\nrelease a\nhold w\n" + Dig + "\nrelease w\nhold s\n" + Dig + "\nrelease s\nwait 20\nhold d\n" + Dig + "\nrelease d");
             Assert.False(Has("Ground", -4, -9));
             Assert.False(Has("Ground", -4, -11));
             Assert.False(Has("Ground", -3, -11));
@@ -71,7 +70,7 @@ namespace Game.Tests
             var cracks = Map("Cracks");
             Play.Run("hold a\n" + Dig + "\nrelease a");
             Assert.Equal("Crack 50", cracks.GetTile(new Vector3Int(4, -25, 0)).name);
-            Play.Run("hold a\n" + Dig + "\nrelease a\n" + Dismiss);
+            Play.Run("hold a\n" + Dig + "\nrelease a\n" + Play.Dismiss);
             Assert.False(Has("Ground", 4, -25));
             Assert.Null(cracks.GetTile(new Vector3Int(4, -25, 0)));
 
@@ -109,7 +108,7 @@ namespace Game.Tests
                 "Я ничего не вижу. Даже собственных плохих решений.", "Нет света, нет работы. Мне нравится это правило.",
                 "Копать в полной темноте? Отличный способ узнать, что у меня под ногами. Один раз." });
 
-            Play.Run(Dismiss);
+            Play.Run(Play.Dismiss);
             CharacterActions.I.GiveLantern();
             output = Play.Run("hold s\n" + Dig + "\nrelease s");
             Assert.Contains("[sound] Invulnerable", output);
@@ -127,7 +126,7 @@ namespace Game.Tests
         public void A_drop_is_picked_into_the_inventory_window_and_refused_when_the_inventory_is_full()
         {
             InMine(-2.5f);
-            Play.Run("hold a\n" + Dig + "\nrelease a\n" + Dismiss + "\nwait 60");
+            Play.Run("hold a\n" + Dig + "\nrelease a\n" + Play.Dismiss + "\nwait 60");
             var screen = Play.Run("screen");
             Assert.Equal(7, Count(screen, "image Slot "));
             Assert.Contains("text \"[e] Подобрать Железо\"", screen);
@@ -179,7 +178,7 @@ namespace Game.Tests
             Assert.Contains("фонарь Бродача", Dialogue());
             Assert.Equal(money + 50, ForgeManager.I.Money);
 
-            screen = Play.Run(Dismiss + "\nwait 10\npress e\nwait 2");
+            screen = Play.Run(Play.Dismiss + "\nwait 10\npress e\nwait 2");
             Assert.DoesNotContain("[sound] Quest", screen);
             Assert.Equal(money + 50, ForgeManager.I.Money);
             Assert.Contains("fill 0.93\n  text \"УР. 1  28с\"", Play.Run("wait 100\nscreen"));
@@ -205,7 +204,7 @@ namespace Game.Tests
             Assert.NotNull(Dialogue());
 
             BuildingPlayer.I.AddBuilding(Data.Get<Building>("Фонарь"), 1);
-            Play.Run(Dismiss + "\npress q\nwait 2\nhold d\n" + Dig + "\nrelease d");
+            Play.Run(Play.Dismiss + "\npress q\nwait 2\nhold d\n" + Dig + "\nrelease d");
             Assert.False(Has("Ground", 2, -10));
             Assert.True(Lamp.CheckIllumination(new Vector2(3.9f, -9.5f)));
             Assert.False(Lamp.CheckIllumination(new Vector2(4.1f, -9.5f)));

@@ -239,8 +239,8 @@ namespace Game.Tests
             Play.Run("wait 330");
             Assert.False(player.IsAlive);
 
-            // Longbeard's five lines, each typed out at once and then closed.
-            Play.Run("click SOS Button\nclick Да\nwait 110\n" + string.Concat(Enumerable.Repeat("press e\nwait 3\npress e\nwait 3\n", 5)));
+            // Longbeard's five lines.
+            Play.Run("click SOS Button\nclick Да\nwait 110\n" + string.Join("\n", Enumerable.Repeat(Play.Dismiss, 5)));
             Play.Run("hold d\nwait 30\nrelease d");
             Assert.True(player.IsAlive);
             Assert.True(At.x > 3f, At.ToString());

@@ -11,6 +11,9 @@ namespace Game.Tests
     /// Starts the game through the host at a scene, with a fresh PlayerPrefs file, and plays commands.
     public static class Play
     {
+        /// Closes the dialogue's line: the first press shows it whole, the second goes on.
+        public const string Dismiss = "press e\nwait 3\npress e\nwait 3";
+
         public static void Start(string scene = "Bootstrap", string prefs = null)
         {
             PlayerPrefs.FilePath = prefs ?? Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".prefs");

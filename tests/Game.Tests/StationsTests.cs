@@ -120,6 +120,28 @@ namespace Game.Tests
             var screen = Play.Run("press tab\nwait 2\n" + BuildSelected + "press e\nwait 2\npress enter\nwait 2\npress e\nwait 2\nscreen");
             Assert.Contains("text \"Удерживайте стрелку в золотой зоне [a] / [d]\"", screen);
             Assert.Contains("СБОРКА: Железный топор", Play.Run("press escape\nscreen"));
+            Assert.Contains("[sound] WorkbenchTensionLoop", Balance());
+            screen = Play.Run("wait 40\nscreen");
+            Assert.Contains("text \"Железный топор\"\n  text \"КАЧЕСТВО  Мастерское — 100%\"", screen);
+            Assert.Contains("text \"Срывы баланса\"\n  text \"0\"", screen);
+            Play.Run("wait 30\npress enter\nwait 2");
+            Assert.Equal(2, Stored("Железный топор"));
+            Assert.Equal(0, Stored("Головка топора") + Stored("Дерево"));
+
+            // With no result window in the scene the axe is made all the same.
+            UnityEngine.Object.Destroy(MinigameResultWindow.I.gameObject);
+            Storage.I.TryAdd(Data.Item("Головка топора"), 1);
+            Storage.I.TryAdd(Data.Item("Дерево"), 1);
+            Play.Run("wait 2\npress e\nwait 2\npress enter\nwait 2\npress e\nwait 2");
+            Balance();
+            Play.Run("wait 40");
+            Assert.Equal(3, Stored("Железный топор"));
+            Assert.False(UnityEngine.Object.FindFirstObjectByType<Workbench>().IsBusy);
+        }
+
+        // Holds the workbench's marker in the middle with a and d until the balance is kept; returns what was heard.
+        private static string Balance()
+        {
             string held = null;
             var sounds = new StringWriter();
             for (int i = 0; i < 600 && WorkbenchUI.I.IsBalancing; i++)
@@ -131,13 +153,7 @@ namespace Game.Tests
                 sounds.Write(Play.Run("wait 1"));
             }
             if (held != null) Play.Run("release " + held);
-            Assert.Contains("[sound] WorkbenchTensionLoop", sounds.ToString());
-            screen = Play.Run("wait 40\nscreen");
-            Assert.Contains("text \"Железный топор\"\n  text \"КАЧЕСТВО  Мастерское — 100%\"", screen);
-            Assert.Contains("text \"Срывы баланса\"\n  text \"0\"", screen);
-            Play.Run("wait 30\npress enter\nwait 2");
-            Assert.Equal(2, Stored("Железный топор"));
-            Assert.Equal(0, Stored("Головка топора") + Stored("Дерево"));
+            return sounds.ToString();
         }
 
         [Fact]
@@ -147,26 +163,40 @@ namespace Game.Tests
             var screen = Play.Run("press tab\nwait 2\npress downArrow\nwait 2\n" + BuildSelected + "press e\nwait 2\npress enter\nwait 2\npress e\nwait 2\nscreen");
             Assert.Contains("ЗАТОЧКА: Заточенный топор", screen);
             Assert.Equal(0, Stored("Железный топор"));
-            var button = UnityEngine.Object.FindFirstObjectByType<GrindstoneHoldButton>();
-            var mouse = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
-
-            // Pressed when the yellow margin before a green zone comes, let go in the yellow after it; held on into red once.
-            var status = (TMPro.TMP_Text)GrindstoneUI.I.Get("statusText");
-            for (int i = 0; i < 12 && !status.text.Contains("ГОТОВ"); i++)
-            {
-                Until(() => status.text.StartsWith("ЖЁЛТАЯ ЗОНА"), 80);
-                button.OnPointerDown(mouse);
-                Play.Run(i == 0 ? "wait 38" : "wait 29");
-                if (i == 0) Assert.Equal("ОШИБКА — отпустите кнопку!", status.text);
-                button.OnPointerUp(mouse);
-                Play.Run("wait 16");
-            }
+            Sharpen(redOnce: true);
             screen = Play.Run("wait 40\nscreen");
             Assert.Matches("text \"Заточенный топор\"\n  text \"КАЧЕСТВО  Хорошее — 8[789]%\"", screen);
             Assert.Contains("text \"Нажатия в красной зоне\"\n  text \"1\"\n  text \"Пропуски зелёной зоны\"\n  text \"0\"", screen);
             Play.Run("wait 30\npress enter\nwait 2");
             Assert.Equal(1, Stored("Заточенный топор"));
             Assert.False(UnityEngine.Object.FindFirstObjectByType<Grindstone>().IsBusy);
+
+            // With no result window in the scene the axe is sharpened all the same.
+            UnityEngine.Object.Destroy(MinigameResultWindow.I.gameObject);
+            Storage.I.TryAdd(Data.Item("Железный топор"), 1);
+            Play.Run("wait 2\npress e\nwait 2\npress enter\nwait 2\npress e\nwait 2");
+            Sharpen(redOnce: false);
+            Play.Run("wait 40");
+            Assert.Equal(2, Stored("Заточенный топор"));
+            Assert.False(UnityEngine.Object.FindFirstObjectByType<Grindstone>().IsBusy);
+        }
+
+        // Presses the hold button when the yellow margin before a green zone comes and lets go in the yellow after it;
+        // the first time held on into red when asked.
+        private static void Sharpen(bool redOnce)
+        {
+            var button = UnityEngine.Object.FindFirstObjectByType<GrindstoneHoldButton>();
+            var mouse = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+            var status = (TMPro.TMP_Text)GrindstoneUI.I.Get("statusText");
+            for (int i = 0; i < 12 && !status.text.Contains("ГОТОВ"); i++)
+            {
+                Until(() => status.text.StartsWith("ЖЁЛТАЯ ЗОНА"), 80);
+                button.OnPointerDown(mouse);
+                Play.Run(i == 0 && redOnce ? "wait 38" : "wait 29");
+                if (i == 0 && redOnce) Assert.Equal("ОШИБКА — отпустите кнопку!", status.text);
+                button.OnPointerUp(mouse);
+                Play.Run("wait 16");
+            }
         }
 
         [Fact]

@@ -336,7 +336,7 @@ public sealed class BellowsUI : Singleton<BellowsUI>
         }
         else
         {
-            ResetSession();
+            FinalizeSmelting(qualityScore);
         }
     }
 

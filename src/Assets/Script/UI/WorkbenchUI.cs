@@ -100,7 +100,7 @@ public class WorkbenchUI : Singleton<WorkbenchUI>, ICraftUIClient
         if (balanceStatusText != null)
         {
             balanceStatusPrompt = balanceStatusText.GetComponent<InputPromptText>();
-            if (balanceStatusPrompt is null)
+            if (balanceStatusPrompt == null)
             {
                 balanceStatusPrompt = balanceStatusText.gameObject.AddComponent<InputPromptText>();
             }
@@ -562,7 +562,7 @@ public class WorkbenchUI : Singleton<WorkbenchUI>, ICraftUIClient
         if (MinigameResultWindow.I != null)
             MinigameResultWindow.I.Show(resultData, () => FinalizeCraft(qualityScore));
         else
-            ResetSession();
+            FinalizeCraft(qualityScore);
     }
 
     private void FinalizeCraft(float qualityScore)

@@ -533,7 +533,7 @@ public sealed class GrindstoneUI : Singleton<GrindstoneUI>, ICraftUIClient
         }
         else
         {
-            ResetSession(false);
+            FinalizeCraft();
         }
     }
     private void FinalizeCraft()

@@ -464,7 +464,7 @@ public class AnvilUI : Singleton<AnvilUI>, ICraftUIClient
         }
         else
         {
-            ResetSession();
+            FinalizeCraft(qualityScore);
         }
     }
 

@@ -46,7 +46,7 @@ public class Brodach : MonoBehaviour
 
     private void Awake()
     {
-        if (skeletonAnimation is null)
+        if (skeletonAnimation == null)
             skeletonAnimation = GetComponentInChildren<SkeletonAnimation>(true);
 
         if (skeletonAnimation == null)

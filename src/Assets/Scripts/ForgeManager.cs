@@ -21,7 +21,7 @@ public class ForgeManager : Singleton<ForgeManager>
 
     [SerializeField]private List<Building> playerBuildings;
     public List<Building> PlayerBuildings { get => playerBuildings; set => playerBuildings = value; }
-    private int indexPlayerBuilding = -1;
+    private int indexPlayerBuilding = 0;
 
     public Building GetCurrentPlayerBuilding()
     {

@@ -17,7 +17,7 @@ public class LightFlicker : MonoBehaviour
 
     private void Awake()
     {
-        if (light2D is null)
+        if (light2D == null)
             light2D = GetComponent<Light2D>();
 
         _baseIntensity = light2D.intensity;

@@ -38,7 +38,7 @@ public class AbstractCharacter : MonoBehaviour
     /// <param name="destination">The destination transform.</param>
     public UniTask Approach(Transform destination)
     {
-        if (customerMover is null)
+        if (customerMover == null)
         {
             customerMover = GetComponent<CustomerMover>();
         }
@@ -52,7 +52,7 @@ public class AbstractCharacter : MonoBehaviour
     /// <param name="destination">The destination position.</param>
     public UniTask Approach(Vector3 destination)
     {
-        if (customerMover is null)
+        if (customerMover == null)
         {
             customerMover = GetComponent<CustomerMover>();
         }
@@ -62,7 +62,7 @@ public class AbstractCharacter : MonoBehaviour
 
     public UniTask<bool> Approach(Transform destination, CancellationToken cancellationToken)
     {
-        if (customerMover is null)
+        if (customerMover == null)
         {
             customerMover = GetComponent<CustomerMover>();
         }
@@ -72,7 +72,7 @@ public class AbstractCharacter : MonoBehaviour
 
     public UniTask<bool> Approach(Vector3 destination, CancellationToken cancellationToken)
     {
-        if (customerMover is null)
+        if (customerMover == null)
         {
             customerMover = GetComponent<CustomerMover>();
         }
@@ -85,7 +85,7 @@ public class AbstractCharacter : MonoBehaviour
     /// </summary>
     public UniTask Leave()
     {
-        if (customerMover is null)
+        if (customerMover == null)
         {
             customerMover = GetComponent<CustomerMover>();
         }

@@ -136,7 +136,7 @@ public class CharacterView : MonoBehaviour
 
     private void Awake()
     {
-        if (skeletonAnimation is null)
+        if (skeletonAnimation == null)
         {
             skeletonAnimation = GetComponentInChildren<SkeletonAnimation>(true);
         }

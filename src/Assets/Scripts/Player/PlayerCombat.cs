@@ -18,7 +18,7 @@ namespace GamePlay
 
         private void Awake()
         {
-            if (playerMiner is null)
+            if (playerMiner == null)
             {
                 playerMiner = GetComponent<PlayerMiner>();
             }

@@ -597,7 +597,7 @@ public class OrderCounter : Singleton<OrderCounter>, IInteractable
 
     private void InitializeSignAnimation()
     {
-        if (signAnimation is null)
+        if (signAnimation == null)
         {
             signAnimation = GetComponentInChildren<SkeletonAnimation>(true);
         }

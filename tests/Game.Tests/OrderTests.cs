@@ -97,15 +97,12 @@ namespace Game.Tests
             Assert.Equal(Order("Железный топор"), OrderSystem.I.CurrentOrder.Order);
             Assert.True(RegularOrderManager.I.IsUnlocked(Order("Железный топор")));
 
-            // Guidance through the stations: the workbench put up, iron and coal to the oven, the molten iron to the
-            // anvil, the axe head and wood to the workbench.
+            // Guidance through the stations: the workbench put up, iron and coal to the oven (the player is already in
+            // the forge), the molten iron to the anvil, the axe head and wood to the workbench.
             Talk(() => !Dialogue());
             UnityEngine.Object.Instantiate(Data.Get<Building>("Верстак").Prefab);
             WaitFor(() => ScreenHas("Другое дело!"));
-            Talk(() => !Dialogue());
-            Assert.DoesNotContain("печь", Play.Run("wait 30\nscreen"));
-            CharacterMain.I.transform.position = new Vector3(0.5f, 0.4f, 0f);
-            WaitFor(() => ScreenHas("Железо и уголь есть. Загрузи их в печь"));
+            Talk(() => ScreenHas("Железо и уголь есть. Загрузи их в печь"));
             Talk(() => !Dialogue());
             Storage.I.TryAdd(Item("Расплавленное железо"), 1);
             WaitFor(() => ScreenHas("Неси его к наковальне"));
@@ -189,6 +186,12 @@ namespace Game.Tests
             OrderCounter.I.ReleaseCustomer(lumberjack);
             Assert.Contains("RegularCustomer_Подковы (-17.0)", Play.Run("wait 60\nscreen"));
             Assert.Contains("[e] Обсудить заказ", Play.Run("wait 60\nscreen"));
+
+            // A story offer that another offer takes the place of is taken, so its story goes on.
+            var story = RegularOrderOfferUI.I.ShowStoryOrder(Order("Гвозди"));
+            RegularOrderOfferUI.I.Show(OrderCounter.I.CurrentCustomerRequest, () => false, null, null);
+            Assert.True(story.GetAwaiter().IsCompleted);
+            Assert.True(RegularOrderOfferUI.I.IsVisible);
         }
 
         [Fact]
@@ -278,6 +281,19 @@ namespace Game.Tests
             Assert.False(system.CompleteOrder());
             Play.Run("wait 1");
             Assert.True(done.GetAwaiter().IsCompleted);
+
+            // A reward that no longer fits in storage leaves the goods there, the money unpaid and the order open.
+            var next = ScriptableObject.CreateInstance<CraftOrder>().Set("result", ring).Set("amount", 1)
+                .Set("reward", Item("Жемчуг")).Set("rewardAmount", 1).Set("moneyReward", 30);
+            Assert.True(system.TryStartOrder(next, OrderType.Regular));
+            system.OnItemCrafted(ring, null, 1f);
+            Storage.I.TryAdd(ring, 2);
+            Item stone = Item("Камень");
+            Storage.I.TryAdd(stone, (Storage.I.Capacity - Storage.I.Stacks.Count) * stone.MaxStackSize);
+            Assert.False(system.CompleteOrder());
+            Assert.Equal(2, Storage.I.GetAmount(ring));
+            Assert.Equal(money + 30, ForgeManager.I.Money);
+            Assert.Same(next, system.CurrentOrder.Order);
         }
 
         [Fact]

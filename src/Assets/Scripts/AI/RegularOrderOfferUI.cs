@@ -127,7 +127,7 @@ public sealed class RegularOrderOfferUI : Singleton<RegularOrderOfferUI>
             }
             else
             {
-                Hide();
+                Accept();
             }
         }
 

@@ -35,9 +35,13 @@ public class OrderSystem : Singleton<OrderSystem>
             return false;
 
         ItemQualityData quality = ItemQualityData.Combine(delivered);
+        if (active.Order.Reward != null && !Storage.I.TryAdd(active.Order.Reward, active.Order.RewardAmount, quality))
+        {
+            Storage.I.TryAdd(active.Order.Result, delivered);
+            return false;
+        }
+
         ForgeManager.I.Money += active.Order.MoneyReward;
-        if (active.Order.Reward != null)
-            Storage.I.TryAdd(active.Order.Reward, active.Order.RewardAmount, quality);
 
         CurrentOrder = null;
         LastCompletedMoneyReward = active.Order.MoneyReward;

@@ -227,7 +227,8 @@ public class LumberjackOrder : AbstractCutscene
             }
             else if (HasIngredients(smeltingRecipe))
             {
-                if (!await WaitForStage(activeOrder, IsPlayerAtForgeEntrance))
+                if (!await WaitForStage(activeOrder,
+                        () => IsPlayerAtForgeEntrance() || GameModeController.I.Area.State == AreaMode.Surface))
                 {
                     return;
                 }

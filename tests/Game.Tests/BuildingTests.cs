@@ -205,6 +205,21 @@ namespace Game.Tests
             Assert.False(player.TryRemove());
             Assert.Equal(new[] { ladder }, player.Buildings);
             Assert.Contains("  image Player Building Icon Лестница\n  text \"1\"\n", Play.Run("screen"));
+
+            // A building two cells wide needs both free, takes both and is removed whole.
+            Tile left = ScriptableObject.CreateInstance<Tile>(), right = ScriptableObject.CreateInstance<Tile>();
+            var bench = ScriptableObject.CreateInstance<Building>().Set("size", new Vector2Int(2, 1))
+                .Set("requiresFloor", false).Set("tiles", new List<TileBase> { left, right });
+            var map = GameObject.Find("Grid").transform.Find("Buildings").GetComponent<Tilemap>();
+            player.AddBuilding(bench);
+            player.NextPlayerBuilding();
+            player.transform.position = new Vector3(-1.5f, -9.5f, 0f);
+            Assert.False(player.TryBuild());
+            player.transform.position = new Vector3(-1.5f, -8.5f, 0f);
+            Assert.True(player.TryBuild());
+            Assert.Equal(new TileBase[] { left, right }, new[] { map.GetTile(new Vector3Int(-2, -9, 0)), map.GetTile(new Vector3Int(-1, -9, 0)) });
+            Assert.True(player.TryRemove());
+            Assert.Null(map.GetTile(new Vector3Int(-1, -9, 0)));
         }
 
         [Fact]

@@ -44,7 +44,8 @@ public class BuildingPlayer : Singleton<BuildingPlayer>
         if (current.HasPrefab)
             instance = Instantiate(current.Prefab, buildingsTilemap.GetCellCenterWorld(cell), Quaternion.identity, buildingsRoot);
         else
-            buildingsTilemap.SetTile(cell, current.GetTile(0, 0));
+            foreach (Vector3Int at in Cells(cell, current))
+                buildingsTilemap.SetTile(at, current.GetTile(at.x - cell.x, at.y - cell.y));
 
         placed[cell] = (current, instance);
         int index = buildings.IndexOf(current);
@@ -67,7 +68,8 @@ public class BuildingPlayer : Singleton<BuildingPlayer>
         if (entry.Instance != null)
             Destroy(entry.Instance);
         else
-            buildingsTilemap.SetTile(cell, null);
+            foreach (Vector3Int at in Cells(cell, entry.Building))
+                buildingsTilemap.SetTile(at, null);
 
         SoundManager.I.PlaySound(SoundID.BuildingRemove);
         AddBuilding(entry.Building);
@@ -82,11 +84,19 @@ public class BuildingPlayer : Singleton<BuildingPlayer>
             HUD.I.ShowPlayerBuilding(current.Icon, buildings.Count(building => building == current));
     }
 
-    // The mine cell must be free of ground and buildings, with ground below when the building needs a floor.
+    // The building's mine cells must be free of ground and buildings, with ground below its bottom row when it needs a floor.
     private bool CanBuild(Vector3Int cell, Building building)
     {
-        return !groundTilemap.HasTile(cell) && !buildingsTilemap.HasTile(cell) && !placed.ContainsKey(cell) &&
-               (!building.RequiresFloor || groundTilemap.HasTile(cell + Vector3Int.down));
+        return Cells(cell, building).All(at => !groundTilemap.HasTile(at) && !buildingsTilemap.HasTile(at) && !placed.ContainsKey(at) &&
+               (!building.RequiresFloor || at.y > cell.y || groundTilemap.HasTile(at + Vector3Int.down)));
+    }
+
+    // The cells a building takes from its bottom-left cell, by rows from the bottom up.
+    private static IEnumerable<Vector3Int> Cells(Vector3Int cell, Building building)
+    {
+        for (int y = 0; y < building.Size.y; y++)
+            for (int x = 0; x < building.Size.x; x++)
+                yield return cell + new Vector3Int(x, y, 0);
     }
 
     private void OnChanged()

@@ -167,6 +167,14 @@ namespace Game.Tests
             Assert.Contains("[sound] AmbienceForge", heard);
             Assert.Contains("text \"ИТОГИ ВЫЛАЗКИ\"", heard);
             Assert.DoesNotContain("SOS", heard);
+
+            // The forge's music asked for again while it still fades out to the mine's: the forge's plays.
+            SoundManager.I.PlayMusic(SoundID.MusicMine);
+            Play.Run("wait 5");
+            SoundManager.I.PlayMusic(SoundID.MusicForge);
+            heard = Play.Run("wait 120");
+            Assert.Contains("[sound] MusicForge", heard);
+            Assert.DoesNotContain("MusicMine", heard);
         }
 
         [Fact]

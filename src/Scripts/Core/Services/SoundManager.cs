@@ -36,6 +36,7 @@ public sealed class SoundManager : Singleton<SoundManager>
     private AudioSource ambienceSource;
     private Coroutine musicFade;
     private Coroutine ambienceFade;
+    private readonly Dictionary<AudioSource, AudioClip> fadeTargets = new Dictionary<AudioSource, AudioClip>();
     private float loopVolume;
 
     protected override void Awake()
@@ -163,7 +164,9 @@ public sealed class SoundManager : Singleton<SoundManager>
 
     private Coroutine Crossfade(AudioSource source, Coroutine running, SoundID id, float duration, bool loop)
     {
-        if (!TryGetSound(id, out Sound sound) || (source.clip == sound.clip && source.isPlaying))
+        // A fade keeps the old clip on the source until it fades out: the clip it fades to is the one asked for.
+        if (!TryGetSound(id, out Sound sound) ||
+            (fadeTargets.TryGetValue(source, out AudioClip target) && target == sound.clip && source.isPlaying))
         {
             return running;
         }
@@ -173,6 +176,7 @@ public sealed class SoundManager : Singleton<SoundManager>
             StopCoroutine(running);
         }
 
+        fadeTargets[source] = sound.clip;
         return StartCoroutine(Fade(source, sound, duration * 0.5f, loop));
     }
 

@@ -68,9 +68,9 @@ namespace Host
                     return true;
                 case "press":
                 case "pad":
-                    Set(parts[0] == "pad", arg, true);
+                    Set(pad || parts[0] == "pad", button, true);
                     Frames(1);
-                    Set(parts[0] == "pad", arg, false);
+                    Set(pad || parts[0] == "pad", button, false);
                     Frames(1);
                     return true;
                 case "hold":

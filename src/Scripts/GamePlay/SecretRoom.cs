@@ -43,6 +43,11 @@ namespace GamePlay
         private void OnEnable()
         {
             DiggingEvents.TileDestroyed += OnTileDestroyed;
+
+            if (_discovered && _revealCoroutine == null)
+            {
+                _revealCoroutine = StartCoroutine(RevealRoom());
+            }
         }
 
         private void OnDisable()

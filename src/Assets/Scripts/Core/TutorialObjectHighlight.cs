@@ -59,12 +59,18 @@ public sealed class TutorialObjectHighlight : MonoBehaviour
 
     private void OnDisable()
     {
-        RestoreColors();
+        if (activeRequests > 0)
+        {
+            RestoreColors();
+        }
     }
 
     private void OnDestroy()
     {
-        RestoreColors();
+        if (activeRequests > 0)
+        {
+            RestoreColors();
+        }
     }
 
     private void Begin()

@@ -59,8 +59,9 @@ namespace Host
             var parts = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length == 0 || parts[0].StartsWith("#")) return true;
             string arg = parts.Length > 1 ? parts[1].Trim() : "";
-            bool pad = arg.StartsWith("pad ");
-            string button = pad ? arg.Substring(4).Trim() : arg;
+            bool padPrefix = arg.StartsWith("pad ");
+            bool pad = padPrefix || parts[0] == "pad";
+            string button = padPrefix ? arg.Substring(4).Trim() : arg;
             switch (parts[0])
             {
                 case "wait":
@@ -68,9 +69,9 @@ namespace Host
                     return true;
                 case "press":
                 case "pad":
-                    Set(pad || parts[0] == "pad", button, true);
+                    Set(pad, button, true);
                     Frames(1);
-                    Set(pad || parts[0] == "pad", button, false);
+                    Set(pad, button, false);
                     Frames(1);
                     return true;
                 case "hold":

@@ -14,6 +14,8 @@ namespace Game.Tests
         private const string ToOven = "hold d\nwait 240\nrelease d\nwait 10\n";
         private const string ToAnvil = "hold d\nwait 312\nrelease d\nwait 10\n";
         private const string BuildSelected = "click СОЗДАТЬ\nwait 2\npress enter\nwait 12\n";
+        // Opens the station's window, starts its chosen recipe and presses the interact key once more.
+        private const string StartSelected = "press e\nwait 2\npress enter\nwait 2\npress e\nwait 2\n";
 
         // The level with the Debug start's items, money and buildings, once they have been handed out.
         private static void Level(string prefs = null)
@@ -65,7 +67,7 @@ namespace Game.Tests
         public void Oven_smelts_under_the_bellows_and_the_molten_iron_goes_to_storage()
         {
             Level();
-            var screen = Play.Run(ToOven + "press e\nwait 2\npress enter\nwait 2\npress e\nwait 2\nscreen\npress e\nwait 2\nscreen");
+            var screen = Play.Run(ToOven + StartSelected + "screen\npress e\nwait 2\nscreen");
             Assert.Contains("НАЖМИТЕ [e] ЧТОБЫ НАЧАТЬ", screen);
             Assert.Contains("text \"ЗАЖМИТЕ КНОПКУ ДЛЯ РАЗОГРЕВА\"", screen);
             Assert.Equal(0, Stored("Железо") + Stored("Уголь"));
@@ -117,7 +119,7 @@ namespace Game.Tests
         public void Workbench_is_built_and_balanced_with_its_tension_sound()
         {
             Level();
-            var screen = Play.Run("press tab\nwait 2\n" + BuildSelected + "press e\nwait 2\npress enter\nwait 2\npress e\nwait 2\nscreen");
+            var screen = Play.Run("press tab\nwait 2\n" + BuildSelected + StartSelected + "screen");
             Assert.Contains("text \"Удерживайте стрелку в золотой зоне [a] / [d]\"", screen);
             Assert.Contains("СБОРКА: Железный топор", Play.Run("press escape\nscreen"));
             Assert.Contains("[sound] WorkbenchTensionLoop", Balance());
@@ -132,7 +134,7 @@ namespace Game.Tests
             UnityEngine.Object.Destroy(MinigameResultWindow.I.gameObject);
             Storage.I.TryAdd(Data.Item("Головка топора"), 1);
             Storage.I.TryAdd(Data.Item("Дерево"), 1);
-            Play.Run("wait 2\npress e\nwait 2\npress enter\nwait 2\npress e\nwait 2");
+            Play.Run("wait 2\n" + StartSelected);
             Balance();
             Play.Run("wait 40");
             Assert.Equal(3, Stored("Железный топор"));
@@ -160,7 +162,7 @@ namespace Game.Tests
         public void Grindstone_sharpens_while_the_hold_button_is_held_in_the_green_zones_and_penalises_red()
         {
             Level();
-            var screen = Play.Run("press tab\nwait 2\npress downArrow\nwait 2\n" + BuildSelected + "press e\nwait 2\npress enter\nwait 2\npress e\nwait 2\nscreen");
+            var screen = Play.Run("press tab\nwait 2\npress downArrow\nwait 2\n" + BuildSelected + StartSelected + "screen");
             Assert.Contains("ЗАТОЧКА: Заточенный топор", screen);
             Assert.Equal(0, Stored("Железный топор"));
             Sharpen(redOnce: true);
@@ -174,7 +176,7 @@ namespace Game.Tests
             // With no result window in the scene the axe is sharpened all the same.
             UnityEngine.Object.Destroy(MinigameResultWindow.I.gameObject);
             Storage.I.TryAdd(Data.Item("Железный топор"), 1);
-            Play.Run("wait 2\npress e\nwait 2\npress enter\nwait 2\npress e\nwait 2");
+            Play.Run("wait 2\n" + StartSelected);
             Sharpen(redOnce: false);
             Play.Run("wait 40");
             Assert.Equal(2, Stored("Заточенный топор"));

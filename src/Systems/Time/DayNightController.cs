@@ -192,11 +192,11 @@ namespace GamePlay
 
             // Яркость ночных светильников.
             float nightIntensity = nightLightsIntensity.Evaluate(normalized);
-            foreach (var night in nightLights)
+            foreach (var nightLight in nightLights)
             {
-                if (night != null)
+                if (nightLight != null)
                 {
-                    night.SetFactor(nightIntensity);
+                    nightLight.SetFactor(nightIntensity);
                 }
             }
         }

@@ -487,8 +487,8 @@ public class BuildingSystem : Singleton<BuildingSystem>
         Vector2Int size = GetBuildingSize(building);
         Bounds bounds = GetPrefabBounds(building);
         Vector3 originWorldPosition = grid.CellToWorld(origin);
-        Vector3 size3 = grid.CellToWorld(origin + new Vector3Int(size.x, size.y));
-        Vector3 center = (originWorldPosition + size3) * 0.5f;
+        Vector3 oppositeCornerWorldPosition = grid.CellToWorld(origin + new Vector3Int(size.x, size.y));
+        Vector3 center = (originWorldPosition + oppositeCornerWorldPosition) * 0.5f;
 
         if (building.Alignment == BuildingAlignment.Center)
         {

@@ -6,8 +6,8 @@ public class AreaModeTrigger : MonoBehaviour
     private void OnTriggerExit2D(Collider2D other)
     {
         if (!other.CompareTag("Player")) return;
-        var exitRight = other.transform.position.y > transform.position.y;
-        var area = exitRight ? AreaMode.Surface : AreaMode.Mine;
+        var exitedAbove = other.transform.position.y > transform.position.y;
+        var area = exitedAbove ? AreaMode.Surface : AreaMode.Mine;
         SingletonMono<GameModeController>.I.SetArea(area);
     }
 }

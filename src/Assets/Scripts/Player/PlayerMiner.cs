@@ -141,8 +141,8 @@ namespace GamePlay
                 facingCell = new Vector3Int(0, direction.y >= 0 ? 1 : -1, 0);
             }
 
-            Vector3 boundary = _tilemap.GetCellCenterWorld(cellPosition + facingCell);
-            return tileCenter - (boundary - tileCenter) * 0.5f;
+            Vector3 nextCellCenter = _tilemap.GetCellCenterWorld(cellPosition + facingCell);
+            return tileCenter - (nextCellCenter - tileCenter) * 0.5f;
         }
 
         internal bool Mine(Vector3Int cellPosition)

@@ -89,9 +89,9 @@ public class MineRunSummaryWindow : MonoBehaviour
     {
         ClearResources();
 
-        foreach (var stack in collectedResources)
+        foreach (var resource in collectedResources)
         {
-            if (stack.Key == null || stack.Value <= 0)
+            if (resource.Key == null || resource.Value <= 0)
             {
                 continue;
             }
@@ -99,10 +99,10 @@ public class MineRunSummaryWindow : MonoBehaviour
             var row = Instantiate(resourceTemplate, resourcesRoot);
             row.gameObject.SetActive(true);
 
-            row.Image("Icon").sprite = stack.Key.Icon;
+            row.Image("Icon").sprite = resource.Key.Icon;
 
-            row.Text("Name").text = stack.Key.Title;
-            row.Text("Count").text = $"x{stack.Value}";
+            row.Text("Name").text = resource.Key.Title;
+            row.Text("Count").text = $"x{resource.Value}";
 
             resourceRows.Add(row.gameObject);
         }

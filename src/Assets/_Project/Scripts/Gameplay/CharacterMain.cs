@@ -243,10 +243,10 @@ namespace GamePlay
                     continue;
                 }
 
-                float facingWallButton =
+                float normalDot =
                     Vector2.Dot(hit.normal, direction);
 
-                if (facingWallButton < -0.5f)
+                if (normalDot < -0.5f)
                     return true;
             }
 

@@ -231,8 +231,8 @@ public static class UIKeyboardNavigation
                 continue;
 
             Vector2 delta = (Vector2)candidate.transform.position - sourcePosition;
-            float distance = delta.sqrMagnitude;
-            if (distance <= Mathf.Epsilon)
+            float sqrDistance = delta.sqrMagnitude;
+            if (sqrDistance <= Mathf.Epsilon)
                 continue;
 
             // Keep some tolerance for alignment. Avoid rigid row/column grids:
@@ -241,7 +241,7 @@ public static class UIKeyboardNavigation
             if (alignment <= 0f)
                 continue;
 
-            float score = alignment / distance;
+            float score = alignment / sqrDistance;
             if (score <= bestScore)
                 continue;
 

@@ -7,17 +7,17 @@ using UnityEngine;
 
 public class Barrel : MonoBehaviour, IInteractable
 {
-    private bool trigger;
+    private bool triggered;
 
-    public bool IsInteractable => !trigger;
+    public bool IsInteractable => !triggered;
     public string InteractionPrompt => "Бочка";
 
     public bool Interact(GameObject interactor)
     {
-        if (trigger)
+        if (triggered)
             return true;
 
-        trigger = true;
+        triggered = true;
         ForgeManager.I.Money += 50;
         CharacterActions.I.GiveLantern();
         SoundManager.I.PlaySound(SoundID.Quest);

@@ -70,13 +70,13 @@ public sealed class BellowsUI : Singleton<BellowsUI>
     {
         if (!IsSmelting || isCompleting) return;
 
-        bool isGamepadHeld = InputS.IsPrimaryActionHeld();
+        bool isPrimaryActionHeld = InputS.IsPrimaryActionHeld();
 
         if (isWaitingForStart)
         {
             if (waitForInteractionKeyRelease)
             {
-                if (!isGamepadHeld) waitForInteractionKeyRelease = false;
+                if (!isPrimaryActionHeld) waitForInteractionKeyRelease = false;
                 return;
             }
 
@@ -87,12 +87,12 @@ public sealed class BellowsUI : Singleton<BellowsUI>
             return;
         }
 
-        if (waitForInteractionKeyRelease && !isGamepadHeld)
+        if (waitForInteractionKeyRelease && !isPrimaryActionHeld)
         {
             waitForInteractionKeyRelease = false;
         }
 
-        bool isPumping = !waitForInteractionKeyRelease && isGamepadHeld;
+        bool isPumping = !waitForInteractionKeyRelease && isPrimaryActionHeld;
 
         int mistakeCount = state.MistakeCount;
         bool wasPumping = state.IsPumping;
@@ -203,16 +203,13 @@ public sealed class BellowsUI : Singleton<BellowsUI>
         statusText.color = TextColor;
         PlayPumpFeedback();
         
-        Item result = resultItem;
-        float quality = state.QualityScore;
-
         List<MinigameResultStat> stats = new List<MinigameResultStat>();
         stats.Add(new MinigameResultStat("Всего сбоев", state.MistakeCount.ToString()));
         stats.Add(new MinigameResultStat("Перегревы", state.OverheatCount.ToString()));
         stats.Add(new MinigameResultStat("Воздух закончился", state.ExhaustionCount.ToString()));
         stats.Add(new MinigameResultStat("Затухания", state.ExtinguishCount.ToString()));
 
-        MinigameResultData resultData = new MinigameResultData(ForgeMinigameType.Bellows, result, quality, stats);
+        MinigameResultData resultData = new MinigameResultData(ForgeMinigameType.Bellows, resultItem, state.QualityScore, stats);
 
         StartCoroutine(ShowResultsAfterCompletion(resultData, state.QualityScore));
     }

@@ -46,8 +46,7 @@ namespace GamePlay
                 return;
             }
 
-            var horizontal = InputS.GetHorizontalMovement();
-            _character.SetMove(horizontal);
+            _character.SetMove(InputS.GetHorizontalMovement());
 
             if (InputS.WasJumpPressed())
             {

@@ -510,9 +510,6 @@ public sealed class GrindstoneUI : Singleton<GrindstoneUI>, ICraftUIClient
         }
         PlayVictorySound();
         statusText.text = "ОСТРЫЙ МЕЧ ГОТОВ!"; statusText.color = GreenColor;
-        var minigameType = ForgeMinigameType.Grindstone;
-        var completedItem = resultItem;
-        var completedQuality = qualityScore;
         List<MinigameResultStat> stats = new List<MinigameResultStat>
         {
             new MinigameResultStat("Всего ошибок", mistakeCount.ToString()),
@@ -520,9 +517,9 @@ public sealed class GrindstoneUI : Singleton<GrindstoneUI>, ICraftUIClient
             new MinigameResultStat("Пропуски зелёной зоны", missedGreenMistakeCount.ToString())
         };
         var resultData = new MinigameResultData(
-            minigameType,
-            completedItem,
-            completedQuality,
+            ForgeMinigameType.Grindstone,
+            resultItem,
+            qualityScore,
             stats);
         yield return new WaitForSecondsRealtime(completionDelay);
         UIKeyboardNavigation.Close(this);

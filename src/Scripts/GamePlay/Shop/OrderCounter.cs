@@ -710,8 +710,7 @@ public class OrderCounter : Singleton<OrderCounter>, IInteractable
             return false;
         }
 
-        CancellationToken destinationToken = _openSessionCancellation.Token;
-        return await customer.Approach(destination, destinationToken);
+        return await customer.Approach(destination, _openSessionCancellation.Token);
     }
 
     private async UniTask<bool> ApproachWhileOpen(AbstractCharacter customer, Vector3 destination)
@@ -721,8 +720,7 @@ public class OrderCounter : Singleton<OrderCounter>, IInteractable
             return false;
         }
 
-        CancellationToken destinationToken = _openSessionCancellation.Token;
-        return await customer.Approach(destination, destinationToken);
+        return await customer.Approach(destination, _openSessionCancellation.Token);
     }
 
     private async UniTask<bool> WaitUntilCustomerCanMove(AbstractCharacter customer)

@@ -888,8 +888,8 @@ public class BuildingMenu : Core.Infrastructure.Foundation.Singleton<BuildingMen
     {
         return upgrade switch
         {
-            UpgradeKind.Pickaxe => 4,
-            UpgradeKind.Lantern => 3,
+            UpgradeKind.Pickaxe => PlayerMiner.MaxPickaxeLevel,
+            UpgradeKind.Lantern => PlayerLantern.MaxLanternLevel,
             UpgradeKind.Inventory => MaxInventoryLevel,
             _ => 0,
         };

@@ -22,9 +22,8 @@ namespace GamePlay
             var center = rect.center;
             var outerRadius = Mathf.Max(1f, Mathf.Min(rect.width, rect.height) * 0.5f - edgePadding);
             var innerRadius = Mathf.Max(1f, outerRadius - ringThickness);
-            var plateRadius = Mathf.Max(1f, innerRadius - 0f);
 
-            AddDisc(vertexHelper, center, plateRadius);
+            AddDisc(vertexHelper, center, innerRadius);
             AddRing(vertexHelper, center, innerRadius, outerRadius);
             AddTicks(vertexHelper, center, innerRadius);
         }

@@ -12,8 +12,6 @@ public sealed class BlockTile : Tile, IDiggableTile
     [SerializeField] private ItemPickup _pickupPrefab;
     [SerializeField, Min(0)] private int _resourceAmount;
 
-    private IDiggableTile _diggableTileImplementation;
-
     public bool IsDiggable => _isDiggable;
     public int HitsToBreak => _hitsToBreak;
     public ItemPickup ItemPickup => _pickupPrefab;
